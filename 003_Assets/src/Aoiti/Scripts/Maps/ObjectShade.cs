@@ -1,0 +1,10 @@
+using DG.Tweening;
+using UnityEngine;
+
+namespace Aoiti.Maps
+{
+	public interface IObjectShadeSetter{
+		void SetShade(float value);
+	}
+	
+}

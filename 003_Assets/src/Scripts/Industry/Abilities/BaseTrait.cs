@@ -1,0 +1,5 @@
+using Aoiti.Traits;
+
+public class BaseTrait : Trait
+{
+}

@@ -1,0 +1,6 @@
+using Aoiti.Factions;
+
+public interface IBook_Content
+{
+	void UpdateForFaction(Faction faction);
+}

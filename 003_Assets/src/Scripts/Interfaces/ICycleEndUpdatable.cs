@@ -1,0 +1,4 @@
+public interface ICycleEndUpdatable
+{
+	void OnCycleEnd();
+}

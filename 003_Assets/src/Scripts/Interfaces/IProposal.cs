@@ -1,0 +1,7 @@
+public interface IProposal
+{
+	bool isSpontaneouslyAccepted { get; }
+	bool isAcceptable { get; }
+	bool Accept();
+	void Refuse();
+}

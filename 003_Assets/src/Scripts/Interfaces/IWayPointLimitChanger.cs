@@ -1,0 +1,4 @@
+public interface IWayPointLimitChanger
+{
+	void AlterWaypointCount(ref int wp_count);
+}
