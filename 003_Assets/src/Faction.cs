@@ -397,7 +397,7 @@ namespace Aoiti.Factions
                         return null;
                     }
 
-                    m_dict[faction] = new(thisFaction, faction, DiplomaticRelation.Neutral, TradeRelation.Regulated, freelanceAllowed: false, freelistingAllowed: false, 5);
+                    m_dict[faction] = new(thisFaction, faction, DiplomaticRelation.Neutral, TradeRelation.Regulated, hasEmbassy: false, hasTradeConsulate: false, 5);
                     return m_dict[faction];
                 }
                 set
@@ -419,7 +419,7 @@ namespace Aoiti.Factions
                 }
                 else if (faction.relations.m_dict.TryGetValue(thisFaction, out Relation relation2) && relation2 is not null)
                 {
-                    m_dict[faction] = new(thisFaction, faction, DiplomaticRelation.Neutral, TradeRelation.Regulated, freelanceAllowed: false, freelistingAllowed: false, 5);
+                    m_dict[faction] = new(thisFaction, faction, DiplomaticRelation.Neutral, TradeRelation.Regulated, hasEmbassy: false, hasTradeConsulate: false, 5);
 
                     relation = this[faction];
                     return true;
@@ -504,7 +504,7 @@ namespace Aoiti.Factions
 
             foreach (var town in towns)
             {
-                town.GetHarvests(out var harvestDictionary, ignoreNotTransported:false);
+                town.GetHarvests(out var harvestDictionary);
                 int selfSufficiency = Town.GetSelfSufficiency(harvestDictionary);
 
                 if (town.logistics.isBlockadedSinceLastUpdate)
@@ -566,7 +566,7 @@ namespace Aoiti.Factions
             {
                 bool isBlockaded = town.logistics.isBlockadedSinceLastUpdate;
 
-                town.GetHarvests(out var harvestDictionary, ignoreNotTransported:false);
+                town.GetHarvests(out var harvestDictionary);
                 int selfSufficiency = Town.GetSelfSufficiency(harvestDictionary);             
 
                 LOGISTIC_LEVEL_TO_SUPPLIABLE_CITIZENS.TryGetValue(town.logistics.level, out var SupplyCap);
@@ -614,7 +614,7 @@ namespace Aoiti.Factions
                     appliedRequirement = false;
                 }
 
-                TraitManager.CheckAndApplyAllMatchingTransitions(recruit, TraitTransitionWithEvent.EventType.OnConsumption, appliedRequirement, requirement, checkForFullDurations:false);
+                TraitManager.CheckAndApplyAllMatchingTransitions(recruit, TraitTransitionWithEvent.EventType.OnConsumption, appliedRequirement, requirement);
             }
 
             return notFulfilledRequirement;
@@ -741,11 +741,11 @@ namespace Aoiti.Factions
                         {
                             wageCosts += recruit.type.periodicWage;
 
-                            TraitManager.CheckAndApplyAllMatchingTransitions(recruit, TraitTransitionWithEvent.EventType.OnWagePay, transitionShouldDo: true);
+                            TraitManager.CheckAndApplyAllMatchingTransitions(recruit, TraitTransitionWithEvent.EventType.OnWagePay, true, null);
                         }
                         else
                         {
-                            TraitManager.CheckAndApplyAllMatchingTransitions(recruit, TraitTransitionWithEvent.EventType.OnWagePay, transitionShouldDo: false);
+                            TraitManager.CheckAndApplyAllMatchingTransitions(recruit, TraitTransitionWithEvent.EventType.OnWagePay, false, null);
                         }
                     }                    
                 }
@@ -788,7 +788,7 @@ namespace Aoiti.Factions
 
             foreach (var town in towns)
             {
-                town.GetHarvests(out var harvestedTown, ignoreNotTransported:false);
+                town.GetHarvests(out var harvestedTown);
 
                 foreach (var harvestedResource in harvestedTown)
                 {

@@ -17,7 +17,7 @@ public class GrudgeOnTrespassPassiveAbility : Ability, MoveCommand.IMoveStepInPa
         if (faction && faction != recruit.faction)
         {
             var relation = faction.relations[recruit.faction];
-            if (relation.diplomatic < DiplomaticStatus.HighlyHostile)
+            if (relation.diplomatic < DiplomaticRelation.AtPeace)
             {
                 relation.AddGrudgeChange(Relation.GrudgeChangeReason.Trespassing, 1f);
             }

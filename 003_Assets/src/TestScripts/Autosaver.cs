@@ -1,7 +1,7 @@
 using Aoiti.Debugging;
 using Aoiti.UI;
 using EasyButtons;
-using SaveNLoadTest;
+using static SaveNLoadTest;
 using PrivaDex;
 using System.IO;
 using System.Threading.Tasks;

@@ -31,7 +31,7 @@ namespace Aoiti.Traits
 
                 if (UnityEngine.Random.value < ability.probability) //discover
                 {
-                    recruit.animationController.Animate(RecruitAction.sideAbility, cell: recruit.cell, length: ability.animationDelayRange.RandomInRange(), forceAnimation: true);
+                    recruit.animationController.Animate(RecruitAction.sideAbility, focusCell: recruit.cell, ms_delay: ability.animationDelayRange.RandomInRange(), setAnimatorAction: true);
                     Debug.Log(90);
 
                     //choose a gift
@@ -72,7 +72,7 @@ namespace Aoiti.Traits
                     {
                         Debug.Log(118);
                         discoveredGift.OnTraitGain(recruit.regiment, recruit.cell, out Trait gift);
-                        EventReporter.ReportMessage(color: MoreColors.aqua, faction: recruit.faction, message: (string)new PrivaDex.SmartString((System.FormattableString)$"{recruit.name} has discovered an ancient item: {gift.name}."), playSound: false, b_reportOnWorldMap: true, tooltip: (string)new PrivaDex.SmartString((System.FormattableString)$"An ancient item discovered at {cell.name}"), iconName: "magnifier");
+                        EventReporter.ReportMessage(color: MoreColors.aqua, actingFaction: recruit.faction, actingMessage: (string)new PrivaDex.SmartString((System.FormattableString)$"{recruit.name} has discovered an ancient item: {gift.name}."), bringUI: true, newsTitle: (string)new PrivaDex.SmartString((System.FormattableString)$"An ancient item discovered at {cell.name}"), eventSprite: "magnifier");
                         return CommandState.Succesful;
                     }                    
                 }

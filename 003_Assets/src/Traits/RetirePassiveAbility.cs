@@ -33,8 +33,8 @@ namespace Aoiti.Traits
                 var nearestTown = Map.main.GetCellOwnerTown(thisRecruit.cell);
                 if (nearestTown != null && transition.TryApply(thisRecruit))
                 {
-                    EventReporter.ReportMessage(color: MoreColors.pastelOrange, faction: thisRecruit.faction, message: (string)new SmartString((System.FormattableString)$"{thisRecruit.type.name} has chosen to desert."),
-                    playSound: false, b_reportOnWorldMap: true, tooltip: "", iconName: "citizen");
+                    EventReporter.ReportMessage(color: MoreColors.pastelOrange, actingFaction: thisRecruit.faction, actingMessage: (string)new SmartString((System.FormattableString)$"{thisRecruit.type.name} has chosen to desert."),
+                    bringUI: true, eventSprite: "citizen");
                     EventReporter.LogPersonalHistory(thisRecruit, "Has deserted.".SKTranslateFromString());
                     moveToTown(thisRecruit, nearestTown);
                 }

@@ -104,7 +104,7 @@ public class TradeManager
                 return false;
             }
 
-            route.AddTown(town);
+            route.AddTown(town, null);
 
             route.assigned_vessels += vessels;
             route.assigned_wagons += wagons;

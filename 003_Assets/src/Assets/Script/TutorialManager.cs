@@ -1204,7 +1204,7 @@ namespace Aoiti.Tutorials
             => Map.main.IsLand(regiment.locatedCell);
                 
         public bool AreLinked(Regiment regimentA, Regiment regimentB)
-            => regimentA.IsConnectedTo(regimentB, null);
+            => regimentA.IsConnectedTo(regimentB);
 
         public bool IsAt(Regiment regiment, int x, int y)
             => regiment.locatedCell.x == x && regiment.locatedCell.y == y;

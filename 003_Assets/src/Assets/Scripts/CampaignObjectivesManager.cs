@@ -1547,7 +1547,7 @@ namespace Aoiti.Tutorials
             if (Map.main == null || GameManager.main == null || GameManager.main.localPlayer == null)
                 return;
 
-            Map.main.UpdateMap();
+            Map.main.UpdateMap(false);
         }
 
         void RebuildCompletedSet()

@@ -10,6 +10,7 @@ using Aoiti.Industry;
 using UnityEngine.UI;
 using PrivaDex;
 using Aoiti.Traits;
+using Aoiti.UI;
 
 public class SurveyMapUIManager : MonoBehaviour {
 

@@ -56,7 +56,7 @@ namespace Aoiti.Maps{
         {
             if(flyBirds)
             VFXManager.PlaceVFX(
-                type:VFXManager.VFXEvent.Birds,
+                _event:VFXManager.VFXEvent.Birds,
                 position:cell.CellToCellCenter()
             );
         }

@@ -17,6 +17,7 @@ namespace Aoiti.Maps
 
         public override Faction owner => merchant.faction;
         public override bool isPlunderable { get { return !isSmuggling; } }
+        public override float level => waypoints.Count > 1 && !isBlockadedSinceLastUpdate ? 1 : 0;
 
         /// <summary>
         /// Iterates over waypoints. Buys a resource for next one. Sells a resource there too. Adjusts warehouse stocks at capitals and balance for that faction.

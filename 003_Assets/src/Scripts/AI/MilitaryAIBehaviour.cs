@@ -197,7 +197,7 @@ namespace Aoiti.Factions
                 if (regiment.locatedCell == nearestTown.locatedCell)
                 {
                     // The action is received in the battle system to garrison the army
-                    if (retireAbility != null && regiment.TryIssueAbilityCommand(retireAbility)) return true;
+                    if (retireAbility != null && regiment.TryIssueAbilityCommand<Aoiti.Traits.ActionAbility>(retireAbility)) return true;
                 }
                 // Case 2: Move to the town
                 else
@@ -233,7 +233,7 @@ namespace Aoiti.Factions
         {
             // Only use seize if the regiment is at the cell AND has the ability
             if (seizeAbility != null && regiment.RegimentHasAbility(seizeAbility) &&
-                regiment.TryIssueAbilityCommand(seizeAbility)) return true;
+                regiment.TryIssueAbilityCommand<Aoiti.Traits.ActionAbility>(seizeAbility)) return true;
             return false;
         }
 
@@ -554,7 +554,7 @@ namespace Aoiti.Factions
             int minDistance = int.MaxValue;
 
             // Use Faction relations to find at-war or bullying factions
-            foreach (var enemyFaction in myFaction.relations.Where(x => x.Value.diplomatic < DiplomacyState.Neutral).Select(x => x.Key))
+            foreach (var enemyFaction in myFaction.relations.Where(x => x.Value.diplomatic < DiplomaticRelation.Neutral).Select(x => x.Key))
             {
                 foreach (var town in enemyFaction.towns)
                 {

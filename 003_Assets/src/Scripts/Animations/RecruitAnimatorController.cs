@@ -207,18 +207,18 @@ namespace Aoiti.Animations
 				EventReporter.FloatingSprite(
 					recruit.type.recruitSpriteCollection[RecruitAction.die].frames[0].sprite,
 					transform.position,
-					scale: transform.localScale.x > 0,
-					downward_force: DEAD_SOUL_SETTINGS.Item2,
-					initial_position_shift: DEAD_SOUL_SETTINGS.Item1,
+					flipX: transform.localScale.x > 0,
+					direction: DEAD_SOUL_SETTINGS.Item2,
+					offset: DEAD_SOUL_SETTINGS.Item1,
 					layer: this.gameObject.layer
 				);
 			else
 				EventReporter.FloatingSprite(
 					recruit.type.recruitSpriteCollection[RecruitAction.die].frames[0].sprite,
 					Map.main.CellToWorld(recruit.cell) + originalLocalPosition,
-					scale: transform.localScale.x > 0,
-					downward_force: DEAD_SOUL_SETTINGS.Item2,
-					initial_position_shift: DEAD_SOUL_SETTINGS.Item1,
+					flipX: transform.localScale.x > 0,
+					direction: DEAD_SOUL_SETTINGS.Item2,
+					offset: DEAD_SOUL_SETTINGS.Item1,
 					layer: this.gameObject.layer
 				);
 		}

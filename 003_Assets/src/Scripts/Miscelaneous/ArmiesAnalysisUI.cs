@@ -1,6 +1,5 @@
 using Aoiti;
 using Aoiti.Factions;
-using Aoiti.Material;
 using Aoiti.Parties;
 using Aoiti.S3L;
 using Aoiti.Troops;

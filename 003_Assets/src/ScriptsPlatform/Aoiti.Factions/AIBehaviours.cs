@@ -288,7 +288,7 @@ namespace Aoiti.Factions
                     bool set = false;
                     foreach (var recType in priestRecruitTypes)
                     {
-                        if (faction.SetRecruitmentSomewhere(recType, minPop: minTownPopForRecruit))
+                        if (faction.SetRecruitmentSomewhere(recType, minTownPop: minTownPopForRecruit))
                         {
                             set = true;
                             break; // Placed a priest, move to next one needed

@@ -60,7 +60,7 @@ namespace Aoiti.Diplomacy
             }
         }
 
-        bool InAlliance => diplomatic >= DiplomaticRelation.Allied;
+        bool InAlliance => diplomatic >= DiplomaticRelation.Alliance;
         bool InDefensivePact => diplomatic >= DiplomaticRelation.DefensivePact;
         bool AtWar => diplomatic <= DiplomaticRelation.AtWar;
         bool AtPeace => diplomatic > DiplomaticRelation.Neutral;
@@ -172,7 +172,7 @@ namespace Aoiti.Diplomacy
                     case TradeRelation.Regulated:
                         AddGrudgeChange(GrudgeChangeReason.TradePolicy, 0);
                         break;
-                    case TradeRelation.FreeMarket:
+                    case TradeRelation.Unregulated:
                         AddGrudgeChange(GrudgeChangeReason.TradePolicy, -1);
                         break;
                     default:

@@ -82,7 +82,7 @@ public class TradeAIBehaviour : AIBehaviour
             if (faction.CountRecruitsInTowns(type) > 0)
             {
                 // Create a new regiment, consume recruits from towns, and Add them to the faction
-                int createdAmount = faction.AssemblePartiesFromTowns(type, deficit, forceArmyRecruitment: true);
+                int createdAmount = faction.AssemblePartiesFromTowns(type, deficit, addGarrisonIfAvailable: true);
                 deficit -= createdAmount;
             }
         }
@@ -374,7 +374,7 @@ public class TradeAIBehaviour : AIBehaviour
 
         if (targetTile == reg.locatedCell && reg.TryIssueActionCommand(addToRouteAbility))
         {
-            if (showDebugLogs) AILog(reg.owner, "<color=yellow>[Trade] Added resource to chained trade route!</color>");
+            if (showDebugLogs) AILog(reg.party.faction, "<color=yellow>[Trade] Added resource to chained trade route!</color>");
             await AwaitCommandQueue();
         }
     }

@@ -86,7 +86,7 @@ public class DemolishAbility : ActionAbility
         if (ownerFaction != null)
         {
             ownerUnit = unitFaction == ownerFaction;
-            enemyUnit = ownerFaction.relations[unitFaction]?.diplomatic < DiplomaticRelation.Truce;
+            enemyUnit = ownerFaction.relations[unitFaction]?.diplomatic < DiplomaticRelation.Neutral;
         }
 
         if (ownerUnit && availableInOwnTerritory == false)
@@ -143,7 +143,7 @@ public class DemolishAbility : ActionAbility
                 recruit.traitManager.RemoveAll(ability.traitsToRemoveOnDemolish);
                 recruit.traitManager.AddAll(ability.traitsToAddOnDemolish);
 
-                EventReporter.ReportMessage(MoreColors.pastelMagenta, recruit.faction, (string)new SmartString($"{localImprovement.definition} near {Map.main.GetCellOwnerTown(cell)?.name ?? "nowhere"} is removed."), logToHistory: false, network_sync: true, because: $"", imageResource: "labor", sendToEnemy: true);
+                EventReporter.ReportMessage(MoreColors.pastelMagenta, recruit.faction, (string)new SmartString($"{localImprovement.definition} near {Map.main.GetCellOwnerTown(cell)?.name ?? "nowhere"} is removed."), logIt: false, isPublic: true, because: $"", eventSprite: "labor", sendToEnemy: true);
                 recruit.experience += ability.experienceOnSuccess;
                 recruit.experience += ability.experienceOnSuccess;
 
@@ -154,7 +154,7 @@ public class DemolishAbility : ActionAbility
                     if (amount > 0)
                     {
                         recruit.faction.warehouse.Stock(item.Key, amount);
-                        EventReporter.FloatingSprite(item.Key.sprite, cell, worldOffset: new(0, 1, 0), delay: x * 250);
+                        EventReporter.FloatingSprite(item.Key.sprite, cell, offset: new Vector3(0, 1, 0), delay: x * 250);
                         x++;
                     }
                 }

@@ -110,7 +110,7 @@ public class ProspectingActionAbility : ActionAbility
 
             if (ability.animation != RecruitAction.none)
             {
-                recruit.animationController.Animate(ability.animation, recruit.cell, ability.animationDelayRange.RandomInRange(), useUpdateOccupations: true);
+                recruit.animationController.Animate(ability.animation, recruit.cell, ability.animationDelayRange.RandomInRange(), setAnimatorAction: true);
             }
 
             resourceFoundInThisTile = ability.discoverableResourceTypes.Contains(localResource);
@@ -120,13 +120,13 @@ public class ProspectingActionAbility : ActionAbility
             {
                 int localDiscoveredAmount = CalculateRewardAndAddToWarehouse(0, localResource);
 
-                EventReporter.ReportMessage(Color.white, recruit.faction, (string)new SmartString($"{localResource.name} is found! {localDiscoveredAmount} {localResource.name} is added to warehouse!"), logToHistory: false, network_sync: true, because: $"", imageResource: "magnifier", sendToEnemy: true);
+                EventReporter.ReportMessage(Color.white, recruit.faction, (string)new SmartString($"{localResource.name} is found! {localDiscoveredAmount} {localResource.name} is added to warehouse!"), logIt: false, isPublic: true, because: $"", eventSprite: "magnifier", sendToEnemy: true);
                 EventReporter.LogPersonalHistory(recruit, (string)new SmartString($"{localResource.name} is found near {Map.main.GetCellOwnerTown(recruit.regiment.locatedCell)?.name ?? "nowhere"} "));
 
 
                 for (int i = 0; i < localDiscoveredAmount; i++)
                 {
-                    EventReporter.FloatingSprite(localResource.sprite, recruit.cell, worldOffset: new Vector3(0, 1, 0), delay: i * 250);
+                    EventReporter.FloatingSprite(localResource.sprite, recruit.cell, offset: new Vector3(0, 1, 0), delay: i * 250);
                 }
             }
             else
@@ -148,15 +148,15 @@ public class ProspectingActionAbility : ActionAbility
                                 int localDiscoveredAmount = CalculateRewardAndAddToWarehouse(range, nearestRes);
                                 for (int i = 0; i < localDiscoveredAmount; i++)
                                 {
-                                    EventReporter.FloatingSprite(nearestRes.sprite, recruit.cell, worldOffset: new Vector3(0, 1, 0), delay: i * 250);
+                                    EventReporter.FloatingSprite(nearestRes.sprite, recruit.cell, offset: new Vector3(0, 1, 0), delay: i * 250);
                                 }
 
 
-                                EventReporter.ReportMessage(Color.white, recruit.faction, (string)new SmartString($"You have discovered traces of {nearestRes.name}. {localDiscoveredAmount} {nearestRes.name} is added to your warehouse."), logToHistory: false, network_sync: true, because: $"", imageResource: "magnifier", sendToEnemy: true);
+                                EventReporter.ReportMessage(Color.white, recruit.faction, (string)new SmartString($"You have discovered traces of {nearestRes.name}. {localDiscoveredAmount} {nearestRes.name} is added to your warehouse."), logIt: false, isPublic: true, because: $"", eventSprite: "magnifier", sendToEnemy: true);
                             }
                             else
                             {
-                                EventReporter.ReportMessage(Color.white, recruit.faction, (string)new SmartString($"You have discovered traces of {nearestRes.name}."), logToHistory: false, network_sync: true, because: $"", imageResource: "magnifier", sendToEnemy: true);
+                                EventReporter.ReportMessage(Color.white, recruit.faction, (string)new SmartString($"You have discovered traces of {nearestRes.name}."), logIt: false, isPublic: true, because: $"", eventSprite: "magnifier", sendToEnemy: true);
 
                             }
                             onWayAnySearch = true;
@@ -185,7 +185,7 @@ public class ProspectingActionAbility : ActionAbility
 
             if (!resourceFoundInThisTile && !onWayAnySearch)
             {
-                EventReporter.ReportMessage(Color.white, recruit.faction, (string)new SmartString($"Nothing is found here."), logToHistory: false, network_sync: true, because: $"", imageResource: "magnifier", sendToEnemy: true);
+                EventReporter.ReportMessage(Color.white, recruit.faction, (string)new SmartString($"Nothing is found here."), logIt: false, isPublic: true, because: $"", eventSprite: "magnifier", sendToEnemy: true);
             }
 
             //effects
@@ -194,7 +194,7 @@ public class ProspectingActionAbility : ActionAbility
             {
                 item.remainingActionPoints -= ability.AP_Cost;
             }
-            recruit.animationController.Animate(ability.animation, recruit.cell, useUpdateOccupations: true);
+            recruit.animationController.Animate(ability.animation, recruit.cell, setAnimatorAction: true);
             await Task.Yield();
             Map.main.UpdateMapView(GameManager.main.localPlayer.perceptedMap);
 

@@ -1,4 +1,5 @@
 using UnityEngine;
+using Aoiti.Animations;
 using System.Collections.Generic;
 using Aoiti.Traits;
 using System.Linq;

@@ -60,7 +60,7 @@ namespace Aoiti.AI
             int missing = requiredExplorers - existingExplorers;
             if (missing > 0 && townExplorers > 0)
             {
-                int assembled = AIBehaviourExtensions.AssemblePartiesFromTowns(faction, explorerRecruitType, missing, recruitDeadAudits: true);
+                int assembled = AIBehaviourExtensions.AssemblePartiesFromTowns(faction, explorerRecruitType, missing, addGarrisonIfAvailable: true);
                 existingExplorers += assembled;
                 townExplorers = CountExplorersInTowns(faction);
 

@@ -16,6 +16,14 @@ namespace Aoiti.Factions
             TestMoveArmy.main.SendEndTurnCommand(faction);
         }
 
+        /// <summary>
+        /// Writes a line of the faction's AI reasoning to the log.
+        /// </summary>
+        protected static void AILog(Faction faction, string message)
+        {
+            Debug.Log($"[AI {(faction != null ? faction.name : "?")}] {message}");
+        }
+
         protected static async Task AwaitCommandQueue()
         {
             while (commandQueue.Count > 0 || (activeCommand != null && activeCommand.isExecuting))

@@ -94,7 +94,7 @@ namespace Aoiti.Factions
                     if (!_commandGiven)
                     {
                         var _bonus1 = Map.main.GetDefensiveBonusAt(regiment.locatedCell);
-                        foreach (var neighbour in MapExtentions.Expand(regiment.locatedCell.Neighbours(includeDiagonals: true, centerOriginalCell: false), 2))
+                        foreach (var neighbour in MapExtentions.Expand(regiment.locatedCell.Neighbours(includeSelf: false), 2))
                         {
                             if (Map.main.IsWithinMap(neighbour) && Map.main.IsLand(neighbour))
                             {
@@ -103,7 +103,7 @@ namespace Aoiti.Factions
                                 {
                                     if (!Regiment.IterateAllRegiments().Any(x => x.locatedCell == neighbour))
                                     {
-                                        TestMoveArmy.commandQueue.Enqueue(new MoveCommand(regiment, neighbour, force: false, delay: 40));
+                                        TestMoveArmy.commandQueue.Enqueue(new MoveCommand(regiment, neighbour, ledBySelected: false, manueveringCost: 40));
                                         _commandGiven = true;
                                         break;
                                     }
@@ -142,7 +142,7 @@ namespace Aoiti.Factions
         {
             Regiment _target = null;
 
-            if (regiment.locatedCell.Neighbours(includeDiagonals: true, centerOriginalCell: false)
+            if (regiment.locatedCell.Neighbours(includeSelf: false)
                 .Expand(2)
                 .FirstOrNot(c =>
                 {
@@ -151,7 +151,7 @@ namespace Aoiti.Factions
                     if (_r != null
                         && _r != regiment
                         && _r?.party.faction.relations.TryGetValue(regiment.party.faction, out var _relation) == true
-                        && _relation.diplomatic < DiplomaticStatus.peace)
+                        && _relation.diplomatic < DiplomaticRelation.AtPeace)
                         return true;
 
                     return false;
@@ -163,9 +163,9 @@ namespace Aoiti.Factions
 
             if (_target != null)
             {
-                var destination = _target.locatedCell.Neighbours(includeDiagonals: true, centerOriginalCell: false).GetRandomItem();
+                var destination = _target.locatedCell.Neighbours(includeSelf: false).GetRandomItem();
 
-                TestMoveArmy.commandQueue.Enqueue(new MoveCommand(regiment, destination, force: false, delay: 40));
+                TestMoveArmy.commandQueue.Enqueue(new MoveCommand(regiment, destination, ledBySelected: false, manueveringCost: 40));
 
                 return true;
             }

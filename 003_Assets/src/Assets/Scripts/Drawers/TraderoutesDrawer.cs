@@ -97,7 +97,7 @@ namespace Aoiti.Maps
 
 			foreach(var route in GameManager.main.tradeManager)
 			{
-				if(!route.isSmuggling && !route.isBlockadedSinceLastUpdate && route.pathSinceLastUpdate != null)
+				if(!(route is ChainedTradeRoute ctr && ctr.isSmuggling) && !route.isBlockadedSinceLastUpdate && route.pathSinceLastUpdate != null)
 				{
 					for(int i = route.pathSinceLastUpdate.Count - 1; i > 0; i--)
 					{

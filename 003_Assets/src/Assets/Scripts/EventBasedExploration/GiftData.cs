@@ -122,7 +122,7 @@ namespace Aoiti.Maps
             for (int i = 0; i < appliedItm; i++)
             {   EventReporter.FloatingSprite(
                     newTrait.sprite16, 
-                    cell, position: new Vector3(0,1,0), 
+                    cell, offset: new Vector3(0,1,0), 
                     delay:  i*250);
             }
             return true;
@@ -225,7 +225,7 @@ namespace Aoiti.Maps
             for (int i = 0; i < Mathf.Max(1, giftAmount / 10); i++)
                 EventReporter.FloatingSprite(
                     GameManager.main.All.goldResourceType.sprite, 
-                    cell, position: new Vector3(0,1,0), 
+                    cell, offset: new Vector3(0,1,0), 
                     delay:  i*250);
             
             if(showVFXevent) VFXManager.PlaceVFX(vfxevent, Map.main.CellToWorld(cell));
@@ -245,7 +245,7 @@ namespace Aoiti.Maps
                 regiment.party.faction.warehouse[rtype] += 1;
                 EventReporter.FloatingSprite(
                     rtype.sprite, 
-                    cell, position: new Vector3(0,1,0), 
+                    cell, offset: new Vector3(0,1,0), 
                     delay:  i*250);
             }
             

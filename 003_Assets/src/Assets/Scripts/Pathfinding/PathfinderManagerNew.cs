@@ -53,7 +53,7 @@ namespace Aoiti.Maps
 		{
 			if(useZOC && faction != null)
 				enemies = faction.relations.Keys
-							.Where(x => faction.relations[x].diplomatic < Diplomacy.DiplomaticRelation.Peace).ToHashSet();
+							.Where(x => faction.relations[x].diplomatic < Diplomacy.DiplomaticRelation.AtPeace).ToHashSet();
 		}
 
 		public Dictionary<Vector3Int, float> GetNeigboursAndCosts(Vector3Int currentCell)

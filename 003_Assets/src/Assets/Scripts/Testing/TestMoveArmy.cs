@@ -1,6 +1,7 @@
 using Aoiti.Debugging;
 using Aoiti.Factions;
 using Aoiti.Industry;
+using Aoiti.Maps;
 using Aoiti.Parties;
 using Aoiti.Traits;
 using Aoiti.UI;
@@ -123,7 +124,7 @@ public class TestMoveArmy : MonoBehaviour
         foreach (var faction in GameManager.main.allFactions)
         {
             faction.perceptedMap.CalculateRegimentPerception();
-            faction.perceptedMap.CalculateFOWPerception();
+            faction.perceptedMap.CalculateFOWPerception(false);
         }
         Aoiti.Maps.Map.main.UpdateCellOwnerships();
     }
@@ -333,7 +334,7 @@ public class TestMoveArmy : MonoBehaviour
         if (mouseHandlers[1].isClicked && selectedRegiment != null)
         {
             var regiment = Aoiti.Parties.Party.GetRegimentUnderMouse(GameManager.main.localPlayer.perceptedMap);
-            commandQueue.Enqueue(new Aoiti.Parties.SplitCommand(selectedRegiment, regiment));
+            commandQueue.Enqueue(new SplitCommand(selectedRegiment, regiment));
             return true;
         }
         return false;

@@ -47,7 +47,7 @@ namespace Aoiti.Traits
                 if (baseProbability + condition.probabilityContribution < 1f
                     && UnityEngine.Random.Range(0f, 1f) > baseProbability + condition.probabilityContribution)
                     continue;
-                if (condition.GetMatches(thisRecruit, out var output, onlyFreeState: false) <= 0)
+                if (condition.GetMatches(thisRecruit, out var output) <= 0)
                     continue;
                 var count = applyToFirstNMatchingTargets > 0 ? Math.Min(applyToFirstNMatchingTargets, output.Count) : output.Count;
                 for (int j = 0; j < count; j++)

@@ -19,7 +19,7 @@ namespace Aoiti.Traits
                 var recruitsToJoin = new HashSet<Recruit>() { thisRecruit };
                 foreach (var cond in joinByConditions)
                 {
-                    cond.GetMatches(thisRecruit, out var list, onlyFreeState: false);
+                    cond.GetMatches(thisRecruit, out var list);
                     recruitsToJoin.UnionWith(list);
                 }
                 thisRecruit.town?.CreateResistance(recruitsToJoin, GameManager.main.freeState);

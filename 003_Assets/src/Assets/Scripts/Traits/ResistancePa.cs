@@ -24,14 +24,14 @@ namespace Aoiti.Traits
         public void OnBeginTurnAbility(Recruit thisRecruit, int traitAge)
         {
             // if can: retire or plunder.
-            if (thisRecruit.cell.Neighbours(selfIncluded: true).Expand(checkForEnemyRange - 1).Any(x =>
+            if (thisRecruit.cell.Neighbours(includeSelf: true).Expand(checkForEnemyRange - 1).Any(x =>
             {
                 var reg = Regiment.GetRegimentAt(x);
                 if (reg != null)
                 {
                     if (thisRecruit.faction.relations[reg.party.faction] is Relation rel)
                     {
-                        return (int)rel.diplomatic < (int)Relation.DiplomaticStance.star0;
+                        return (int)rel.diplomatic < (int)DiplomaticRelation.Neutral;
                     }
                     return false;
                 }

@@ -22,7 +22,7 @@ namespace Aoiti.Traits
         public void OnCycleEndAbility(Recruit converterRecruit, int traitAge)
         {
             if (traitAge < minTraitAge) return;
-            var acc = converterRecruit.GetRecruitsInVicinity().ToList();
+            var acc = converterRecruit.GetRecruitsInVicinity(true, true).ToList();
             if (!acc.Any() && converterRecruit.town) {
                 var thisTown = converterRecruit.town;
                 if (thisTown.chainedTradeRouteMerchants.FirstOrNot(out var theMerchant)

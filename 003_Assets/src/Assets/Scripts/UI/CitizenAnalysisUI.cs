@@ -10,7 +10,8 @@ using Aoiti.Traits;
 using UnityEngine.EventSystems;
 using static GameManager;
 using Aoiti.Parties;
-using static CoreExtentions;
+using Aoiti.UI;
+using Aoiti;
 using static Aoiti.Extensions.SpriteExt;
 
 public class CitizenAnalysisUI : MonoBehaviour, IPointerEnterHandler, IPointerExitHandler, IPointerClickHandler {

@@ -2,6 +2,7 @@ using System.Collections.Generic;
 using UnityEngine;
 using UnityEngine.UI;
 using TMPro;
+using Aoiti.UI;
 
 [RequireComponent(typeof(DragAndDropUI))]
 public class DialogWindowController : MonoBehaviour {

@@ -4,7 +4,7 @@ using Aoiti.Industry;
 using Aoiti.Parties;
 using Aoiti.Quests;
 using Aoiti.Traits;
-using Aoiti.Traits.ResistancePassiveAbility;
+using static Aoiti.Traits.ResistancePassiveAbility;
 using Aoiti.UI;
 using EasyButtons;
 using PrivaDex;
@@ -564,7 +564,7 @@ namespace Aoiti.Maps
                         if (rel == null) { //hostile state.
                             return false;
                         }
-                        else if ((int)rel.diplomatic < (int)DiplomaticRelation.Trust) { //... or at least friendly state
+                        else if ((int)rel.diplomatic < (int)DiplomaticRelation.AtPeace) { //... or at least friendly state
                             return true;
                         }
                     }

@@ -44,7 +44,7 @@ public class AddTraitToTownResidentAbility : ActionAbility
 
         if(subjectConditions.Any() && !subjectConditions.Any(x =>
         {
-            return x.GetMatches(recruit, out _, checkRelation: true) > 0;
+            return x.GetMatches(recruit, out _) > 0;
         }))
         {
             failreason = new SmartString($"Conditions not met") ;

@@ -122,7 +122,7 @@ public class AttackCommand : Command
             defenderFaction.statManager.LogDamageInflicted(_totalDamageAppliedToAttackers);
             
             // report
-            EventReporter.ReportMessage(MoreColors.lightRed, new Faction[] { attackerFaction, defenderFaction }, (string)new SmartString($"{attackerFaction.naming.adjective} units applied {_totalDamageAppliedToDefenders} damage to {defenderFaction.naming.adjective} units.") + (_totalDamageAppliedToAttackers > 0 ? (string)new SmartString($"{attackerFaction.naming.adjective} received {_totalDamageAppliedToAttackers}") : ""), isPublic: false, group: "war");
+            EventReporter.ReportMessage(MoreColors.lightRed, new Faction[] { attackerFaction, defenderFaction }, (string)new SmartString($"{attackerFaction.naming.adjective} units applied {_totalDamageAppliedToDefenders} damage to {defenderFaction.naming.adjective} units.") + (_totalDamageAppliedToAttackers > 0 ? (string)new SmartString($"{attackerFaction.naming.adjective} received {_totalDamageAppliedToAttackers}") : ""), isPublic: false, eventSprite: "war");
             EventReporter.FloatingText(string.Format("{0:+#;-#;-0}", -_totalDamageAppliedToDefenders), defenderLocation, 4, MoreColors.lightRed, Vector3.up, null, 800, null, 3f, null, null);
             if (_totalDamageAppliedToAttackers != 0)
                 EventReporter.FloatingText(string.Format("{0:+#;-#;-0}", -_totalDamageAppliedToAttackers), attackerLocation, 4, MoreColors.lightRed, Vector3.up, null, 800, null, 3f, null, null);
@@ -396,9 +396,17 @@ public class AttackCommand : Command
         }
         return allCells.ToList();
     }
-    public static AttackState AttackCheck(Regiment selectedRegiment, Regiment potentialTarget, float min_disguisability = MIN_DISGUISABILITY)
+    public static AttackState AttackCheck(Regiment selectedRegiment, Regiment potentialTarget, float min_disguisability = MIN_DISGUISABILITY, float minimumChanceOfWinning = 0f)
     {
-        return AttackCheck(selectedRegiment, potentialTarget, out var _, out _, out _, out _, out _, out _, min_disguisability);
+        var attackState = AttackCheck(selectedRegiment, potentialTarget, out var attackers, out var defenders, out _, out _, out _, out _, min_disguisability);
+        if (minimumChanceOfWinning > 0 && attackState.HasFlag(AttackState.attackable))
+        {
+            float attackStrength = attackers.Sum(x => x.expectedStrength);
+            float defenceStrength = defenders?.Sum(x => x.expectedStrength) ?? 0;
+            if (attackStrength + defenceStrength > 0 && attackStrength / (attackStrength + defenceStrength) < minimumChanceOfWinning)
+                attackState &= ~AttackState.attackable;
+        }
+        return attackState;
     }
     public static void DrawPrecommandUI(Regiment selectedRegiment, Regiment potentialTarget, int UILayer, float minDisguisability = MIN_DISGUISABILITY)
     {
@@ -464,7 +472,7 @@ public class AttackCommand : Command
         var relation = potentialTarget.party.faction.relations.GetValueOrDefault(selectedRegiment.party.faction);
         if (relation == null)
             return false;
-        return relation.diplomatic < Relation.DiplomaticState.Enemy;
+        return relation.diplomatic < DiplomaticRelation.Neutral;
     }
     #endregion
     #endregion

@@ -9,6 +9,7 @@ using System.Linq;
 using System;
 using Random = UnityEngine.Random;
 using Aoiti.Traits;
+using Aoiti.AI;
 
 [CreateAssetMenu(fileName = "RecruitmentCheaterAIBehaviour", menuName = "GameCore/AI/Recruitment Cheater AI Behaviour")]
 public class RecruitmentCheaterAIBehaviour : AIBehaviour

@@ -11,7 +11,7 @@ using System.Collections.Generic;
 
 public class TownAnalysisUI : MonoBehaviour
 {
-    [SerializeField] Aoiti.UI.CitizenAnalysisUI referenceCitizenAnalysisUI;
+    [SerializeField] CitizenAnalysisUI referenceCitizenAnalysisUI;
     [SerializeField] Button AssemblyButton;
     [SerializeField] TextMeshProUGUI AssemblyCountText;
 

@@ -3,7 +3,6 @@ using System;
 using System.Linq;
 using TMPro;
 using UnityEngine;
-using LeanTween = global::LeanTween;
 namespace Aoiti.UI
 {
     public class EventReporterText : TextMeshProUGUI

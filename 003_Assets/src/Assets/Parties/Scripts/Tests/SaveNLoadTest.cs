@@ -27,7 +27,7 @@ using TMPro;
 using Aoiti.Tools.Pooling;
 using Aoiti.Effects;
 using UnityEngine.SceneManagement;
-using ReferenceCollection;
+using static ReferenceCollection;
 using UnityEngine.Events;
 using Aoiti.MapDrawing;
 using Aoiti.VisualWidgets;

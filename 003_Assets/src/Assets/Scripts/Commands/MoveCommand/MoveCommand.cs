@@ -381,7 +381,7 @@ public class MoveCommand : Command
             Graphics.DrawMesh(quadMesh, Map.main.CellToWorld(mouseCell) + Vector3.down * 0.5f, Quaternion.identity, selectedMatToDraw, UILayer);
         }
     }
-    public static bool IsAvailable(Regiment selectedRegiment, Vector3Int targetCell, bool ledBySelected)
+    public static bool IsAvailable(Regiment selectedRegiment, Vector3Int targetCell, bool ledBySelected = false)
     {
         return IsAvailable(selectedRegiment, targetCell, selectedRegiment.party.faction.perceptedMap.OfficialPathfinderManager, ledBySelected, out _);        
     }
@@ -410,9 +410,9 @@ public class MoveCommand : Command
 
     public static bool ResistFleeOrSubmit(Town town, out Regiment resistance, out Regiment refugee)
     {
-        IEnumerable<Regiment> recruitedRegsAround = town.locatedCell.Neighbours(includeSelf: true, includeCornerAdjacents: true).Select(x => Regiment.GetRegimentAt(x)).Where(x => x.IsDestroyed() == false);
+        IEnumerable<Regiment> recruitedRegsAround = town.locatedCell.Neighbours(includeSelf: true).Select(x => Regiment.GetRegimentAt(x)).Where(x => x.IsDestroyed() == false);
 
-        IEnumerable<Recruit> enemyRecruitsInTheArea = recruitedRegsAround.Where(x => x.party.faction.relations[town.ownerFaction].diplomatic < Aoiti.Rules.Diplomacy.STRENGTH_WAR).SelectMany(x => x.recruits);
+        IEnumerable<Recruit> enemyRecruitsInTheArea = recruitedRegsAround.Where(x => x.party.faction.relations[town.ownerFaction].diplomatic < DiplomaticRelation.Neutral).SelectMany(x => x.recruits);
 
         resistance = null; refugee = null;
         if (enemyRecruitsInTheArea.Any(x => x.traitManager.baseTrait == GameManager.main.All.BaseUnitTrait) == false) return false;

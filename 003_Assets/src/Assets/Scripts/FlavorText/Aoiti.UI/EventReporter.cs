@@ -51,14 +51,33 @@ namespace Aoiti.UI
 
         public Texture DiplomaticProposalImage;
 
+        [SerializeField] AudioClipCollection reportSounds;
+        [SerializeField] AudioSource audioSource;
+
         private goPool<TextMeshPro> floaterTextPool;
         private goPool<SpriteRenderer> floaterSpritePool;
 
 
 
         public static EventReporter main { get; private set;}
-        public static void ReportMessage (Color color, Faction[] actingFactions, string actingMessage, string targetMessage, Faction[] targetFactions, bool clear = false, bool useSmartString = true, string newsTitle = "", string eventSprite = "", bool logIt = true)
+        /// <param name="war">war news: logged under the title "War" with the war icon unless a title and icon are given</param>
+        /// <param name="isPublic">every faction hears of it, not only those involved</param>
+        /// <param name="sendToEnemy">the factions at war with an acting faction hear of it too</param>
+        /// <param name="because">the reason, added to the message</param>
+        /// <param name="audioTag">the key of the sound played when the message reaches the local player</param>
+        /// <param name="bringUI">whether the message is shown in the event log on screen, not only kept in the journal</param>
+        public static void ReportMessage (Color color, Faction[] actingFactions, string actingMessage, string targetMessage, Faction[] targetFactions, bool clear = false, bool useSmartString = true, string newsTitle = "", string eventSprite = "", bool logIt = true, bool war = false, bool isPublic = false, bool sendToEnemy = false, string because = "", string audioTag = "", bool bringUI = true)
         {
+            if (!string.IsNullOrEmpty(because))
+            {
+                actingMessage = $"{actingMessage} ({because})";
+                targetMessage = targetMessage == null ? null : $"{targetMessage} ({because})";
+            }
+            if (war)
+            {
+                newsTitle = string.IsNullOrEmpty(newsTitle) ? "War" : newsTitle;
+                eventSprite = string.IsNullOrEmpty(eventSprite) ? "war" : eventSprite;
+            }
             if(logIt)
             {
                 EventLog newEvLog = new EventLog(color, actingMessage, actingFactions, targetMessage, targetFactions, newsTitle, eventSprite);
@@ -66,65 +85,63 @@ namespace Aoiti.UI
                 onNewEvent(newEvLog);
             }
 
-            if (actingFactions.Contains(GameManager.main.localPlayer))
+            var localPlayer = GameManager.main.localPlayer;
+            string shownMessage = null;
+            if (actingFactions.Contains(localPlayer))
             {
-                EventReporterText.AddLineWithSlideAnimation(actingMessage, color, useSmartString, clear);
+                shownMessage = actingMessage;
+            }
+            else if (targetFactions != null && targetFactions.Contains(localPlayer))
+            {
+                shownMessage = targetMessage;
+            }
+            else if (isPublic || sendToEnemy && localPlayer != null && actingFactions.Any(x => x != null && x != localPlayer && localPlayer.relations[x]?.diplomatic == DiplomaticRelation.AtWar))
+            {
+                shownMessage = actingMessage;
+            }
+            if (shownMessage == null)
+            {
                 return;
             }
-            if (targetFactions != null && targetFactions.Contains(GameManager.main.localPlayer))
+            if (bringUI)
             {
-                EventReporterText.AddLineWithSlideAnimation(targetMessage, color, useSmartString, clear);
+                EventReporterText.AddLineWithSlideAnimation(shownMessage, color, useSmartString, clear);
             }
+            PlayReportSound(audioTag);
         }
-        public static void ReportMessage(Color color, Faction actingFaction, string actingMessage, string targetMessage, Faction targetFaction, bool clear = false, bool useSmartString = true, string newsTitle = "", string eventSprite = "", bool logIt = true)
+        public static void ReportMessage(Color color, Faction actingFaction, string actingMessage, string targetMessage, Faction targetFaction, bool clear = false, bool useSmartString = true, string newsTitle = "", string eventSprite = "", bool logIt = true, bool war = false, bool isPublic = false, bool sendToEnemy = false, string because = "", string audioTag = "", bool bringUI = true)
         {
-            if (logIt)
-            {
-                EventLog newEvLog = new EventLog(color, actingMessage, new Faction[] { actingFaction }, targetMessage, new Faction[] { targetFaction }, newsTitle, eventSprite);
-                GameManager.main.events.Add(newEvLog);
-                onNewEvent(newEvLog);
-            }
+            ReportMessage(color, new Faction[] { actingFaction }, actingMessage, targetMessage, new Faction[] { targetFaction }, clear, useSmartString, newsTitle, eventSprite, logIt, war, isPublic, sendToEnemy, because, audioTag, bringUI);
+        }
+        public static void ReportMessage(Color color, Faction actingFaction, Faction targetFaction, string message, bool clear = false, bool useSmartString = true, string newsTitle = "", string eventSprite = "", bool logIt = true, bool war = false, bool isPublic = false, bool sendToEnemy = false, string because = "", string audioTag = "", bool bringUI = true)
+        {
+            ReportMessage(color, new Faction[] { actingFaction, targetFaction }, message, clear, useSmartString, newsTitle, eventSprite, logIt, war, isPublic, sendToEnemy, because, audioTag, bringUI);
+        }
+        public static void ReportMessage(Color color, Faction actingFaction, string actingMessage, bool clear = false, bool useSmartString = true, string newsTitle = "", string eventSprite = "", bool logIt = true, bool war = false, bool isPublic = false, bool sendToEnemy = false, string because = "", string audioTag = "", bool bringUI = true)
+        {
+            ReportMessage(color, new Faction[] { actingFaction }, actingMessage, null, null, clear, useSmartString, newsTitle, eventSprite, logIt, war, isPublic, sendToEnemy, because, audioTag, bringUI);
+        }
+        public static void ReportMessage(Color color, Faction[] actingFactions, string actingMessage, bool clear = false, bool useSmartString = true, string newsTitle = "", string eventSprite = "", bool logIt = true, bool war = false, bool isPublic = false, bool sendToEnemy = false, string because = "", string audioTag = "", bool bringUI = true)
+        {
+            ReportMessage(color, actingFactions, actingMessage, null, null, clear, useSmartString, newsTitle, eventSprite, logIt, war, isPublic, sendToEnemy, because, audioTag, bringUI);
+        }
 
-
-            if (actingFaction == GameManager.main.localPlayer)
+        /// <summary>
+        /// Plays a random clip of the report sounds kept under the key.
+        /// </summary>
+        static void PlayReportSound(string audioTag)
+        {
+            if (string.IsNullOrEmpty(audioTag) || main == null || main.reportSounds == null || main.audioSource == null)
             {
-                EventReporterText.AddLineWithSlideAnimation(actingMessage, color, useSmartString, clear);
                 return;
             }
-            if (targetFaction == GameManager.main.localPlayer)
+            if (main.reportSounds.GetKeys().Contains(audioTag))
             {
-                EventReporterText.AddLineWithSlideAnimation(targetMessage, color, useSmartString, clear);
-            }
-
-        }
-        public static void ReportMessage(Color color, Faction actingFaction, string actingMessage, bool clear = false, bool useSmartString = true, string newsTitle = "", string eventSprite = "", bool logIt = true)
-        {
-            if (logIt)
-            {
-                EventLog newEvLog = new EventLog(color, actingMessage, new Faction[] { actingFaction }, null, null, newsTitle, eventSprite);
-                GameManager.main.events.Add(newEvLog);
-                onNewEvent(newEvLog);
-            }
-
-
-            if (actingFaction == GameManager.main.localPlayer)
-            {
-                EventReporterText.AddLineWithSlideAnimation(actingMessage, color, useSmartString, clear);
-            }
-        }
-        public static void ReportMessage(Color color, Faction[] actingFactions, string actingMessage, bool clear = false, bool useSmartString = true, string newsTitle = "", string eventSprite = "", bool logIt = true)
-        {
-            if (logIt)
-            {
-                EventLog newEvLog = new EventLog(color, actingMessage, actingFactions, null, null, newsTitle, eventSprite);
-                GameManager.main.events.Add(newEvLog);
-                onNewEvent(newEvLog);
-            }
-
-
-            if (actingFactions.Contains(GameManager.main.localPlayer))
-            {
-                EventReporterText.AddLineWithSlideAnimation(actingMessage, color, useSmartString, clear);
+                var clip = main.reportSounds[audioTag].GetRandomItem();
+                if (clip.clip != null)
+                {
+                    main.audioSource.PlayOneShot(clip.clip, clip.volumeMultiplier);
+                }
             }
         }
 
@@ -336,12 +353,12 @@ namespace Aoiti.UI
             LeanTween.value(go, rt.sizeDelta.y, 0, .5f).setEaseInOutCubic().setOnUpdate((float y) => { rt.sizeDelta = new Vector2(rt.sizeDelta.x, y); layoutGroup.SetLayoutVertical(); }).setOnComplete(() => Destroy(go));
         }
 
-        public static async void FloatingSprite(Sprite sprite, Vector3Int cell, Color? color = null, Vector3? direction = null, MinMax? randomizeDirection = null, int delay = 0, MinMaxInt? randomDelayMinMax_ms = null, float duration = 1.8f, MinMax? randomDuration = null, Vector3? offset = null, int layer = 5)
+        public static async void FloatingSprite(Sprite sprite, Vector3Int cell, Color? color = null, Vector3? direction = null, MinMax? randomizeDirection = null, int delay = 0, MinMaxInt? randomDelayMinMax_ms = null, float duration = 1.8f, MinMax? randomDuration = null, Vector3? offset = null, int layer = 5, float speed = 1f, float endScale = 1f, int zigzagCount = 0)
         {
-            FloatingSprite(sprite, Map.main.CellToWorld(cell), color, direction, randomizeDirection, delay, randomDelayMinMax_ms, duration, randomDuration, offset, layer: layer);
+            FloatingSprite(sprite, Map.main.CellToWorld(cell), color, direction, randomizeDirection, delay, randomDelayMinMax_ms, duration, randomDuration, offset, layer: layer, speed: speed, endScale: endScale, zigzagCount: zigzagCount);
         }
 
-        public static async void FloatingSprite(Sprite sprite, Vector3 position, Color? color = null, Vector3? direction = null, MinMax? randomizeDirection = null, int delay = 0, MinMaxInt? randomDelayMinMax_ms = null, float duration = 1.8f, MinMax? randomDuration = null, Vector3? offset = null, bool flipX = false, bool flipY = false, int layer = 5)
+        public static async void FloatingSprite(Sprite sprite, Vector3 position, Color? color = null, Vector3? direction = null, MinMax? randomizeDirection = null, int delay = 0, MinMaxInt? randomDelayMinMax_ms = null, float duration = 1.8f, MinMax? randomDuration = null, Vector3? offset = null, bool flipX = false, bool flipY = false, int layer = 5, float speed = 1f, float endScale = 1f, int zigzagCount = 0)
         {
             int _delay = randomDelayMinMax_ms.HasValue ? UnityEngine.Random.Range(randomDelayMinMax_ms.Value.min, randomDelayMinMax_ms.Value.max) : delay;
             if (_delay > 0)
@@ -350,6 +367,8 @@ namespace Aoiti.UI
             }
             if (main == null) return;
             Vector3 _dir = direction.HasValue ? direction.Value * (randomizeDirection.HasValue ? UnityEngine.Random.Range(randomizeDirection.Value.min, randomizeDirection.Value.max) : 1f) : Vector3.zero;
+            _dir *= speed;
+            Vector3 _side = new Vector3(-_dir.y, _dir.x, 0).normalized * 0.2f;
             float _duration = randomDuration.HasValue ? UnityEngine.Random.Range(randomDuration.Value.min, randomDuration.Value.max) : duration;
             Vector3 _offset = offset.HasValue ? offset.Value : Vector3.up;
 
@@ -370,12 +389,14 @@ namespace Aoiti.UI
             LeanTween.value(newSprt.gameObject, 0f, 1f, _duration).setOnUpdate((v) =>
             {
                 if (newSprt == null || newSprt.transform == null) return;
-                newSprt.transform.position = Vector2.Lerp(curPos, curPos + _dir, v);
+                newSprt.transform.position = (Vector3)Vector2.Lerp(curPos, curPos + _dir, v) + _side * Mathf.Sin(v * zigzagCount * 2 * Mathf.PI);
+                newSprt.transform.localScale = Vector3.one * Mathf.Lerp(1f, endScale, v);
                 newSprt.color = new Color(newSprt.color.r, newSprt.color.g, newSprt.color.b, (1 - v));
             }
             ).setOnComplete(() =>
             {
                 if (newSprt == null || newSprt.transform == null) return;
+                newSprt.transform.localScale = Vector3.one;
                 main.floaterSpritePool.Release(newSprt);
                 newSprt.gameObject.SetActive(false);
             }

@@ -146,12 +146,12 @@ public class RaidActionAbility : ActionAbility
                     int plunder_index = 0;
                     if(item)
                     {
-                        EventReporter.FloatingSprite(item.sprite, cell, null, new Vector3(0f, 1f, 0f), randomDelayMs: plunder_index * 250);
+                        EventReporter.FloatingSprite(item.sprite, cell, null, new Vector3(0f, 1f, 0f), delay: plunder_index * 250);
                         plunder_index++;
                     }
 
                     for(int i = 0; i < amt / 10; i++)
-                        EventReporter.FloatingSprite(GameManager.main.All.goldResourceType.sprite, cell, null, new Vector3(0f, 1f, 0f), randomDelayMs: 500 + (plunder_index + i) * 250);
+                        EventReporter.FloatingSprite(GameManager.main.All.goldResourceType.sprite, cell, null, new Vector3(0f, 1f, 0f), delay: 500 + (plunder_index + i) * 250);
 
 
                     if(item != null || amt > 0)

@@ -159,7 +159,7 @@ public class AnimatedRuleTile : Tile
                                 tileAnimationData.animationStartTime = UnityEngine.Random.value * r.Value.animation.delayMultiplier;
                                 break;
                             }
-                        case TileAnimation.Enum_AnimationDelayMethod.MinorPattern:
+                        case TileAnimation.Enum_AnimationDelayMethod.CellPosMultiplication:
                             {
                                 tileAnimationData.animationStartTime = (position.x + position.y * r.Value.animation.delayMultiplier);
                                 break;

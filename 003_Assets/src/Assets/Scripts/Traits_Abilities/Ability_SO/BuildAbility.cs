@@ -50,7 +50,7 @@ public class BuildAbility : ActionAbility, BuildAbility.IImprovementBuilderAbili
                 Map.main.AddImprovement(cell, toTileBase);
                 recruit.regiment.DropActionPointsFromAll(recruit, ability.AP_Cost);
                 var msg = new SmartString("{0} is built at {1}.", toTileBase.definition, Map.main.GetCellOwnerTown(cell).name);
-                    EventReporter.ReportMessage(MoreColors.neonGreen, recruit.faction, msg, playSFX: "labor");
+                    EventReporter.ReportMessage(MoreColors.neonGreen, recruit.faction, msg, audioTag: "labor");
                 EventReporter.LogPersonalHistory(recruit, msg);
                 recruit.experience += ability.experienceOnSuccess;
                 return CommandState.Succesful;
@@ -67,7 +67,7 @@ public class BuildAbility : ActionAbility, BuildAbility.IImprovementBuilderAbili
 
     public bool CanBuild(improvementTileBase targetImprovement) => buildableTileImprovements.Contains(targetImprovement);
 
-    public override Requirements GetRequirementDesc() => new Requirements(wealth: 0, recruit_AP: minAPforActingRecruit, regiment_AP: AP_Cost);
+    public override Requirements GetRequirementDesc() => new Requirements(wealth: 0, AP: minAPforActingRecruit, cumulativeAP: AP_Cost);
 
     public override bool GetCommand(Recruit recruit, out Command command, out SmartString failReason, out Requirements reqs, out float prob)
     {

@@ -69,7 +69,7 @@ public class DiscoverRuinPassiveAbility : Ability, MoveCommand.IMoveStepInPassiv
                 if (searchedValue.OnRecruitGifting(regiment, cell, out var recruit))
                 {
                     EventReporter.ReportMessage(Color.white, regiment.party.faction, new SmartString("Found a {0}. They seem 'convinced' to join you.",recruit.type.recruitName),
-                    playSFX: "magnifier");
+                    audioTag: "magnifier");
                     return;
                 }
             }
@@ -78,7 +78,7 @@ public class DiscoverRuinPassiveAbility : Ability, MoveCommand.IMoveStepInPassiv
                 if (searchedValue.OnResourceGifting(regiment, cell, out var amo,out var res))
                 {
                     EventReporter.ReportMessage(Color.white, regiment.party.faction, new SmartString("You have discovered {0} resources at {1}.",amo,tile.name),
-                    playSFX: "magnifier");
+                    audioTag: "magnifier");
                     return;
                 }
             }
@@ -87,7 +87,7 @@ public class DiscoverRuinPassiveAbility : Ability, MoveCommand.IMoveStepInPassiv
                 if (searchedValue.OnGoldGifting(regiment, cell, out var gold))
                 {
                     EventReporter.ReportMessage(Color.white, regiment.party.faction, new SmartString("You have discovered {0} gold coins at {1}.",gold,tile.name),
-                    playSFX: "magnifier");
+                    audioTag: "magnifier");
                     return;
                 }
             }
@@ -96,7 +96,7 @@ public class DiscoverRuinPassiveAbility : Ability, MoveCommand.IMoveStepInPassiv
                 if (searchedValue.OnRegimentSpawn(regiment, cell, out var regs))
                 {
                     EventReporter.ReportMessage(Color.red, regiment.party.faction, new SmartString("You have discovered {0} units.",regs.First().party.faction.naming.adjective),
-                    playSFX: "military");
+                    audioTag: "military");
                     return;
                 }
             }
@@ -105,7 +105,7 @@ public class DiscoverRuinPassiveAbility : Ability, MoveCommand.IMoveStepInPassiv
                 if (searchedValue.OnTraitGain(regiment, cell, out var trait))
                 {
                     EventReporter.ReportMessage(Color.white, regiment.party.faction, new SmartString("Units in the regiment have acquired {0}.",trait.name),
-                    playSFX: "magnifier");
+                    audioTag: "magnifier");
                     return;
                 }
             }

@@ -46,7 +46,7 @@ public class EstablishTradeConsulateActionAbility : ActionAbility
 
     public int AP_cost;
 
-    public override Requirements GetRequirementDesc() => new Requirements(recruit_AP:AP_cost);
+    public override Requirements GetRequirementDesc() => new Requirements(AP_cost);
 
     public override bool GetCommand(Recruit recruit, out Command command, out SmartString failReason, out Requirements reqs, out float prob)
     {
@@ -96,7 +96,7 @@ public class EstablishTradeConsulateActionAbility : ActionAbility
             return false;
         }
 
-        if(town.ownerFaction.relations[recruit.faction].diplomatic < Aoiti.Diplomacy.DiplomaticState.Peace)
+        if(town.ownerFaction.relations[recruit.faction].diplomatic < Aoiti.Diplomacy.DiplomaticRelation.AtPeace)
         {
             failreason = "requires peace to establish trade consulate";
             return false;

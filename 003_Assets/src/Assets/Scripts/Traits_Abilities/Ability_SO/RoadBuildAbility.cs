@@ -53,10 +53,10 @@ public class RoadBuildAbility : ActionAbility
 
     public override Requirements GetRequirementDesc() => new Requirements
         (
-            resource: roadTile.requirements,
+            resources: roadTile.requirements,
             wealth: goldCost,
-            recruit_AP: minAPforActingRecruit,
-            regiment_AP: AP_Cost
+            AP: minAPforActingRecruit,
+            cumulativeAP: AP_Cost
         );
 
     public override bool GetCommand(Recruit recruit, out Command command, out SmartString failReason, out Requirements reqs, out float prob)

@@ -210,7 +210,7 @@ public class NewGameSetup : MonoBehaviour
 
 			if (!GameManager.main.growthSettings.CreateNewCitizen(source, out Recruit recruit)) { continue; }
 
-			recruit.ConvertTo(recruitType, train: true, addToPartyOnTrain: true, method: Recruit.ConvertMethod.Training);
+			recruit.ConvertTo(recruitType, method: Recruit.ConvertMethod.Training);
 			Regiment.CreateRegiment(Party.CreateParty(f), (Vector3Int)cell, new List<Recruit> { recruit });
 		}
 	}

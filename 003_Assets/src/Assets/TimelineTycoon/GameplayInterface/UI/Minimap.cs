@@ -146,14 +146,14 @@ public class Minimap : MonoBehaviour, IPointerDownHandler, IDragHandler, IPointe
     void UpdateMinimap(){
         if (highlightedFaction){
             Map.main.RedrawMinimapTexture(ref minimapTex,
-                drawUnits:drawUnits,
-                onlyForFaction:highlightedFaction,
-                onlyForFactionColor: _blinkState? highlightedFaction.color*1.2f : highlightedFaction.color*0.8f,
+                DrawUnits:drawUnits,
+                highlightedFaction:highlightedFaction,
+                highlightColor: _blinkState? highlightedFaction.color*1.2f : highlightedFaction.color*0.8f,
                 evaluateFOW);
             _blinkState = ! _blinkState;
         }
         else{
-            Map.main.RedrawMinimapTexture(ref minimapTex, drawUnits:drawUnits, evaluateFOW:evaluateFOW);
+            Map.main.RedrawMinimapTexture(ref minimapTex, DrawUnits:drawUnits, evaluateFOW:evaluateFOW);
         }
         if (showCameraView){
             DrawCameraOnMinimap(ref minimapTex);

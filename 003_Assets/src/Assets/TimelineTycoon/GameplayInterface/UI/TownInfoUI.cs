@@ -62,7 +62,7 @@ public class TownInfoUI : MonoBehaviour, IPointerClickHandler
     public void UpdateTraits(){
         traitSymbolsPool.Clear();
 
-		IEnumerable<KeyValuePair<Aoiti.Traits.Trait, int>> groupedTraits = town.GetTraitsInTown(includeCasualties:false, includeDirty:false);
+		IEnumerable<KeyValuePair<Aoiti.Traits.Trait, int>> groupedTraits = town.GetTraitsInTown();
 		List<Aoiti.Traits.Trait> keyListInOrder = new List<Aoiti.Traits.Trait>();
 		List<int> maxAgeList = new List<int>();
         List<int> cntList = new List<int>();

@@ -217,7 +217,7 @@ namespace Aoiti.Traits
             }
 
             Debug.Log(visibleBounds + " " + vicinity.Count);
-            HighlighterMapManager.DrawOnHighlighterMap(visibleBounds, visibleMapTiles);
+            HighlighterMapManager.DrawOnHighlighterMap(visibleBounds, visibleMapTiles, false);
         }
 
         public Recruit MoveToTown(Recruit thisRecruit, Town nearestTown)

@@ -48,7 +48,7 @@ namespace Aoiti.Traits
                 // add birth mark
                 refugee.traitManager.AddAll(traitTransition.traitsToAddOnSuccess);
 
-                Regiment.CreateRegiment(party, pos.Neighbours(true, true).Where(x => Map.main.IsLand(x)).First(), refugee);
+                Regiment.CreateRegiment(party, pos.Neighbours(true, true).Where(x => Map.main.IsLand(x)).First(), new[] { refugee });
             }
         }
     }

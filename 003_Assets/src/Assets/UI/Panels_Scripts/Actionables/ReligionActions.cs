@@ -101,10 +101,10 @@ public class PreachReligionActionAbility : ActionAbility, IProbabilistic {
             await Task.Yield();
             if (anyConverted.Any()) {
                 ability.GetReligion(preacher, out var religion);
-                EventReporter.ReportMessage(MoreColors.aqua, new[] { preacher.faction, anyConverted.First().faction }, (string)(SmartString)$"{preacher.faction.naming.adjective} missionary converted {String.Join(", ", anyConverted.Select(x => x.type.recruitName.SKTranslateFromString()))} to {religion.name.SKTranslateFromString()}.", tag: "agent", politicalPriest: true);
+                EventReporter.ReportMessage(MoreColors.aqua, new[] { preacher.faction, anyConverted.First().faction }, (string)(SmartString)$"{preacher.faction.naming.adjective} missionary converted {String.Join(", ", anyConverted.Select(x => x.type.recruitName.SKTranslateFromString()))} to {religion.name.SKTranslateFromString()}.", eventSprite: "agent", isPublic: true);
                 EventReporter.LogPersonalHistory(preacher, (string)(SmartString)$"Converted {anyConverted.Count} to {religion.name}");
             } else {
-                EventReporter.ReportMessage(MoreColors.aqua, preacher.faction, (string)(SmartString)$"Missionary failed to convert anyone.", tag: "priest", politicalPriest: true);
+                EventReporter.ReportMessage(MoreColors.aqua, preacher.faction, (string)(SmartString)$"Missionary failed to convert anyone.", eventSprite: "priest", isPublic: true);
             }
             if (anyConverted.Any()) {
                 preacher.experience += ability.experienceOnSuccess;

@@ -1,4 +1,5 @@
 using Aoiti.Parties;
+using Aoiti.Traits;
 using PrivaDex;
 using System.Threading.Tasks;
 using UnityEngine;
@@ -100,7 +101,7 @@ public class StudyActionAbility : ActionAbility {
                 if (ability.resourceToAdd) {
                     recruit.faction.warehouse[ability.resourceToAdd] += count * ability.resourceAmountToAddPerAP_step;
                     for (int i = 0; i < count; i++) {
-                        EventReporter.FloatingSprite(ability.resourceToAdd.sprite, recruit.cell, customOffsetInCell: new Vector3(0, 1), undelayedDuration: i*250);
+                        EventReporter.FloatingSprite(ability.resourceToAdd.sprite, recruit.cell, offset: new Vector3(0, 1), delay: i*250);
                     }
                 }
             }

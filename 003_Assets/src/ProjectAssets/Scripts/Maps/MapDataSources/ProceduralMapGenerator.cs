@@ -839,7 +839,7 @@ namespace Aoiti.Maps {
                     continental = continental,
                     continentality = continental ? 1f : 0f,
                     baseHeight = continental ? voronoiTectonicSettings.continentalBaseHeight : VoronoiOceanicBaseHeight,
-                    slopeCenter = new Vector2(groupBasePlates.Average(plate => plate.center.x), groupBasePlates.Average(plate => plate.center.y)),
+                    slopeCenter = new Vector2((float)groupBasePlates.Average(plate => plate.center.x), (float)groupBasePlates.Average(plate => plate.center.y)),
                     slopeDirection = new Vector2(Mathf.Cos(slopeAngle), Mathf.Sin(slopeAngle)),
                     slopeStrength = Mathf.Lerp(0.04f, 0.16f, (float)rng.NextDouble())
                 });
@@ -1007,7 +1007,7 @@ namespace Aoiti.Maps {
                 regions.Add(new VoronoiContinentRegion {
                     plates = provinces,
                     continentality = (float)rng.NextDouble(),
-                    center = new Vector2(provinces.Average(plate => plate.center.x), provinces.Average(plate => plate.center.y)),
+                    center = new Vector2((float)provinces.Average(plate => plate.center.x), (float)provinces.Average(plate => plate.center.y)),
                     slopeDirection = new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)),
                     slopeStrength = Mathf.Lerp(0.08f, 0.28f, (float)rng.NextDouble())
                 });
@@ -1032,6 +1032,51 @@ namespace Aoiti.Maps {
             }
 
             return cellToPlate;
+        }
+
+        /// <summary>
+        /// Fuses neighbouring Voronoi plates into regionCount regions: seeds far apart from each other grow into their unclaimed neighbours in random order.
+        /// </summary>
+        private List<List<int>> FuseVoronoiContinentRegions(List<TectonicPlate> basePlates, List<HashSet<int>> neighbourIndexes, int regionCount, System.Random rng) {
+            regionCount = Mathf.Clamp(regionCount, 1, basePlates.Count);
+            var regionOfPlate = new int[basePlates.Count];
+            for (int i = 0; i < regionOfPlate.Length; i++) {
+                regionOfPlate[i] = -1;
+            }
+
+            var groups = new List<List<int>>();
+            var seed = rng.Next(basePlates.Count);
+            while (groups.Count < regionCount) {
+                regionOfPlate[seed] = groups.Count;
+                groups.Add(new List<int> { seed });
+                seed = Enumerable.Range(0, basePlates.Count)
+                    .Where(i => regionOfPlate[i] < 0)
+                    .OrderByDescending(i => groups.Min(g => Map.GetTileDistance(basePlates[i].center, basePlates[g[0]].center)))
+                    .FirstOrDefault();
+            }
+
+            bool grew = true;
+            while (grew) {
+                grew = false;
+                foreach (int groupIndex in Enumerable.Range(0, groups.Count).OrderBy(_ => rng.Next()).ToList()) {
+                    var frontier = groups[groupIndex].SelectMany(i => neighbourIndexes[i]).Where(i => regionOfPlate[i] < 0).Distinct().ToList();
+                    if (frontier.Count == 0) {
+                        continue;
+                    }
+                    int claimed = frontier[rng.Next(frontier.Count)];
+                    regionOfPlate[claimed] = groupIndex;
+                    groups[groupIndex].Add(claimed);
+                    grew = true;
+                }
+            }
+
+            for (int i = 0; i < regionOfPlate.Length; i++) {
+                if (regionOfPlate[i] < 0) {
+                    int nearest = Enumerable.Range(0, groups.Count).OrderBy(g => Map.GetTileDistance(basePlates[i].center, basePlates[groups[g][0]].center)).First();
+                    groups[nearest].Add(i);
+                }
+            }
+            return groups;
         }
 
         private List<HashSet<int>> BuildPlateNeighbourIndexes(Dictionary<Vector3Int, int> cellPlateIndexes, int plateCount) {

@@ -247,8 +247,8 @@ namespace Aoiti.Traits
                 recruit.animationController.Animate(ability.actionAnimation, recruit.cell);
             }
             await Task.Delay(ability.delayTimeMS);
-            if (ability.vfxEvent != VFXManager.VFXEvent.none) VFXManager.PlaceVFX(ability.vfxEvent, recruit.cell);
-            return successCount > 0 ? CommandState.ended : CommandState.invalidated;
+            if (ability.vfxEvent != VFXManager.VFXEvent.None) VFXManager.PlaceVFX(ability.vfxEvent, recruit.cell);
+            return successCount > 0 ? CommandState.Succesful : CommandState.Failed;
         }
     }
 }

@@ -56,7 +56,7 @@ public class DestroyTownBuildingAbility : ActionAbility
         if (Town.allTowns.TryGetValue(recruit.regiment.locatedCell, out town))
         {
             DiplomaticRelation rel = recruit.faction.relations.TryGetValue(town.ownerFaction, out Relation val) ? val.diplomatic
-                : (recruit.faction == town.ownerFaction ? DiplomaticRelation.Allied : DiplomaticRelation.AtWar);
+                : (recruit.faction == town.ownerFaction ? DiplomaticRelation.Alliance : DiplomaticRelation.AtWar);
 
             if (rel > MaxDiplomaticRelation)
                 failReason = new SmartString("Diplomatic relationship does not allow action");

@@ -110,7 +110,7 @@ public class RandomGlobalTransitionEventsManager : MonoBehaviour
     {
         if (e.ignoreHemisphere) return true;
         int boundary = Map.main.hemisphereSeparatingLongitude;
-        return e.hemisphere == HemisphereSelection.East ? cell.x > boundary : cell.x < boundary;
+        return e.hemisphere == HemisphereSelection.Eastern ? cell.x > boundary : cell.x < boundary;
     }
     private bool IsDateInRange(TraitTransitionWithDate e)
     {

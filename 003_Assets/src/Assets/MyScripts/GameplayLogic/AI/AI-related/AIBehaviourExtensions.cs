@@ -118,7 +118,7 @@ namespace Aoiti.AI
                 if (skipping && arr[count++] == 0) continue;
                 // count neighbours not in visitedMap
                 int unknown = 0;
-                foreach (var n in cell.Neighbours(excludeSelf: true).ExcludeOutsideMap())
+                foreach (var n in cell.Neighbours(includeSelf: false).ExcludeOutsideMap())
                     if (!visited.Contains(n) && ++unknown >= minUnknownNeighbours) { yield return cell; break; }
             }
         }
@@ -239,7 +239,7 @@ namespace Aoiti.AI
                     yield return reg;
             }
         }
-  public static bool SetRecruitmentInTown(Recruit targetRecruit, Town town)
+  public static bool SetRecruitmentInTown(this Recruit targetRecruit, Town town)
         {
             if (targetRecruit == null || town == null) return false;
             var faction = town.ownerFaction; if (faction == null) return false;
@@ -445,9 +445,9 @@ namespace Aoiti.AI
                 float distWeight = 1f - ((float)distance / (rangeTiles + 1));
                 if (distWeight < 0.1f) distWeight = 0.1f; // Minimum influence
                 // Relations below Peace create threat, relations above Peace provide support
-                if (rel.diplomatic < DiplomaticRelation.Peace)
+                if (rel.diplomatic < DiplomaticRelation.AtPeace)
                     hostilePower += otherPower * distWeight;
-                else if (rel.diplomatic > DiplomaticRelation.Peace)
+                else if (rel.diplomatic > DiplomaticRelation.AtPeace)
                     friendlySupportPower += otherPower * distWeight;
                 return false;
             });

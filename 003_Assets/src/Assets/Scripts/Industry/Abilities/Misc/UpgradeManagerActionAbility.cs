@@ -24,8 +24,8 @@ public class UpgradeManagerActionAbility : ActionAbility
 
         public override string ToString()
         {
-            string req = requirements?.Length > 0 ? string.Join(", ", requirements) : "None";
-            string bl = blockers?.Length > 0 ? string.Join(", ", blockers) : "None";
+            string req = requirements?.Length > 0 ? string.Join(", ", (object[])requirements) : "None";
+            string bl = blockers?.Length > 0 ? string.Join(", ", (object[])blockers) : "None";
             string up = upgrade?.ToString() ?? "None";
             string rem = removed?.ToString() ?? "None";
 
@@ -208,9 +208,9 @@ public class UpgradeManagerActionAbility : ActionAbility
 
                             EventReporter.FloatingSprite(
                                 artOrBook.sprite, recruit.cell,
-                                animationPlane: new Vector3(0, 1, 0), delayOverride: i * 250);
+                                direction: new Vector3(0, 1, 0), delay: i * 250);
 
-                            recruit.faction.warehouse.Stock(artOrBook);
+                            recruit.faction.warehouse.Stock(artOrBook, 1);
                         }
 
                         return CommandState.Succesful;
@@ -222,7 +222,7 @@ public class UpgradeManagerActionAbility : ActionAbility
                     for (int i = 0; i < recruit.level; i++)
                     {
                         EventReporter.FloatingSprite(rType.sprite, recruit.cell, 
-                            animationPlane: new Vector3(0, 1, 0), delayOverride: i * 250);
+                            direction: new Vector3(0, 1, 0), delay: i * 250);
                     }
 
                     UpgradeRecruit(recruit);

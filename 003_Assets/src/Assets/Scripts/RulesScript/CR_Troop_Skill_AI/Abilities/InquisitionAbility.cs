@@ -190,7 +190,7 @@ namespace Aoiti.Traits
                     if (ability.transitionOnInquisition.TryApply(accused))
                     {
                         EventReporter.ReportMessage(MoreColors.darkOrange, inquisitor.faction, accused.faction, $"Inquisitor prosecuted a citizen in {town.name}",
-                            sendMessageToJournal: false, bringUI: true, soundName: "", fxName: "agent");
+                            logIt: false, bringUI: true, audioTag: "", eventSprite: "agent");
 
                         inquisitor.remainingActionPoints -= ability.AP_Cost;
                         inquisitor.faction.warehouse.Consume(ability.resource_Cost);
@@ -203,7 +203,7 @@ namespace Aoiti.Traits
                 if(town != null)
                 {
                     EventReporter.ReportMessage(MoreColors.darkOrange, inquisitor.faction, (string)new SmartString($"Inquisitor failed to find any heretic in {town.name}"),
-                    sendMessageToJournal: false, bringUI: true, soundName: "", fxName: "priest");
+                    logIt: false, bringUI: true, audioTag: "", eventSprite: "priest");
 
                     
                 }

@@ -153,7 +153,7 @@ namespace Aoiti.Traits
                 }
 
                 await Task.Delay(general.faction == GameManager.main.localPlayer ? ability.delayTimeMS : 0);
-                if (ability.brawl) SeizeControlCommand.ApplyBrawl(attackers, defenders, attackDivider: ability.attackDivider, defenseDivider: ability.defenseDivider);
+                if (ability.brawl) SeizeControlCommand.ApplyBrawl(attackers, defenders, 5, attackDivider: ability.attackDivider, defenseDivider: ability.defenseDivider);
                 attackers.DropActionPointsFromAll(ability.APCost);
                 if(ability.postBrawlMassacreCount > 0)
                 {
@@ -183,15 +183,15 @@ namespace Aoiti.Traits
                 int attackerCasualty = attackers.Count(x => x.died);
 
 
-                VFXManager.PlaceVFX(VFXManager.VFXEvent.FleeingCivilians, town.locatedCell.CellToCellCenter(), affectVegetation: false);
+                VFXManager.PlaceVFX(VFXManager.VFXEvent.FleeingCivilians, town.locatedCell.CellToCellCenter());
                 for (int extremeCasulties = 0; extremeCasulties < defenderCasualty; extremeCasulties += 1)
                 {
-                    VFXManager.PlaceVFX(VFXManager.VFXEvent.OnFire, town.locatedCell.CellToCellCenter(), 0.25f, affectVegetation: false);
+                    VFXManager.PlaceVFX(VFXManager.VFXEvent.OnFire, town.locatedCell.CellToCellCenter(), 0.25f);
                 }
 
                 EventReporter.ReportMessage(MoreColors.lightRed, attackerFaction, defenderFaction,
                     $"Massacre in {town.name}! {attackerCasualty + defenderCasualty} had died in the hand of {attackerFaction.naming.adjective}.",
-                    sendMessageToJournal: false, bringUI: true, soundName: "", fxName: "war");
+                    logIt: false, bringUI: true, audioTag: "", eventSprite: "war");
 
                 EventReporter.LogPersonalHistory(attackers, $"Massacred {town.name} killing {defenderCasualty}!");
 

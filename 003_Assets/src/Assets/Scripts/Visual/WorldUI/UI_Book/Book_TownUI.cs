@@ -14,7 +14,6 @@ using Aoiti.CanvasBrushes;
 using Aoiti.Simulation;
 using Aoiti.Factions.Laws;
 using Aoiti.Extensions;
-using MapperDictionary = Aoiti.Maps.Mapper.CellDictionary;
 using UnityEngine.Events;
 using System.Threading.Tasks;
 using PrivaDex;

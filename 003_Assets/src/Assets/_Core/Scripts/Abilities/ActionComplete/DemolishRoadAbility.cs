@@ -58,7 +58,7 @@ public class DemolishRoadAbility : ActionAbility
                 map.SetRoadTile(targetCell, null);
                 recruit.regiment.DropActionPointsFromAll(recruit, ability.AP_Cost);
                 var townAthand = Map.main.GetCellOwnerTown(targetCell);
-                EventReporter.ReportMessage(MoreColors.neonGreen, recruit.faction, $"Road is demolished at {townAthand?.name}.", icon: "labor");
+                EventReporter.ReportMessage(MoreColors.neonGreen, recruit.faction, $"Road is demolished at {townAthand?.name}.", eventSprite: "labor");
                 recruit.experience += ability.experienceOnSuccess;
                 return CommandState.Succesful;
             }

@@ -71,7 +71,7 @@ public class HealCommand : Command
         var town = Map.main.GetCellOwnerTown(recruit.cell);
         if (town != null)
         {
-            if (town.ownerFaction == recruit.faction || recruit.faction.relations[town.ownerFaction].diplomatic >= DiplomaticRelation.allied)
+            if (town.ownerFaction == recruit.faction || recruit.faction.relations[town.ownerFaction].diplomatic >= DiplomaticRelation.Alliance)
                 logisticGift = (int)town.logistics.level * ability.boostPerLogisticLevel;
         }
 
@@ -84,10 +84,10 @@ public class HealCommand : Command
                 r.remainingHitpoints += healing;
                 rem += healing;
                 if (r.faction == GameManager.main.localPlayer)
-                    EventReporter.FloatingText($"{healing:+#;-#;+0}", r, size: 2);
+                    EventReporter.FloatingText($"{healing:+#;-#;+0}", r, NormalFontSize: 2);
             }
             recruit.remainingActionPoints = 0;
-            EventReporter.ReportMessage(MoreColors.pastelGreen, recruit.faction, $"{rem:+#;-#;+0} hitpoints are healed.", icon: "healing");
+            EventReporter.ReportMessage(MoreColors.pastelGreen, recruit.faction, $"{rem:+#;-#;+0} hitpoints are healed.", eventSprite: "healing");
             return CommandState.Succesful;
         }
 
@@ -101,7 +101,7 @@ public class HealCommand : Command
                 recruit.remainingHitpoints += healing;
                 rem += healing;
                 if (recruit.faction == GameManager.main.localPlayer)
-                    EventReporter.FloatingText($"{healing:+#;-#;+0}", recruit, size: 2);
+                    EventReporter.FloatingText($"{healing:+#;-#;+0}", recruit, NormalFontSize: 2);
                 return CommandState.Succesful;
             }
             await Task.Yield();

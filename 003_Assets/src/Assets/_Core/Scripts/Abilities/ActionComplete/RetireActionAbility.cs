@@ -125,7 +125,7 @@ public class RetireActionAbility : ActionAbility
                 var retireCount = retirees.Count();
                 if (retireCount > 0)
                     EventReporter.ReportMessage(MoreColors.pastelYellow, retirees.First().faction,
-                        $"{retireCount} units settled at {town.name}.", icon: "citizen");
+                        $"{retireCount} units settled at {town.name}.", eventSprite: "citizen");
                 foreach (var retiree in retirees)
                 {
                     moveToTown(retiree, town);

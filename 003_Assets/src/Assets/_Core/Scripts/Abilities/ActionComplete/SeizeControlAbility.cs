@@ -33,12 +33,12 @@ public class SeizeControlAbility : ActionAbility, ISeizeControl
         {
             command = new SeizeControlCommand(recruit.regiment, town, this);
             prob = 1;
-            reqs = new Requirements(actionPoints: Mathf.Clamp(town.population * APReqPerCitizen, minAPReq, maxAPReq), useAllAP: useAllAP);
+            reqs = new Requirements(Mathf.Clamp(town.population * APReqPerCitizen, minAPReq, maxAPReq), useAllAP: useAllAP);
             return true;
         }
         command = null;
         prob = 0;
-        reqs = new Requirements(actionPoints: minAPReq, useAllAP: useAllAP);
+        reqs = new Requirements(minAPReq, useAllAP: useAllAP);
         return false;
     }
 
@@ -62,7 +62,7 @@ public class SeizeControlAbility : ActionAbility, ISeizeControl
             failreason = "Own town".SKTranslateFromString();
 
         if (isAnyTown && targetTown.ownerFaction != null &&
-            !(regiment.party.faction.relations.TryGetValue(targetTown.ownerFaction, out var relf) && relf?.diplomatic < DiplomaticRelation.hostile))
+            !(regiment.party.faction.relations.TryGetValue(targetTown.ownerFaction, out var relf) && relf?.diplomatic < DiplomaticRelation.Neutral))
             failreason = $"{targetTown.name} belongs to a friendly state.";
 
 
@@ -107,7 +107,7 @@ public class SeizeControlCommand : Command, Aoiti.Traits.IExposesRecruitAbility
                 var finalFaction = attackerFaction;
                 string report = $"{attackerFaction.naming.adjective} units has seized {targetTown?.name} in the name of {finalFaction.naming.noun}.";
                 EventReporter.ReportMessage(MoreColors.red, new[] { attackerFaction, defenderFaction },
-                    report, icon: "war");
+                    report, eventSprite: "war");
                 EventReporter.LogPersonalHistory(attackerRecruits, report);
 
                 ImplementRelationChange(finalFaction, defenderFaction, 1);
@@ -135,7 +135,7 @@ public class SeizeControlCommand : Command, Aoiti.Traits.IExposesRecruitAbility
         await Task.Yield();
 
         EventReporter.ReportMessage(MoreColors.darkOrange, new[] { attackerFaction, defenderFaction },
-            $"{attackerFaction.naming.adjective} units has tried to seize {targetTown?.name} and failed.", icon: "war");
+            $"{attackerFaction.naming.adjective} units has tried to seize {targetTown?.name} and failed.", eventSprite: "war");
 
         ImplementRelationChange(attackerFaction, defenderFaction, 2);
 

@@ -136,7 +136,7 @@ public class PlantingActionAbility : ActionAbility
                         out var humididtyFactor, out var lightingFactor, out var temperatureFactor))
 
                     {
-                        Map.main.AddResourceAt(recruit.cell, resource, reset: true);
+                        Map.main.AddResourceAt(recruit.cell, resource, overwriteEnabled: true);
                         recruit.faction.warehouse[resource] -= ability.seedConsumedPerTrial;
                         recruit.traitManager.Remove(trait);
                         if (ability.zero_AP_on_success)

@@ -43,7 +43,7 @@ public class EnslaveActionAbility : ActionAbility
     public bool zeroAP;
     public override Requirements GetRequirementDesc()
     {
-        return new Requirements() { actionPoints = APCost };
+        return new Requirements() { recruit_AP = APCost };
     }
 
     public override bool GetCommand(Recruit general, out Command command, out SmartString failReason, out Requirements reqs, out float prob)
@@ -77,7 +77,7 @@ public class EnslaveActionAbility : ActionAbility
         }
         if (Town.allTowns.TryGetValue(general.cell, out town))
         {
-            if (town.ownerFaction == general.faction || (general.faction.relations.TryGetValue(town.ownerFaction, out var relation) && relation.diplomatic >= DiplomaticRelation.Ally))
+            if (town.ownerFaction == general.faction || (general.faction.relations.TryGetValue(town.ownerFaction, out var relation) && relation.diplomatic >= DiplomaticRelation.Alliance))
             {
                 if (!availableInAllyTown)
                 {

@@ -38,7 +38,7 @@ public class PlunderTownActionAbility : ActionAbility
     public bool zeroAP;
     public override Requirements GetRequirementDesc()
     {
-        return new Requirements() { actionPoints = APCost };
+        return new Requirements() { recruit_AP = APCost };
     }
 
     public override bool GetCommand(Recruit general, out Command command, out SmartString failReason, out Requirements reqs, out float prob)
@@ -75,7 +75,7 @@ public class PlunderTownActionAbility : ActionAbility
 
         if (Town.allTowns.TryGetValue(general.cell, out town))
         {
-            if (town.ownerFaction == general.faction || (general.faction.relations.TryGetValue(town.ownerFaction, out var relation) && relation.diplomatic >= DiplomaticRelation.Ally))
+            if (town.ownerFaction == general.faction || (general.faction.relations.TryGetValue(town.ownerFaction, out var relation) && relation.diplomatic >= DiplomaticRelation.Alliance))
             {
                 if (!availableInAllyTown)
                 {
@@ -159,7 +159,7 @@ public class PlunderTownCommand : Command
             //brawl happens
             if (ability.brawl)
             {
-                SeizeControlCommand.ApplyBrawl(attackers, defenders, brawlStrengthMultiplier: 5, reverseMultiply: false,ability.attackDivider,ability.defenseDivider);
+                SeizeControlCommand.ApplyBrawl(attackers, defenders, 5, false,ability.attackDivider,ability.defenseDivider);
             }
             attackers.DropActionPointsFromAll(ability.APCost);
 
@@ -223,8 +223,8 @@ public class PlunderTownCommand : Command
                     war: true);
             for (int i = 0; i < gold/10; i++)
             {
-                EventReporter.FloatingSprite(GameManager.main.All.goldResourceType.sprite, cell, floatingRandom: new Vector3(0, 1, 0),
-                    delayMS: 500 + i * 250, endScale: 2,zigzagCount:5);
+                EventReporter.FloatingSprite(GameManager.main.All.goldResourceType.sprite, cell, direction: new Vector3(0, 1, 0),
+                    delay: 500 + i * 250, endScale: 2,zigzagCount:5);
             }
             return successfullPlunders > 0 ? CommandState.Succesful : CommandState.Failed;
         }

@@ -19,7 +19,7 @@ public class PresentGiftActionAbility : ActionAbility
     public int giftAmount;
     public override Requirements GetRequirementDesc()
     {
-        return new Requirements() { gold = giftAmount };
+        return new Requirements() { wealth = giftAmount };
     }
     public override bool GetCommand(Recruit recruit, out Command command, out SmartString failReason, out Requirements reqs, out float prob)
     {

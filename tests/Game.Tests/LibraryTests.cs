@@ -1,0 +1,43 @@
+using Aoiti;
+using UnityEngine;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace Game.Tests
+{
+    /// <summary>The two library pieces of 001_ and 002_: LookupTable's floor lookup and goPool's reuse.</summary>
+    public class LibraryTests
+    {
+        [Fact]
+        public void LookupTableReturnsTheValueOfTheGreatestKeyNotAboveTheAskedKey()
+        {
+            var table = new LookupTable<int, string> { { 0, "none" }, { 10, "low" }, { 50, "high" } };
+
+            Assert.Equal("none", table[0]);
+            Assert.Equal("none", table[9]);
+            Assert.Equal("low", table[10]);
+            Assert.Equal("low", table[49]);
+            Assert.Equal("high", table[1000]);
+            Assert.Null(table[-1]);
+        }
+
+        [Fact]
+        public void GoPoolHandsBackReleasedObjectsInsteadOfCloningNewOnes()
+        {
+            Engine.Reset();
+            var prefab = new GameObject("floater").AddComponent<SpriteRenderer>();
+            var pool = new goPool<SpriteRenderer>(prefab.gameObject, 1);
+
+            var first = pool.Get();
+            var second = pool.Get();
+            pool.Release(first);
+            var third = pool.Get();
+
+            Assert.Same(first, third);
+            Assert.NotSame(first, second);
+            Assert.Equal(0, pool.CountInactive);
+            Assert.Equal(3, Object.FindObjectsOfType<SpriteRenderer>(true).Length);
+        }
+    }
+}
