@@ -270,6 +270,7 @@ namespace UnityEngine
         public static bool Button(Rect position, string text) => false;
     }
 
+    [Serializable]
     public class GUIStyle
     {
         public int fontSize { get; set; } = 12;

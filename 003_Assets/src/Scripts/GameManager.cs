@@ -432,12 +432,12 @@ public class GameManager : MonoBehaviour {
     public void RemoveFaction(Faction faction)
     {
         allFactions.Remove(faction);
-        hotseatFactions.RemoveAll(faction);
+        hotseatFactions = hotseatFactions.RemoveAll(faction);
     }
     public void AddFaction(Faction faction)
     {
         allFactions.Add(faction);
-        hotseatFactions.AddtoArray(faction);
+        hotseatFactions = hotseatFactions.AddtoArray(faction);
     }
 
     public void VictoryDefeatCheck()

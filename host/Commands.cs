@@ -1,0 +1,404 @@
+// Typed input, delivered the way Unity delivers it (pointer clicks through the event system, keys and mouse buttons
+// through Input, frames of the player loop), and what the screen shows, printed. No game logic: the game's own code
+// decides what a click or a key does.
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Text.RegularExpressions;
+using System.Threading;
+using Aoiti.Maps;
+using Aoiti.UI;
+using TMPro;
+using UnityEngine;
+using UnityEngine.EventSystems;
+using UnityEngine.SceneManagement;
+using UnityEngine.UI;
+using Object = UnityEngine.Object;
+
+namespace GameHost
+{
+    public sealed class Commands
+    {
+        public const string Help =
+@"commands (one a line; # starts a comment):
+  click PATH          click the UI object at the hierarchy path (e.g. Canvas/Main menu/New game)
+  key KEY             press a key (a UnityEngine.KeyCode name: KeypadEnter ends the turn, Space, Keypad0 ...)
+  cell X Y [right]    the mouse on map cell (X, Y), then a left (select) or right (move/attack) click
+  hover X Y           the mouse on map cell (X, Y), no click
+  frames N            run N frames
+  wait [SECONDS]      run frames until the command queue is empty and async work settled (or a window awaits an answer)
+  texts PATH          print the active texts under the path (images show their sprite's name, tooltips in parentheses)
+  log [N]             print the event log on screen (the last N lines)
+  events [N]          print the game's event journal (the last N entries)
+  tree [PATH] [DEPTH] print the active objects under the path (the scene's roots without one)
+  map                 print the map as the screen shows it (north up; odd rows shifted half a cell right)
+  echo TEXT           print the text
+  quit                stop";
+
+        readonly TextWriter m_Out;
+        int m_SeenExceptions;
+        public bool quit;
+
+        public Commands(TextWriter output)
+        {
+            m_Out = output;
+            m_SeenExceptions = Engine.exceptions.Count;
+        }
+
+        /// <summary>Runs one line of input. A mistyped command or an unknown path is reported and nothing else happens.</summary>
+        public void Run(string line)
+        {
+            line = line.Trim();
+            if (line.Length == 0 || line.StartsWith("#"))
+            {
+                return;
+            }
+            m_Out.WriteLine("> " + line);
+            int space = line.IndexOf(' ');
+            string verb = (space < 0 ? line : line.Substring(0, space)).ToLowerInvariant();
+            string rest = space < 0 ? "" : line.Substring(space + 1).Trim();
+            try
+            {
+                switch (verb)
+                {
+                    case "click": Click(rest); break;
+                    case "key": Key(rest); break;
+                    case "cell": Cell(rest, true); break;
+                    case "hover": Cell(rest, false); break;
+                    case "frames": Engine.Frames(Int(rest, 1)); break;
+                    case "wait": Wait(rest.Length == 0 ? 30 : float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)); break;
+                    case "texts": Texts(rest); break;
+                    case "log": Log(rest); break;
+                    case "events": Events(rest); break;
+                    case "tree": Tree(rest); break;
+                    case "map": PrintMap(); break;
+                    case "echo": m_Out.WriteLine(rest); break;
+                    case "help": m_Out.WriteLine(Help); break;
+                    case "quit":
+                    case "exit": quit = true; break;
+                    default: m_Out.WriteLine($"? unknown command '{verb}' (help lists the commands)"); break;
+                }
+            }
+            catch (Exception e) when (e is FormatException || e is ArgumentException || e is OverflowException)
+            {
+                m_Out.WriteLine($"? {verb}: {e.Message}");
+            }
+            ReportExceptions();
+        }
+
+        static int Int(string s, int fallback) => s.Length == 0 ? fallback : int.Parse(s);
+
+        // ---- input ----
+        void Click(string path)
+        {
+            GameObject go = Find(path);
+            if (go == null)
+            {
+                return;
+            }
+            if (go.GetComponentInParent<Selectable>() is Selectable selectable && !selectable.IsInteractable())
+            {
+                m_Out.WriteLine($"  ({path} is not interactable)");
+            }
+            var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1, pointerPress = go };
+            if (ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerClickHandler) == null)
+            {
+                m_Out.WriteLine($"  (nothing at {path} takes a click)");
+            }
+            Engine.Frames(2);
+        }
+
+        void Key(string name)
+        {
+            if (!Enum.TryParse(name, true, out KeyCode key) || !Enum.IsDefined(typeof(KeyCode), key))
+            {
+                m_Out.WriteLine($"? unknown key '{name}'");
+                return;
+            }
+            Input.PressKey(key);
+            Engine.Frames(3);
+        }
+
+        void Cell(string args, bool click)
+        {
+            string[] parts = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            if (parts.Length < 2 || parts.Length > 3 || !int.TryParse(parts[0], out int x) || !int.TryParse(parts[1], out int y))
+            {
+                m_Out.WriteLine("? usage: cell X Y [left|right]");
+                return;
+            }
+            int button = parts.Length == 3 && parts[2].ToLowerInvariant() == "right" ? 1 : 0;
+            if (parts.Length == 3 && button == 0 && parts[2].ToLowerInvariant() != "left")
+            {
+                m_Out.WriteLine($"? unknown mouse button '{parts[2]}'");
+                return;
+            }
+            Camera camera = Camera.main;
+            if (Map.main == null || camera == null)
+            {
+                m_Out.WriteLine("  (no map on screen)");
+                return;
+            }
+            var cell = new Vector3Int(x, y, 0);
+            if (!Map.main.IsWithinMap(cell))
+            {
+                m_Out.WriteLine($"  ({x} {y} is outside the map)");
+                return;
+            }
+            if (EventSystem.current != null)
+            {
+                EventSystem.current.pointerOverGameObject = false;
+            }
+            Input.mousePosition = camera.WorldToScreenPoint(Map.main.CellToWorld(cell));
+            if (click)
+            {
+                Input.ClickMouse(button);
+            }
+            Engine.Frames(3);
+        }
+
+        /// <summary>Runs frames, paced in real time (the game's async work waits on real time), until the command queue has been
+        /// empty with no command executing for a while, or a window awaits the player's answer.</summary>
+        void Wait(float maxSeconds)
+        {
+            var clock = Stopwatch.StartNew();
+            TimeSpan settledAt = TimeSpan.MinValue;
+            int settledFrames = 0;
+            while (clock.Elapsed.TotalSeconds < maxSeconds)
+            {
+                Engine.Frame();
+                Thread.Sleep(1);
+                bool busy = TestMoveArmy.commandQueue.Count > 0 || (TestMoveArmy.activeCommand != null && TestMoveArmy.activeCommand.isExecuting);
+                if (busy && !AwaitsAnswer())
+                {
+                    settledFrames = 0;
+                    continue;
+                }
+                if (settledFrames++ == 0)
+                {
+                    settledAt = clock.Elapsed;
+                }
+                if (settledFrames >= 20 && (clock.Elapsed - settledAt).TotalSeconds >= 0.25)
+                {
+                    return;
+                }
+            }
+            m_Out.WriteLine($"  (still busy after {maxSeconds} s: {TestMoveArmy.activeCommand?.GetType().Name} {TestMoveArmy.activeCommand?.state}, {TestMoveArmy.commandQueue.Count} queued)");
+        }
+
+        static bool AwaitsAnswer() => Object.FindObjectsOfType<ModalWindow>().Any(w => w.modalBase != null && w.modalBase.activeInHierarchy);
+
+        // ---- what the screen shows ----
+        void Texts(string path)
+        {
+            GameObject go = Find(path);
+            if (go == null)
+            {
+                return;
+            }
+            if (!go.activeInHierarchy)
+            {
+                m_Out.WriteLine($"  ({path} is not shown)");
+                return;
+            }
+            int shown = 0;
+            foreach (var (child, relative) in Active(go, ""))
+            {
+                string what = Shows(child);
+                if (what.Length > 0)
+                {
+                    m_Out.WriteLine($"  {(relative.Length == 0 ? go.name : relative)}: {what.Replace("\n", "\n      ")}");
+                    shown++;
+                }
+            }
+            if (shown == 0)
+            {
+                m_Out.WriteLine("  (no text)");
+            }
+        }
+
+        static readonly Regex s_Tags = new Regex("<[^>]*>");
+
+        static string Plain(string richText) => s_Tags.Replace(richText ?? "", "").Trim();
+
+        /// <summary>What one object shows: its text, the named sprite of its image, its tooltip.</summary>
+        static string Shows(GameObject go)
+        {
+            var parts = new List<string>();
+            foreach (TMP_Text text in go.GetComponents<TMP_Text>().Where(t => t.enabled))
+            {
+                if (Plain(text.text).Length > 0)
+                {
+                    parts.Add(Plain(text.text));
+                }
+            }
+            if (go.GetComponent<Image>() is Image image && image.enabled && image.sprite != null && image.sprite.name.Length > 0 && image.sprite != Content.blank)
+            {
+                parts.Add($"[{image.sprite.name}]");
+            }
+            if (go.GetComponent<ToolTipUI>() is ToolTipUI tip && Plain(tip.overrideText).Length > 0)
+            {
+                parts.Add($"({Plain(tip.overrideText)})");
+            }
+            return string.Join(" ", parts);
+        }
+
+        void Log(string count)
+        {
+            if (EventReporterText.main == null)
+            {
+                m_Out.WriteLine("  (no event log on screen)");
+                return;
+            }
+            string[] lines = EventReporterText.main.text.Split('\n').Select(Plain).Where(l => l.Length > 0).ToArray();
+            foreach (string l in lines.Skip(Math.Max(0, lines.Length - Int(count, lines.Length))))
+            {
+                m_Out.WriteLine("  " + l);
+            }
+        }
+
+        void Events(string count)
+        {
+            if (GameManager.main == null)
+            {
+                m_Out.WriteLine("  (no game running)");
+                return;
+            }
+            var events = GameManager.main.events;
+            foreach (var e in events.Skip(Math.Max(0, events.Count - Int(count, events.Count))))
+            {
+                string title = string.IsNullOrEmpty(e.newsTitle) ? "" : e.newsTitle + ": ";
+                m_Out.WriteLine($"  {e.date.ToRawString()}  {title}{Plain(e.actingMessage)}");
+            }
+        }
+
+        void Tree(string args)
+        {
+            string[] parts = args.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+            int depth = 2;
+            if (parts.Length > 0 && int.TryParse(parts[^1], out int d))
+            {
+                depth = d;
+                parts = parts[..^1];
+            }
+            string path = string.Join(" ", parts);
+            IEnumerable<GameObject> tops = path.Length == 0 ? SceneManager.GetActiveScene().GetRootGameObjects().Where(g => g.activeSelf) : new[] { Find(path) };
+            foreach (GameObject top in tops.Where(t => t != null))
+            {
+                foreach (var (go, relative) in Active(top, "", depth))
+                {
+                    int level = relative.Length == 0 ? 0 : relative.Count(c => c == '/') + 1;
+                    m_Out.WriteLine(new string(' ', 2 + level * 2) + go.name);
+                }
+            }
+        }
+
+        /// <summary>The map's tilemaps as they show: @ a unit, # a town, & both, * a resource, ~ sea, a terrain's initial, blank uncharted.</summary>
+        void PrintMap()
+        {
+            Grid grid = Object.FindObjectOfType<Grid>();
+            if (grid == null)
+            {
+                m_Out.WriteLine("  (no map on screen)");
+                return;
+            }
+            UnityEngine.Tilemaps.Tilemap Layer(string name) => grid.transform.Find(name)?.GetComponent<UnityEngine.Tilemaps.Tilemap>();
+            var topology = Layer("Topology");
+            var improvements = Layer("Improvements");
+            var resources = Layer("Resources");
+            var fog = Layer("Fog of war");
+            var units = new HashSet<Vector3Int>(Object.FindObjectsOfType<Aoiti.Animations.FlagAnimatorController>()
+                .Where(f => f.GetComponent<SpriteRenderer>() is SpriteRenderer r && r.enabled)
+                .Select(f => topology.WorldToCell(f.transform.position)));
+            BoundsInt bounds = topology.cellBounds;
+            var header = new System.Text.StringBuilder("     ");
+            for (int x = bounds.xMin; x < bounds.xMax; x++)
+            {
+                header.Append(x % 10 == 0 ? x.ToString().PadRight(2) : "  ");
+            }
+            m_Out.WriteLine(header.ToString().TrimEnd());
+            for (int y = bounds.yMax - 1; y >= bounds.yMin; y--)
+            {
+                var row = new System.Text.StringBuilder($"  {y,2}{((y & 1) != 0 ? " " : "")}");
+                for (int x = bounds.xMin; x < bounds.xMax; x++)
+                {
+                    var cell = new Vector3Int(x, y, 0);
+                    char c;
+                    if (fog.GetTile(cell) == Content.opaqueFog) c = ' ';
+                    else if (units.Contains(cell)) c = improvements.GetTile(cell) is cityTile ? '&' : '@';
+                    else if (improvements.GetTile(cell) is cityTile) c = '#';
+                    else if (resources.GetSprite(cell) != null) c = '*';
+                    else if (topology.GetTile(cell) is topologyTile t) c = t.isLand ? char.ToLowerInvariant(t.name[0]) : '~';
+                    else c = '?';
+                    row.Append(' ').Append(c);
+                }
+                m_Out.WriteLine(row.ToString().TrimEnd());
+            }
+            m_Out.WriteLine("  (@ unit, # town, & unit in a town, * resource, ~ sea, g grassland, p plains, t tundra, h hills, m mountains, d desert, a arctic, blank uncharted)");
+        }
+
+        // ---- the hierarchy ----
+        /// <summary>The object at a hierarchy path of the active scene (the first match, active ones first), or null after a report.</summary>
+        GameObject Find(string path)
+        {
+            string[] names = path.Trim().Trim('/').Split('/');
+            if (path.Trim().Length == 0)
+            {
+                m_Out.WriteLine("? a hierarchy path is needed");
+                return null;
+            }
+            IEnumerable<Transform> level = SceneManager.GetActiveScene().GetRootGameObjects().Select(g => g.transform);
+            for (int i = 0; i < names.Length; i++)
+            {
+                string name = names[i];
+                level = level.Where(t => t.name == name).OrderBy(t => t.gameObject.activeInHierarchy ? 0 : 1).ToList();
+                if (!level.Any())
+                {
+                    m_Out.WriteLine($"? no object at '{path}'");
+                    return null;
+                }
+                if (i < names.Length - 1)
+                {
+                    level = level.SelectMany(t => Enumerable.Range(0, t.childCount).Select(t.GetChild)).ToList();
+                }
+            }
+            GameObject found = level.First().gameObject;
+            return found;
+        }
+
+        /// <summary>The object and its active descendants in hierarchy order, with their paths below it.</summary>
+        static IEnumerable<(GameObject, string)> Active(GameObject go, string relative, int depth = int.MaxValue)
+        {
+            yield return (go, relative);
+            if (depth <= 0)
+            {
+                yield break;
+            }
+            for (int i = 0; i < go.transform.childCount; i++)
+            {
+                GameObject child = go.transform.GetChild(i).gameObject;
+                if (!child.activeSelf)
+                {
+                    continue;
+                }
+                foreach (var item in Active(child, relative.Length == 0 ? child.name : relative + "/" + child.name, depth - 1))
+                {
+                    yield return item;
+                }
+            }
+        }
+
+        void ReportExceptions()
+        {
+            int count = Engine.exceptions.Count;
+            if (count > m_SeenExceptions)
+            {
+                Exception first = Engine.exceptions[m_SeenExceptions];
+                m_Out.WriteLine($"  ! the game logged {count - m_SeenExceptions} exception(s); the first: {first.GetType().Name}: {first.Message}");
+            }
+            m_SeenExceptions = count;
+        }
+    }
+}
