@@ -330,31 +330,14 @@ namespace Aoiti.Parties
 				return;
 			}
 			remainingActionPoints = type ? type.baseActionPoints : 0;
-			foreach (var (ability, age) in traitManager.GetAllAbilitiesOfTypeWithAge<IBeginTurnAbility>().ToList())
-			{
-				if (died) return;
-				ability.OnBeginTurnAbility(this, age);
-			}
-			if (!died)
-			{
-				TraitManager.CheckAndApplyAllMatchingTransitions(this, TraitTransitionWithEvent.EventType.OnTurnBegin);
-			}
+			RunAbilities<IBeginTurnAbility>((ability, age) => ability.OnBeginTurnAbility(this, age), TraitTransitionWithEvent.EventType.OnTurnBegin);
 		}
 
 		public void OnTurnEnd()
 		{
-			if (died)
-			{
-				return;
-			}
-			foreach (var (ability, age) in traitManager.GetAllAbilitiesOfTypeWithAge<IEndTurnAbility>().ToList())
-			{
-				if (died) return;
-				ability.OnEndTurnAbility(this, age);
-			}
 			if (!died)
 			{
-				TraitManager.CheckAndApplyAllMatchingTransitions(this, TraitTransitionWithEvent.EventType.OnTurnEnd);
+				RunAbilities<IEndTurnAbility>((ability, age) => ability.OnEndTurnAbility(this, age), TraitTransitionWithEvent.EventType.OnTurnEnd);
 			}
 		}
 
@@ -365,14 +348,22 @@ namespace Aoiti.Parties
 				return;
 			}
 			traitManager.AgeAllTraits();
-			foreach (var (ability, age) in traitManager.GetAllAbilitiesOfTypeWithAge<ICycleEndAbility>().ToList())
+			RunAbilities<ICycleEndAbility>((ability, age) => ability.OnCycleEndAbility(this, age), TraitTransitionWithEvent.EventType.OnCycleEnd);
+		}
+
+		/// <summary>
+		/// runs the recruit's abilities of the hook with the age of the trait that gives each, then the trait transitions of the event
+		/// </summary>
+		void RunAbilities<T>(System.Action<T, int> run, TraitTransitionWithEvent.EventType eventType)
+		{
+			foreach (var (ability, age) in traitManager.GetAllAbilitiesOfTypeWithAge<T>().ToList())
 			{
 				if (died) return;
-				ability.OnCycleEndAbility(this, age);
+				run(ability, age);
 			}
 			if (!died)
 			{
-				TraitManager.CheckAndApplyAllMatchingTransitions(this, TraitTransitionWithEvent.EventType.OnCycleEnd);
+				TraitManager.CheckAndApplyAllMatchingTransitions(this, eventType);
 			}
 		}
 		#endregion
