@@ -19,21 +19,33 @@ using Object = UnityEngine.Object;
 
 namespace GameHost
 {
-    public sealed class Commands
+    public sealed partial class Commands
     {
         public const string Help =
 @"commands (one a line; # starts a comment):
-  click PATH          click the UI object at the hierarchy path (e.g. Canvas/Main menu/New game)
+  click PATH          click the UI object at the hierarchy path (e.g. Canvas/Main menu/New game; Name[N] is the N-th of that name)
+  click PATH at X Y   press and click it at the point (X, Y) of its rect (0 0 bottom left, 1 1 top right)
   key KEY             press a key (a UnityEngine.KeyCode name: KeypadEnter ends the turn, Space, Keypad0 ...)
-  cell X Y [right]    the mouse on map cell (X, Y), then a left (select) or right (move/attack) click
+  cell X Y [right]    once the view is still, the mouse on map cell (X, Y), then a left (select) or right (move/attack) click
   hover X Y           the mouse on map cell (X, Y), no click
+  point PATH          the mouse on the UI object at the path (its tooltip shows after a moment), then print the tooltip
+  drag PATH DX DY     drag the UI object at the path by (DX, DY) screen pixels
+  set PATH = VALUE    set the slider, toggle (on/off), dropdown (option), input field (text, then Enter) or double slider (MIN MAX) at the path
+  scroll N            turn the mouse wheel N notches where the mouse is (up, positive, zooms the camera in)
   frames N            run N frames
   wait [SECONDS]      run frames until the command queue is empty and async work settled (or a window awaits an answer)
-  texts PATH          print the active texts under the path (images show their sprite's name, tooltips in parentheses)
+  texts PATH          print the active texts under the path (images and sprites show their sprite's name, tooltips in parentheses)
   log [N]             print the event log on screen (the last N lines)
   events [N]          print the game's event journal (the last N entries)
   tree [PATH] [DEPTH] print the active objects under the path (the scene's roots without one)
   map                 print the map as the screen shows it (north up; odd rows shifted half a cell right)
+  view                print the map cell at the centre of the screen and the cells in view
+  layer PATH          print the tilemap at the path as it shows (a cell's sprite name initial, or its tile's for blank art)
+  sounds [N]          print what was asked to play since the last call (or the last N): source, clip, volume
+  active PATH on|off  turn the object at the path on or off (a developer's tick in the inspector)
+  button PATH NAME [ARG ...]  press a script's inspector button (a [Button] method) on the object at the path
+  inspect PATH        print the fields that the inspector shows for the scripts on the object at the path
+  mapdrag X Y X2 Y2 [right]  drag on the map from cell (X, Y) to cell (X2, Y2) with the left (or right) mouse button
   echo TEXT           print the text
   quit                stop";
 
@@ -67,6 +79,10 @@ namespace GameHost
                     case "key": Key(rest); break;
                     case "cell": Cell(rest, true); break;
                     case "hover": Cell(rest, false); break;
+                    case "point": Point(rest); break;
+                    case "drag": Drag(rest); break;
+                    case "set": Set(rest); break;
+                    case "scroll": Input.mouseScrollDelta = new Vector2(0, Int(rest, 1)); Engine.Frames(3); break;
                     case "frames": Engine.Frames(Int(rest, 1)); break;
                     case "wait": Wait(rest.Length == 0 ? 30 : float.Parse(rest, System.Globalization.CultureInfo.InvariantCulture)); break;
                     case "texts": Texts(rest); break;
@@ -74,6 +90,13 @@ namespace GameHost
                     case "events": Events(rest); break;
                     case "tree": Tree(rest); break;
                     case "map": PrintMap(); break;
+                    case "layer": PrintLayer(rest); break;
+                    case "view": View(); break;
+                    case "sounds": Sounds(rest); break;
+                    case "active": Activate(rest); break;
+                    case "button": Button(rest); break;
+                    case "inspect": Inspect(rest); break;
+                    case "mapdrag": MapDrag(rest); break;
                     case "echo": m_Out.WriteLine(rest); break;
                     case "help": m_Out.WriteLine(Help); break;
                     case "quit":
@@ -86,6 +109,7 @@ namespace GameHost
                 m_Out.WriteLine($"? {verb}: {e.Message}");
             }
             ReportExceptions();
+            ReportOpenedURLs();
         }
 
         static int Int(string s, int fallback) => s.Length == 0 ? fallback : int.Parse(s);
@@ -93,6 +117,13 @@ namespace GameHost
         // ---- input ----
         void Click(string path)
         {
+            Vector2? point = null;
+            Match at = Regex.Match(path, @"^(.*\S)\s+at\s+(\S+)\s+(\S+)$");
+            if (at.Success)
+            {
+                path = at.Groups[1].Value;
+                point = new Vector2(float.Parse(at.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), float.Parse(at.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture));
+            }
             GameObject go = Find(path);
             if (go == null)
             {
@@ -103,7 +134,15 @@ namespace GameHost
                 m_Out.WriteLine($"  ({path} is not interactable)");
             }
             var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1, pointerPress = go };
-            if (ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerClickHandler) == null)
+            GameObject pressed = null;
+            if (point.HasValue && go.transform is RectTransform rt)
+            {
+                // an overlay canvas: the screen point is the world point of the rect
+                data.position = rt.TransformPoint(rt.rect.min + Vector2.Scale(point.Value, rt.rect.size));
+                pressed = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler);
+                ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerUpHandler);
+            }
+            if (ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerClickHandler) == null && pressed == null)
             {
                 m_Out.WriteLine($"  (nothing at {path} takes a click)");
             }
@@ -150,6 +189,16 @@ namespace GameHost
             if (EventSystem.current != null)
             {
                 EventSystem.current.pointerOverGameObject = false;
+            }
+            // as a player waits for the view to stop moving (the camera may be following a selection) before pointing
+            for (int i = 0; i < 100; i++)
+            {
+                Vector3 before = camera.transform.position;
+                Engine.Frame();
+                if (camera.transform.position == before)
+                {
+                    break;
+                }
             }
             Input.mousePosition = camera.WorldToScreenPoint(Map.main.CellToWorld(cell));
             if (click)
@@ -237,6 +286,10 @@ namespace GameHost
             if (go.GetComponent<Image>() is Image image && image.enabled && image.sprite != null && image.sprite.name.Length > 0 && image.sprite != Content.blank)
             {
                 parts.Add($"[{image.sprite.name}]");
+            }
+            if (go.GetComponent<SpriteRenderer>() is SpriteRenderer spriteRenderer && spriteRenderer.enabled && spriteRenderer.sprite != null && spriteRenderer.sprite != Content.blank)
+            {
+                parts.Add($"[{spriteRenderer.sprite.name}]");
             }
             if (go.GetComponent<ToolTipUI>() is ToolTipUI tip && Plain(tip.overrideText).Length > 0)
             {
@@ -329,7 +382,7 @@ namespace GameHost
                     if (fog.GetTile(cell) == Content.opaqueFog) c = ' ';
                     else if (units.Contains(cell)) c = improvements.GetTile(cell) is cityTile ? '&' : '@';
                     else if (improvements.GetTile(cell) is cityTile) c = '#';
-                    else if (resources.GetSprite(cell) != null) c = '*';
+                    else if (resources.GetTile(cell) is resourceTile && resources.GetSprite(cell) != null) c = '*';
                     else if (topology.GetTile(cell) is topologyTile t) c = t.isLand ? char.ToLowerInvariant(t.name[0]) : '~';
                     else c = '?';
                     row.Append(' ').Append(c);
@@ -337,6 +390,58 @@ namespace GameHost
                 m_Out.WriteLine(row.ToString().TrimEnd());
             }
             m_Out.WriteLine("  (@ unit, # town, & unit in a town, * resource, ~ sea, g grassland, p plains, t tundra, h hills, m mountains, d desert, a arctic, blank uncharted)");
+        }
+
+        void View()
+        {
+            Camera camera = Camera.main;
+            if (Map.main == null || camera == null)
+            {
+                m_Out.WriteLine("  (no map on screen)");
+                return;
+            }
+            Vector3Int centre = Map.main.WorldToCell(camera.ScreenToWorldPoint(new Vector3(camera.pixelWidth / 2f, camera.pixelHeight / 2f, 0)));
+            BoundsInt bounds = CameraController.GetVisibleBounds();
+            m_Out.WriteLine($"  centre {centre.x} {centre.y}; cells {bounds.xMin} {bounds.yMin} to {bounds.xMax - 1} {bounds.yMax - 1} in view");
+        }
+
+        /// <summary>A tilemap as it shows: blank without a tile, '.' where the tile shows nothing, else the initial of the sprite's
+        /// name (of the tile's name where the art is the blank placeholder).</summary>
+        void PrintLayer(string path)
+        {
+            GameObject go = Find(path);
+            if (go == null)
+            {
+                return;
+            }
+            var layer = go.GetComponent<UnityEngine.Tilemaps.Tilemap>();
+            if (layer == null)
+            {
+                m_Out.WriteLine($"  (no tilemap at {path})");
+                return;
+            }
+            BoundsInt bounds = layer.cellBounds;
+            var header = new System.Text.StringBuilder("     ");
+            for (int x = bounds.xMin; x < bounds.xMax; x++)
+            {
+                header.Append(x % 10 == 0 ? x.ToString().PadRight(2) : "  ");
+            }
+            m_Out.WriteLine(header.ToString().TrimEnd());
+            for (int y = bounds.yMax - 1; y >= bounds.yMin; y--)
+            {
+                var row = new System.Text.StringBuilder($"  {y,2}{((y & 1) != 0 ? " " : "")}");
+                for (int x = bounds.xMin; x < bounds.xMax; x++)
+                {
+                    var cell = new Vector3Int(x, y, 0);
+                    Sprite sprite = layer.GetSprite(cell);
+                    char c;
+                    if (layer.GetTile(cell) == null) c = ' ';
+                    else if (sprite == null || layer.GetColor(cell).a == 0) c = '.';
+                    else c = char.ToLowerInvariant((sprite == Content.blank ? layer.GetTile(cell).name : sprite.name)[0]);
+                    row.Append(' ').Append(c);
+                }
+                m_Out.WriteLine(row.ToString().TrimEnd());
+            }
         }
 
         // ---- the hierarchy ----
@@ -353,7 +458,16 @@ namespace GameHost
             for (int i = 0; i < names.Length; i++)
             {
                 string name = names[i];
+                Match nth = Regex.Match(name, @"^(.+)\[(\d+)\]$"); // Name[N]: the N-th of the objects of that name
+                if (nth.Success)
+                {
+                    name = nth.Groups[1].Value;
+                }
                 level = level.Where(t => t.name == name).OrderBy(t => t.gameObject.activeInHierarchy ? 0 : 1).ToList();
+                if (nth.Success)
+                {
+                    level = level.Skip(int.Parse(nth.Groups[2].Value) - 1).Take(1).ToList();
+                }
                 if (!level.Any())
                 {
                     m_Out.WriteLine($"? no object at '{path}'");

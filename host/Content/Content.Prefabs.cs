@@ -75,7 +75,7 @@ namespace GameHost
             Sprite flag = Sprite("flag of " + nation);
             foreach (FlagState state in Enum.GetValues(typeof(FlagState)))
             {
-                flags.Add(state, Frames(flag));
+                flags.Add(state, state == FlagState.Static ? Frames(flag) : Frames(flag, Sprite("flag of " + nation + " waving")));
             }
             return flags;
         }

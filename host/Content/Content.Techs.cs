@@ -32,7 +32,7 @@ namespace GameHost
 
         static Tech Tech(string name, Tech.TechCategory category)
         {
-            return Asset<Tech>(name, t => { t.definition = name; t.category = category; t.image = blank; });
+            return Asset<Tech>(name, t => { t.definition = name; t.synonyms = new[] { name }; t.category = category; t.image = blank; });
         }
     }
 }

@@ -42,6 +42,8 @@ namespace UnityEngine.Tilemaps
             public TileBase tile;
             public Sprite sprite;
             public Color color = Color.white;
+            // a colour that SetColor gave the cell stays through refreshes, unless the tile locks the colour
+            public bool colorSet;
             public TileFlags flags;
             public bool animated;
             public TileAnimationData animation;
@@ -232,7 +234,7 @@ namespace UnityEngine.Tilemaps
                 return;
             }
             cell.sprite = data.sprite;
-            cell.color = data.color;
+            cell.color = cell.colorSet && (data.flags & TileFlags.LockColor) == 0 ? cell.color : data.color;
             cell.flags = data.flags;
             animated = animated && animation.animatedSprites != null && animation.animatedSprites.Length > 0;
             if (animated && !(cell.animated && SameAnimation(cell.animation, animation)))
@@ -273,6 +275,7 @@ namespace UnityEngine.Tilemaps
             if (m_Cells.TryGetValue(position, out Cell c) && (c.flags & TileFlags.LockColor) == 0)
             {
                 c.color = color;
+                c.colorSet = true;
             }
         }
 

@@ -53,7 +53,7 @@ namespace UnityEngine.UI
         [Serializable]
         public class ButtonClickedEvent : UnityEvent { }
 
-        ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
+        [SerializeField] ButtonClickedEvent m_OnClick = new ButtonClickedEvent();
 
         public ButtonClickedEvent onClick { get => m_OnClick; set => m_OnClick = value; }
 
@@ -76,7 +76,7 @@ namespace UnityEngine.UI
         [SerializeField] ToggleGroup m_Group;
         [SerializeField] Graphic m_Graphic;
 
-        public ToggleEvent onValueChanged = new ToggleEvent();
+        [SerializeField] public ToggleEvent onValueChanged = new ToggleEvent();
 
         /// <summary>The checkmark: shown while the toggle is on.</summary>
         public Graphic graphic

@@ -1,6 +1,7 @@
 // Stand-in for UnityEngine.Animator, RuntimeAnimatorController, AnimatorStateInfo and StateMachineBehaviour.
 // The Animator holds its parameters, layer weights and speed; its layer-0 state moves once a frame, after Update,
-// through the states and transitions that the host wrote into the controller (Unity reads them from the asset).
+// through the states and transitions that the host wrote into the controller (Unity reads them from the asset), and
+// writes the float fields that the state's clip animates. Each Animator runs its own copies of the states' behaviours, as Unity's do.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -19,6 +20,8 @@ namespace UnityEngine
             public bool loop;
             public readonly List<Transition> transitions = new List<Transition>();
             public readonly List<StateMachineBehaviour> behaviours = new List<StateMachineBehaviour>();
+            /// <summary>What the state's clip animates: a float field of a component on the animator's object, by the clip's time in seconds.</summary>
+            public readonly List<(Type component, string field, AnimationCurve curve)> curves = new List<(Type, string, AnimationCurve)>();
         }
 
         /// <summary>Stand-in only: taken (instantly) when every condition that is set holds.</summary>
@@ -75,6 +78,10 @@ namespace UnityEngine
         readonly Dictionary<int, float> m_LayerWeights = new Dictionary<int, float>();
         [SerializeField] RuntimeAnimatorController m_Controller;
         AnimatorStateInfo m_Current;
+        readonly Dictionary<StateMachineBehaviour, StateMachineBehaviour> m_Behaviours = new Dictionary<StateMachineBehaviour, StateMachineBehaviour>();
+
+        StateMachineBehaviour[] Behaviours(RuntimeAnimatorController.State state) =>
+            state.behaviours.Select(b => m_Behaviours.TryGetValue(b, out StateMachineBehaviour own) ? own : m_Behaviours[b] = Instantiate(b)).ToArray();
 
         public float speed { get; set; } = 1f;
 
@@ -114,13 +121,13 @@ namespace UnityEngine
         {
             if (m_Current.m_State != null)
             {
-                foreach (StateMachineBehaviour b in m_Current.m_State.behaviours.ToArray())
+                foreach (StateMachineBehaviour b in Behaviours(m_Current.m_State))
                 {
                     b.OnStateExit(this, m_Current, 0);
                 }
             }
             m_Current = new AnimatorStateInfo { m_State = state };
-            foreach (StateMachineBehaviour b in state.behaviours.ToArray())
+            foreach (StateMachineBehaviour b in Behaviours(state))
             {
                 b.OnStateEnter(this, m_Current, 0);
             }
@@ -156,7 +163,13 @@ namespace UnityEngine
                 }
             }
             m_Current.m_Time += Time.deltaTime * speed;
-            foreach (StateMachineBehaviour b in m_Current.m_State.behaviours.ToArray())
+            float clipTime = m_Current.m_State.loop && m_Current.m_State.length > 0f ? m_Current.m_Time % m_Current.m_State.length : Mathf.Min(m_Current.m_Time, m_Current.m_State.length);
+            foreach (var (component, field, curve) in m_Current.m_State.curves)
+            {
+                Component target = GetComponent(component);
+                target?.GetType().GetField(field, System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.Public | System.Reflection.BindingFlags.NonPublic)?.SetValue(target, curve.Evaluate(clipTime));
+            }
+            foreach (StateMachineBehaviour b in Behaviours(m_Current.m_State))
             {
                 b.OnStateUpdate(this, m_Current, 0);
             }

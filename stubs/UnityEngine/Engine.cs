@@ -1,5 +1,5 @@
 // Stand-in for Unity's player loop. Not a Unity API: the host (and tests) step it one frame at a time.
-// A frame runs: posted async continuations, Start, Update, Invoke timers, coroutines, LateUpdate, OnGUI,
+// A frame runs: Start, posted async continuations, Update, Invoke timers, coroutines, LateUpdate, OnGUI,
 // end-of-frame coroutines, deferred destroys, pending scene loads, then advances Time.
 using System;
 using System.Collections.Concurrent;
@@ -195,6 +195,15 @@ namespace UnityEngine
             {
                 case GameObject go:
                     bool wasActive = go.activeInHierarchy;
+                    // as Unity does, the whole hierarchy is disabled before any of it is destroyed
+                    foreach (MonoBehaviour mb in go.SelfAndDescendants(true).SelectMany(g => g.m_Components.OfType<MonoBehaviour>()).ToArray())
+                    {
+                        if (mb.m_EnableCalled && !mb.m_Destroyed)
+                        {
+                            mb.m_EnableCalled = false;
+                            Messages.Call(mb, "OnDisable", null);
+                        }
+                    }
                     foreach (GameObject g in go.SelfAndDescendants(true).Reverse().ToArray())
                     {
                         foreach (Component c in g.m_Components.ToArray())
@@ -259,8 +268,9 @@ namespace UnityEngine
                 Attach();
             }
             SceneManager.ProcessPendingLoads(false);
-            RunPosted();
+            // as Unity does: new behaviours start before the posted async continuations run
             RunStarts();
+            RunPosted();
             foreach (MonoBehaviour mb in Behaviours())
             {
                 if (mb.isActiveAndEnabled && mb.m_Started)
@@ -430,6 +440,24 @@ namespace UnityEngine
             foreach (var (obj, _) in due)
             {
                 DestroyNow(obj);
+            }
+        }
+
+        /// <summary>After a scene's objects woke: what they destroyed in Awake goes before their first frame, then the live
+        /// behaviours get OnLevelWasLoaded (Unity sends none for the first scene of a run).</summary>
+        internal static void LevelWasLoaded(int buildIndex, bool sendMessage)
+        {
+            RunDestroys();
+            if (!sendMessage)
+            {
+                return;
+            }
+            foreach (MonoBehaviour mb in Behaviours())
+            {
+                if (mb.isActiveAndEnabled)
+                {
+                    Messages.Call(mb, "OnLevelWasLoaded", buildIndex);
+                }
             }
         }
 

@@ -258,9 +258,9 @@ namespace UnityEngine
         public static bool enabled { get; set; } = true;
         public static int depth { get; set; }
 
-        /// <summary>The labels drawn during the current frame's OnGUI (cleared every frame).</summary>
+        /// <summary>The labels drawn during the last OnGUI pass (cleared every frame before the next pass, so that they can be read between frames).</summary>
         public static readonly List<(Rect position, string text)> labelsThisFrame = new List<(Rect, string)>();
-        static GUI() { Engine.frameEnded += () => labelsThisFrame.Clear(); }
+        static GUI() { Engine.afterUpdate += () => labelsThisFrame.Clear(); }
 
         public static void Label(Rect position, string text) => labelsThisFrame.Add((position, text));
         public static void Label(Rect position, string text, GUIStyle style) => labelsThisFrame.Add((position, text));

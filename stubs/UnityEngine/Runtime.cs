@@ -158,6 +158,7 @@ namespace UnityEngine
 
         public static void Save()
         {
+            Directory.CreateDirectory(Application.persistentDataPath); // as Unity's, the folder is there even if something removed it
             File.WriteAllLines(FilePath, Values.Select(kv => Uri.EscapeDataString(kv.Key) + "\t" + Uri.EscapeDataString(kv.Value)));
         }
 

@@ -1,5 +1,6 @@
 // Stand-in for UnityEngine.SceneManagement: the scenes are the ones the host registers (an index, a name
 // and a builder that creates the scene's objects); loading one unloads the current scene at the end of the frame.
+// After a load, objects destroyed in Awake are gone and OnLevelWasLoaded is sent (not for the first scene of the run).
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -147,6 +148,7 @@ namespace UnityEngine.SceneManagement
             s_ActiveHandle = handle;
             Time.LevelLoaded();
             reg.build();
+            Engine.LevelWasLoaded(reg.index, old.m_Handle != 1);
             Scene scene = GetActiveScene();
             activeSceneChanged?.Invoke(old, scene);
             sceneLoaded?.Invoke(scene, LoadSceneMode.Single);

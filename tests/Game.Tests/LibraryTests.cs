@@ -6,6 +6,14 @@ using Xunit;
 
 namespace Game.Tests
 {
+    static class TestRun
+    {
+        /// <summary>Keeps the tests' preferences and saves out of the user's folder.</summary>
+        [System.Runtime.CompilerServices.ModuleInitializer]
+        internal static void UseATemporaryDataFolder() =>
+            System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-tests-" + System.Environment.ProcessId));
+    }
+
     /// <summary>The two library pieces of 001_ and 002_: LookupTable's floor lookup and goPool's reuse.</summary>
     public class LibraryTests
     {

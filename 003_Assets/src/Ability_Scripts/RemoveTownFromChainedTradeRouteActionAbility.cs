@@ -47,8 +47,7 @@ public class RemoveTownFromChainedTradeRouteActionAbility : ActionAbility
                     }
                     else
                     {
-                        failreason = null;
-                        actionName = $"Removing {town.name} would cancel the route";
+                        failreason = actionName = $"Removing {town.name} would cancel the route";
                         return false;
                     }
                 }

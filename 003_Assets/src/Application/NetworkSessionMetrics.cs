@@ -123,8 +123,9 @@ public class NetworkSessionMetrics : MonoBehaviour
 
         Aoiti.Parties.Party agent = agentObject.GetComponent<Aoiti.Parties.Party>();
         agent.faction = GameManager.main.freeState;
-        template.locatedCell = insertCell;
-        template.transform.position = Aoiti.Maps.Map.main.CellToWorld(insertCell);
+        Aoiti.Parties.Regiment clone = agentObject.GetComponentInChildren<Aoiti.Parties.Regiment>();
+        clone.locatedCell = insertCell;
+        clone.transform.position = Aoiti.Maps.Map.main.CellToWorld(insertCell);
         agent.DetachIfDisconnected(true);
     }
 }

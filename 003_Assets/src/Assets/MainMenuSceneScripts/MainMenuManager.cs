@@ -25,6 +25,7 @@ public class MainMenuManager : MonoBehaviour
 
     public void Start()
     {
+        if (MenuTrack == null) MenuTrack = _MenuTrack;
         QualitySettings.vSyncCount = 0;
 
         Application.targetFrameRate = targetFrameRate;

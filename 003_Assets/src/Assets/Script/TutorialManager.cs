@@ -155,7 +155,7 @@ namespace Aoiti.Tutorials
             for (int i = 0; i < transform.childCount; i++)
             {
                 Transform child = transform.GetChild(i);
-                child.gameObject.SetActive(!child.gameObject.activeSelf);
+                child.gameObject.SetActive(show);
                 tutorialVisible = child.gameObject.activeSelf;
             }
         }
@@ -1659,7 +1659,10 @@ namespace Aoiti.Tutorials
         [EasyButtons.Button]
         public void PrevTutorialStep()
         {
-            tutorialSteps[tutorialStepIdx].complete = false;
+            if (tutorialStepIdx <= 0)
+                return;
+            if (tutorialStepIdx < tutorialSteps.Length)
+                tutorialSteps[tutorialStepIdx].complete = false;
             tutorialStepIdx--;
             tutorialSteps[tutorialStepIdx].complete = false;
         }

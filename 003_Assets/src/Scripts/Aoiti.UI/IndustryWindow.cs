@@ -23,7 +23,7 @@ namespace Aoiti.UI
             foreach (Production p in GameManager.main.All.Productions)
             {
                 productionUIitems.Add(Instantiate(referenceProductionUI.gameObject, referenceProductionUI.transform.parent).GetComponent<ProductionInfoUI>());
-                productionUIitems.Last().production = p;
+                productionUIitems.Last().Setup(p);
             }
             Destroy(referenceProductionUI.gameObject);
             this.productionUIitems = productionUIitems.ToArray();

@@ -117,7 +117,7 @@ public class MapGenerator : MonoBehaviour
         
         foreach (var forestCell in forestMap.cellBounds.allPositionsWithin)
         {
-            if (!topologyMap.GetTile<topologyTile>(forestCell).isLand)
+            if (topologyMap.GetTile<topologyTile>(forestCell)?.isLand != true)
             {
                 forestMap.SetTile(forestCell, null);
             }

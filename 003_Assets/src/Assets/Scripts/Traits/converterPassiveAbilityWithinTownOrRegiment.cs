@@ -36,7 +36,7 @@ namespace Aoiti.Traits
             }
             if (!acc.Any()) return;
             Recruit targetRecruit = acc.GetRandomItem();
-            if (targetRecruit != converterRecruit || !targetRecruit.died)
+            if (targetRecruit != converterRecruit && !targetRecruit.died)
                 TryConvert(converterRecruit, targetRecruit, out float pr);
         }
 

@@ -26,15 +26,15 @@ public class Book_RoutesView : MonoBehaviour
 
     public void UpdateForFaction(Aoiti.Factions.Faction faction)
     {
-        var merchants = GameManager.main.tradeManager.MerchantToChainedRoute.Keys.Where(x => (x != null || !x.died) && x.faction == faction);
+        var merchants = GameManager.main.tradeManager.MerchantToChainedRoute.Keys.Where(x => (x != null && !x.died) && x.faction == faction);
         if(includePassingTradeRoutesPassingCapital)
         {
             if(faction?.CapitalTown != null)
-                merchants = merchants.Union(faction.CapitalTown.chainedTradeRouteMerchants.Where(x => x != null || !x.died)); 
+                merchants = merchants.Union(faction.CapitalTown.chainedTradeRouteMerchants.Where(x => x != null && !x.died)); 
         }
         if(includePassingTradeRoutesPassingTowns)
         {
-            merchants = merchants.Union(faction.towns.SelectMany(t => t.chainedTradeRouteMerchants.Where(x => x != null || !x.died)));
+            merchants = merchants.Union(faction.towns.SelectMany(t => t.chainedTradeRouteMerchants.Where(x => x != null && !x.died)));
         }
 
         var multiRoutes = merchants.Where(x => x != null);

@@ -42,7 +42,7 @@ public class AttackCommand : Command
     public static int CalculateMeleeStrength(Recruit attacker, Recruit defender, ref int HP_penalty, ref int traitBonuses, bool considerTraits = true)
     {
         HP_penalty += HP_to_STRENGTH_PENALTY[attacker.remainingHitpoints];
-        int strength = attacker.meleeStrength + HP_penalty;
+        int strength = attacker.meleeStrength + HP_to_STRENGTH_PENALTY[attacker.remainingHitpoints];
         traitBonuses += -strength;
 
         if (considerTraits)
@@ -60,8 +60,8 @@ public class AttackCommand : Command
         traitBonuses += -strength;
 
         if (considerTraits)
-            foreach (var effector in attacker.allAbilities.OfType<IRangedStrengthAffector>())
-                effector.DamageAffector(attacker, defender, ref strength);
+            foreach (var effector in defender.allAbilities.OfType<IRangedStrengthAffector>())
+                effector.DamageAffector(defender, attacker, ref strength);
         traitBonuses += strength;
         return Mathf.Max(0, strength);
     }

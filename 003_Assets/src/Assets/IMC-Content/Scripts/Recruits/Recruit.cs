@@ -18,10 +18,40 @@ namespace Aoiti.Parties
 		public interface IVisionRangeAffector { int visionRangeBonus { get; } }
 		public enum ConvertMethod { Conversion, Training, Retirement }
 
-		[field: SerializeField]
-		public override string personalFirstName { get; set; }
-		[field: SerializeField]
-		public override string personalLastName { get; set; }
+		[SerializeField] string _personalFirstName;
+		[SerializeField] string _personalLastName;
+
+		/// <summary>
+		/// given by the recruit's first name giver when first asked, and again once it is cleared
+		/// </summary>
+		public override string personalFirstName
+		{
+			get
+			{
+				if (string.IsNullOrEmpty(_personalFirstName))
+				{
+					_personalFirstName = allAbilities.OfType<IFirstnameGiver>().FirstOrDefault()?.GiveName(this) ?? "";
+				}
+				return _personalFirstName;
+			}
+			set => _personalFirstName = value;
+		}
+
+		/// <summary>
+		/// given by the recruit's last name giver when first asked, and again once it is cleared
+		/// </summary>
+		public override string personalLastName
+		{
+			get
+			{
+				if (string.IsNullOrEmpty(_personalLastName))
+				{
+					_personalLastName = allAbilities.OfType<ILastnameGiver>().FirstOrDefault()?.GiveName(this) ?? "";
+				}
+				return _personalLastName;
+			}
+			set => _personalLastName = value;
+		}
 
 		public TraitManager traitManager;
 		public RecruitType disguiseType;
@@ -170,12 +200,7 @@ namespace Aoiti.Parties
 			_remainingActionPoints = giveFullActionPoints ? newType.baseActionPoints : 0;
 			_remainingDisciplinePoints = newType.maxDisciplinePoints;
 			personalHistory = new List<string>();
-			var firstnameGiver = allAbilities.OfType<IFirstnameGiver>().FirstOrDefault();
-			var lastnameGiver = allAbilities.OfType<ILastnameGiver>().FirstOrDefault();
-			personalFirstName = firstnameGiver?.GiveName(this) ?? "";
-			personalLastName = lastnameGiver?.GiveName(this) ?? "";
 			recruitName = $"{personalFirstName} {personalLastName}".Trim();
-			gameObject.name = string.IsNullOrEmpty(recruitName) ? newType.name : recruitName;
 			InitializeComponents();
 		}
 
@@ -197,6 +222,10 @@ namespace Aoiti.Parties
 			if (traitManager == null)
 			{
 				traitManager = new TraitManager(new List<Trait>(), this);
+			}
+			if (type)
+			{
+				gameObject.name = string.IsNullOrEmpty(recruitName) ? type.name : recruitName;
 			}
 			if (renderer && type)
 			{
@@ -329,7 +358,8 @@ namespace Aoiti.Parties
 			{
 				return;
 			}
-			remainingActionPoints = type ? type.baseActionPoints : 0;
+			remainingActionPoints = type ? Mathf.Max(remainingActionPoints, type.baseActionPoints) : 0;
+			if (animationController) animationController.OnTurnBegin();
 			RunAbilities<IBeginTurnAbility>((ability, age) => ability.OnBeginTurnAbility(this, age), TraitTransitionWithEvent.EventType.OnTurnBegin);
 		}
 
@@ -337,6 +367,7 @@ namespace Aoiti.Parties
 		{
 			if (!died)
 			{
+				if (animationController) animationController.OnTurnEnd();
 				RunAbilities<IEndTurnAbility>((ability, age) => ability.OnEndTurnAbility(this, age), TraitTransitionWithEvent.EventType.OnTurnEnd);
 			}
 		}

@@ -95,7 +95,7 @@ namespace Aoiti.Industry
                 float summedArr = arr.Sum();
                 var supplyRatio = 1 - summedArr / (totalFactionCount * 100f);
                 var diversionRatio = StandardDeviation(arr) / 50f;
-                var monopolyRatio = Mathf.Clamp01(((summedArr > 0 ? arr.Max() / Warehouse.MAX_LIMIT : 0) - .6f) * 2f);
+                var monopolyRatio = Mathf.Clamp01(((summedArr > 0 ? (float)arr.Max() / Warehouse.MAX_LIMIT : 0) - .6f) * 2f);
                 var pressure = .6f * supplyRatio + .4f * diversionRatio - .4f * monopolyRatio;
                 var newPrice = resource.priceLimits.min + (resource.priceLimits.max - resource.priceLimits.min) * (pressure);
                 var oldPrice = prices[resource].regular;

@@ -72,10 +72,10 @@ public class cityTile : improvementTileBase
                     {
                         if (climateAnimations.ContainsKey(Climate_enum.cold))
                         {
-                            tileAnimationData.animatedSprites = climateAnimations[Climate_enum.cold][(Mathf.Abs(position.x + position.y)) % climateSprites[Climate_enum.cold].Length].sprites;
-                            tileAnimationData.animationSpeed = climateAnimations[Climate_enum.cold][(Mathf.Abs(position.x + position.y)) % climateSprites[Climate_enum.cold].Length].speed;
+                            tileAnimationData.animatedSprites = climateAnimations[Climate_enum.cold][(Mathf.Abs(position.x + position.y)) % climateAnimations[Climate_enum.cold].Length].sprites;
+                            tileAnimationData.animationSpeed = climateAnimations[Climate_enum.cold][(Mathf.Abs(position.x + position.y)) % climateAnimations[Climate_enum.cold].Length].speed;
                             tileAnimationData.animationStartTime = position.x + position.y;
-                            tileAnimationData.flags = climateAnimations[Climate_enum.cold][(Mathf.Abs(position.x + position.y)) % climateSprites[Climate_enum.cold].Length].flags;
+                            tileAnimationData.flags = climateAnimations[Climate_enum.cold][(Mathf.Abs(position.x + position.y)) % climateAnimations[Climate_enum.cold].Length].flags;
                         }
 
                         break;
@@ -84,10 +84,10 @@ public class cityTile : improvementTileBase
                     {
                         if (climateAnimations.ContainsKey(Climate_enum.temperate))
                         {
-                            tileAnimationData.animatedSprites = climateAnimations[Climate_enum.temperate][(Mathf.Abs(position.x + position.y)) % climateSprites[Climate_enum.temperate].Length].sprites;
-                            tileAnimationData.animationSpeed = climateAnimations[Climate_enum.temperate][(Mathf.Abs(position.x + position.y)) % climateSprites[Climate_enum.temperate].Length].speed;
+                            tileAnimationData.animatedSprites = climateAnimations[Climate_enum.temperate][(Mathf.Abs(position.x + position.y)) % climateAnimations[Climate_enum.temperate].Length].sprites;
+                            tileAnimationData.animationSpeed = climateAnimations[Climate_enum.temperate][(Mathf.Abs(position.x + position.y)) % climateAnimations[Climate_enum.temperate].Length].speed;
                             tileAnimationData.animationStartTime = position.x + position.y;
-                            tileAnimationData.flags = climateAnimations[Climate_enum.temperate][(Mathf.Abs(position.x + position.y)) % climateSprites[Climate_enum.temperate].Length].flags;
+                            tileAnimationData.flags = climateAnimations[Climate_enum.temperate][(Mathf.Abs(position.x + position.y)) % climateAnimations[Climate_enum.temperate].Length].flags;
                         }
 
                         break;
@@ -96,10 +96,10 @@ public class cityTile : improvementTileBase
                     {
                         if (climateAnimations.ContainsKey(Climate_enum.hot))
                         {
-                            tileAnimationData.animatedSprites = climateAnimations[Climate_enum.hot][(Mathf.Abs(position.x + position.y)) % climateSprites[Climate_enum.hot].Length].sprites;
-                            tileAnimationData.animationSpeed = climateAnimations[Climate_enum.hot][(Mathf.Abs(position.x + position.y)) % climateSprites[Climate_enum.hot].Length].speed;
+                            tileAnimationData.animatedSprites = climateAnimations[Climate_enum.hot][(Mathf.Abs(position.x + position.y)) % climateAnimations[Climate_enum.hot].Length].sprites;
+                            tileAnimationData.animationSpeed = climateAnimations[Climate_enum.hot][(Mathf.Abs(position.x + position.y)) % climateAnimations[Climate_enum.hot].Length].speed;
                             tileAnimationData.animationStartTime = position.x + position.y;
-                            tileAnimationData.flags = climateAnimations[Climate_enum.hot][(Mathf.Abs(position.x + position.y)) % climateSprites[Climate_enum.hot].Length].flags;
+                            tileAnimationData.flags = climateAnimations[Climate_enum.hot][(Mathf.Abs(position.x + position.y)) % climateAnimations[Climate_enum.hot].Length].flags;
                         }
 
                             break;

@@ -57,7 +57,7 @@ public class PreachReligionActionAbility : ActionAbility, IProbabilistic {
         if (convertible.FirstOrDefault()) {
             command = new PreachReligionCommand(preacher, convertible, this);
             foreach (var cId in convertible) {
-                converterPA.TryConvert(preacher, cId, out var x);
+                converterPA.TryConvert(preacher, cId, out var x, false);
                 prob = Mathf.Max(prob, x);
             }
             failReason = null;

@@ -21,6 +21,7 @@ public class MoveCameraToCapital : MonoBehaviour
     private void Start()
     {
         mainCamera = Camera.main;
+        Register();
     }
 
 

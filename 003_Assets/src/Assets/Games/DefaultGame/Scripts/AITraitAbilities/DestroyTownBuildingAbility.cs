@@ -68,7 +68,7 @@ public class DestroyTownBuildingAbility : ActionAbility
                 destructableBuildings.FirstOrNot(x => _town.buildings.Contains(x), out destructableBuilding);
 
             if (destructableBuilding == null)
-                failReason = FailReason.NoApplicableCitizen;
+                failReason = FailReason.NoApplicableBuilding;
 
             probability = baseProbability;
             foreach (TraitTransition.TraitCondition condition in MatchingConditions)

@@ -1,0 +1,278 @@
+using System.IO;
+using System.Linq;
+using Aoiti.Diplomacy;
+using Aoiti.Factions;
+using Aoiti.Maps;
+using Aoiti.Parties;
+using Aoiti.Traits;
+using Aoiti.UI;
+using GameHost;
+using UnityEngine;
+using UnityEngine.SceneManagement;
+using Xunit;
+
+namespace Game.Tests
+{
+    /// <summary>Issue 7: units and combat, played through the host's input on the tutorial world (Castile's soldier next to Toledo).</summary>
+    public class UnitTests
+    {
+        Commands input;
+        Faction castile, england;
+        Regiment regiment;
+        Recruit soldier;
+
+        void Start(int seed)
+        {
+            Engine.Reset();
+            Host.Boot(seed);
+            NewGameSetup.START_NEW_GAME = false;
+            SceneManager.LoadSceneNow(Scenes.GameIndex);
+            Engine.Frames(2);
+            input = new Commands(new StringWriter());
+            castile = GameManager.main.localPlayer;
+            england = GameManager.main.allFactions[1];
+            regiment = castile.parties.Single().regiments.Single();
+            soldier = regiment.recruits.Single();
+            input.Run("wait");
+            input.Run($"cell {regiment.locatedCell.x} {regiment.locatedCell.y}");
+        }
+
+        /// <summary>England's regiment put on the cell, at war with Castile (as a declaration of war leaves them).</summary>
+        Regiment EnglishAt(Vector3Int cell, bool war = true)
+        {
+            if (war)
+            {
+                castile.relations[england].diplomatic = DiplomaticRelation.AtWar;
+            }
+            Regiment enemy = england.parties.Single().regiments.Single();
+            enemy.locatedCell = cell;
+            enemy.transform.position = Map.main.CellToWorld(cell);
+            GameManager.main.OnGameStep.Invoke();
+            return enemy;
+        }
+
+        /// <summary>Clicks the action bar's button of the ability (the bar lists the selected regiment's action abilities).</summary>
+        void Act(ActionAbility ability, string child = "")
+        {
+            input.Run("frames 1");
+            var buttons = ActionAbilityManager.main.GetComponentsInChildren<ActionButton>().Where(b => b.name == "Action button(Clone)").ToList();
+            int i = buttons.FindIndex(b => b.ability == ability);
+            Assert.True(i >= 0, ability.name + " has a button");
+            input.Run($"click Canvas/Action bar/Action button(Clone)[{i + 1}]{child}");
+            input.Run("wait");
+        }
+
+        Regiment AssembleLaborer()
+        {
+            input.Run("click Canvas/HUD/Assemble");
+            input.Run("click Canvas/Assemble party/Recruits/Recruit(Clone)[1]/Select");
+            input.Run("click Canvas/Assemble party/Assemble");
+            input.Run("click Canvas/HUD/Assemble");
+            return castile.parties.Select(p => p.regiments.Single()).Single(r => r != regiment);
+        }
+
+        [Fact]
+        public void TheSelectedSoldierMovesToTheRightClickedCellAndSpendsActionPoints()
+        {
+            Start(71);
+            Assert.Equal(regiment, TestMoveArmy.main.selectedRegiment);
+            int ap = soldier.remainingActionPoints;
+            input.Run("hover 32 9");
+            input.Run("cell 32 9 right");
+            input.Run("wait");
+
+            Assert.Equal(new Vector3Int(32, 9, 0), regiment.locatedCell);
+            Assert.True(soldier.remainingActionPoints < ap);
+            Assert.Empty(Engine.exceptions);
+        }
+
+        [Fact]
+        public void AStepIntoAnEnemysZoneOfControlCostsTheManueveringCost()
+        {
+            Start(72);
+            var target = new Vector3Int(32, 9, 0);
+            EnglishAt(target.Neighbours().First(c => !regiment.locatedCell.Neighbours(true, true).Contains(c)), war: false);
+            int ap = soldier.remainingActionPoints;
+            castile.perceptedMap.OfficialPathfinderManager.UpdateEnemies();
+            int pathCost = castile.perceptedMap.OfficialPathfinderManager.GetPathCost(regiment.locatedCell, target, out _, out var zoc);
+            Assert.Equal(PathfinderManager.ZOCState.inside, zoc);
+
+            TestMoveArmy.commandQueue.Enqueue(new MoveCommand(regiment, target, false, TestMoveArmy.ZOCCOST));
+            input.Run("wait");
+
+            Assert.Equal(target, regiment.locatedCell);
+            Assert.Equal(ap - (pathCost - PathfinderManager.ZOC_MOVE_COST + TestMoveArmy.ZOCCOST), soldier.remainingActionPoints);
+        }
+
+        [Fact]
+        public void AttackingAnEnemyShowsTheBattleIndicatorDamagesBothAndLogsIt()
+        {
+            Start(73);
+            Regiment enemy = EnglishAt(new Vector3Int(33, 8, 0));
+            Recruit defender = enemy.recruits.Single();
+            input.Run("hover 33 8");
+            input.Run("frames 40");
+            Assert.True(Object.FindObjectOfType<BattleIndicator>(true).gameObject.activeSelf);
+            Assert.True(Object.FindObjectOfType<BattleArrow>(true).gameObject.activeSelf);
+
+            input.Run("cell 33 8 right");
+            input.Run("wait");
+
+            Assert.True(defender.remainingHitpoints < 100 && soldier.remainingHitpoints < 100);
+            Assert.Equal(0, soldier.remainingActionPoints);
+            Assert.Equal(2f, soldier.experience);
+            Assert.Contains(Content.battleScarred, soldier.allTraits);
+            Assert.Equal(100 - defender.remainingHitpoints, (int)Serialized.Get(castile.statManager, "dmgInflictedThisTurn"));
+            Assert.Contains("damage to English units", EventReporterText.main.text);
+            Assert.Empty(Engine.exceptions);
+        }
+
+        [Fact]
+        public void AttackRestsOnWarOwnStrengthAndTheDefendersBlock()
+        {
+            Start(74);
+            Regiment enemy = EnglishAt(new Vector3Int(33, 8, 0), war: false);
+            Recruit defender = enemy.recruits.Single();
+            Assert.True(AttackCommand.AttackCheck(regiment, enemy).HasFlag(AttackCommand.AttackState.atPeace));
+            castile.relations[england].diplomatic = DiplomaticRelation.AtWar;
+            Assert.True(AttackCommand.AttackCheck(regiment, enemy).HasFlag(AttackCommand.AttackState.attackable));
+            Assert.False(AttackCommand.AttackCheck(regiment, enemy, minimumChanceOfWinning: 0.9f).HasFlag(AttackCommand.AttackState.attackable));
+
+            int penalty = -50, bonus = 0;
+            Assert.Equal(30 + Content.charge.damageBonus, AttackCommand.CalculateMeleeStrength(soldier, defender, ref penalty, ref bonus));
+            Recruit archer = castile.CapitalTown.allRecruits.First();
+            Content.laborer.rangedStrength = 25;
+            Assert.Equal(25 - Content.shieldWall.damageBlock, AttackCommand.CalculateRangedStrength(archer, defender, ref penalty, ref bonus));
+        }
+
+        [Fact]
+        public void AssembledLaborersFuseIntoTheSoldiersPartyAndSplitOff()
+        {
+            Start(75);
+            int population = castile.CapitalTown.population;
+            Regiment laborers = AssembleLaborer();
+            Assert.Equal(population - 1, castile.CapitalTown.population);
+            Assert.Equal(castile.CapitalTown.locatedCell, laborers.locatedCell);
+
+            input.Run($"cell {laborers.locatedCell.x} {laborers.locatedCell.y} right");
+            input.Run("wait");
+            Assert.Equal(regiment.party, laborers.party);
+
+            input.Run($"cell {laborers.locatedCell.x} {laborers.locatedCell.y} right");
+            input.Run("wait");
+            Assert.NotEqual(regiment.party, laborers.party);
+            Assert.Equal(2, castile.parties.Count());
+            Assert.Empty(Engine.exceptions);
+        }
+
+        [Fact]
+        public void RetiringFromTheWindowAsksFirstAndReturnsTheRecruitToLabor()
+        {
+            Start(76);
+            castile.CapitalTown.queuedRecruitment = Content.trainExplorer;
+            for (int i = 0; i < GameManager.main.allFactions.Count; i++)
+            {
+                GameManager.main.ActivateNextFaction();
+            }
+            int index = castile.CapitalTown.allRecruits.Where(r => r.type.isAssemblable).ToList().FindIndex(r => r.type == Content.explorer);
+            input.Run("click Canvas/HUD/Assemble");
+            input.Run("frames 1");
+            input.Run($"click Canvas/Assemble party/Recruits/Recruit(Clone)[{index + 1}]/Select");
+            input.Run("click Canvas/Assemble party/Retire");
+            input.Run("click Canvas/Modal window/Base/Buttons/Button(Clone)");
+            Assert.Contains(Content.explorer, castile.CapitalTown.allRecruits.Select(r => r.type));
+
+            input.Run("click Canvas/Assemble party/Retire");
+            input.Run("click Canvas/Modal window/Base/Buttons/Button");
+            Assert.DoesNotContain(Content.explorer, castile.CapitalTown.allRecruits.Select(r => r.type));
+        }
+
+        [Fact]
+        public void TheActionBarQueuesTheClickedActionAndItsToggleAutomatesIt()
+        {
+            Start(77);
+            input.Run("frames 1");
+            var labels = ActionAbilityManager.main.GetComponentsInChildren<ActionButton>().Select(b => b.text.text).ToList();
+            Assert.Contains(labels, l => l.StartsWith("Heal") && l.Contains("No need to heal"));
+            Assert.Contains(labels, l => l.StartsWith("Study tactics"));
+
+            Act(Content.study);
+            Assert.Equal(5f, soldier.experience);
+            Assert.Equal(0, soldier.remainingActionPoints);
+
+            Act(Content.heal, "/Repeat");
+            Assert.Contains(Content.heal, regiment.AutomatedActionAbilities);
+            Assert.Empty(Engine.exceptions);
+        }
+
+        [Fact]
+        public void LevelingUpChoosesAnUpgradeInTheUpgradeWindow()
+        {
+            Start(78);
+            int goods = castile.warehouse[Content.book] + castile.warehouse[Content.artwork];
+            Act(Content.study);
+            Act(Content.levelUp);
+            Assert.True(UIManager.main.upgradeWindow.modalBase.activeSelf);
+
+            input.Run("click Canvas/Upgrade window/Base/Depth 0/Option(Clone)");
+            input.Run("wait");
+
+            Assert.Contains(Content.sergeant, soldier.allTraits);
+            Assert.Equal(1, soldier.upgrades);
+            Assert.Equal(goods + 1, castile.warehouse[Content.book] + castile.warehouse[Content.artwork]);
+            Assert.Empty(Engine.exceptions);
+        }
+
+        [Fact]
+        public void HealingRestoresHitpointsForTheRemainingActionPoints()
+        {
+            Start(79);
+            soldier.remainingHitpoints = 50;
+            Act(Content.heal);
+            Assert.True(soldier.remainingHitpoints > 50);
+            Assert.Equal(0, soldier.remainingActionPoints);
+        }
+
+        [Fact]
+        public void RetiringNextToAnOwnTownSettlesTheSoldierThereWithItsDrill()
+        {
+            Start(80);
+            Act(Content.retire);
+            Assert.Empty(castile.parties.SelectMany(p => p.regiments));
+            Assert.Contains(soldier, castile.CapitalTown.allRecruits);
+            Assert.Contains(Content.drilled, soldier.allTraits);
+        }
+
+        [Fact]
+        public void SeizingAnEnemyTownBrawlsAndTakesIt()
+        {
+            Start(81);
+            castile.relations[england].diplomatic = DiplomaticRelation.AtWar;
+            Town london = england.CapitalTown;
+            regiment.locatedCell = london.locatedCell;
+            TestMoveArmy.RunMapCalculations();
+            Act(Content.seizeControl);
+            Assert.Equal(castile, london.ownerFaction);
+            Assert.Equal(0, soldier.remainingActionPoints);
+            Assert.Equal(Content.seizeControl.experienceOnSuccess, soldier.experience);
+        }
+
+        [Fact]
+        public void DisguiseAndTeachingNeedALaborerNearby()
+        {
+            Start(82);
+            Regiment laborers = AssembleLaborer();
+            input.Run($"cell {regiment.locatedCell.x} {regiment.locatedCell.y}");
+            Content.teachDrill.probabilityPerMatch = 0;
+            Act(Content.teachDrill);
+            Assert.DoesNotContain(Content.drilled, laborers.recruits.Single().allTraits);
+            Content.teachDrill.probabilityPerMatch = 1;
+            Act(Content.teachDrill);
+            Assert.Contains(Content.drilled, laborers.recruits.Single().allTraits);
+
+            Act(Content.disguise);
+            Assert.Equal(Content.laborer, soldier.disguiseType);
+            Assert.Empty(Engine.exceptions);
+        }
+    }
+}
