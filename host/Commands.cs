@@ -208,8 +208,8 @@ namespace GameHost
             Engine.Frames(3);
         }
 
-        /// <summary>Runs frames, paced in real time (the game's async work waits on real time), until the command queue has been
-        /// empty with no command executing for a while, or a window awaits the player's answer.</summary>
+        /// <summary>Runs frames, paced in real time (the game's async work waits on real time), until it is the player's turn, no
+        /// loading screen shows and the command queue has been empty with no command executing for a while, or a window awaits the player's answer.</summary>
         void Wait(float maxSeconds)
         {
             var clock = Stopwatch.StartNew();
@@ -219,7 +219,9 @@ namespace GameHost
             {
                 Engine.Frame();
                 Thread.Sleep(1);
-                bool busy = TestMoveArmy.commandQueue.Count > 0 || (TestMoveArmy.activeCommand != null && TestMoveArmy.activeCommand.isExecuting);
+                bool busy = TestMoveArmy.commandQueue.Count > 0 || (TestMoveArmy.activeCommand != null && TestMoveArmy.activeCommand.isExecuting)
+                    || (GameManager.main != null && GameManager.main.activePlayer != GameManager.main.localPlayer)
+                    || (UIManager.main != null && UIManager.main.loadingScene != null && UIManager.main.loadingScene.gameObject.activeInHierarchy);
                 if (busy && !AwaitsAnswer())
                 {
                     settledFrames = 0;
