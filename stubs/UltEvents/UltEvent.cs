@@ -17,24 +17,60 @@ namespace UltEvents
     public sealed class PersistentArgument
     {
         [SerializeField] PersistentArgumentType _Type;
-        [SerializeField] object _Value;
+        [SerializeField] Object _Object;
+        [SerializeField] string _String;
+        [SerializeField] string _ValueType;
         [SerializeField] int _ReturnedValueIndex;
 
         PersistentArgument() { }
 
-        /// <summary>A constant: a number, bool, string, enum, Unity value type or Object reference.</summary>
+        /// <summary>A constant: a number, bool, string, enum, Unity value type or Object reference. An Object is kept as an
+        /// Object reference (so that clones and saves point it at the right object), any other value as text and its type.</summary>
         public PersistentArgument(object value)
         {
             _Type = PersistentArgumentType.Value;
-            _Value = value;
+            if (value is Object o)
+            {
+                _Object = o;
+            }
+            else if (value != null)
+            {
+                Type t = value.GetType();
+                _ValueType = t.AssemblyQualifiedName;
+                _String = t.IsPrimitive || t.IsEnum || value is string ? System.Convert.ToString(value, System.Globalization.CultureInfo.InvariantCulture) : JsonUtility.ToJson(value);
+            }
         }
 
         /// <summary>The value returned by the persistent call at callIndex in the same event (an earlier call).</summary>
         public static PersistentArgument ReturnValue(int callIndex) => new PersistentArgument { _Type = PersistentArgumentType.ReturnValue, _ReturnedValueIndex = callIndex };
 
         public PersistentArgumentType Type => _Type;
-        public object Value => _Value;
         public int ReturnedValueIndex => _ReturnedValueIndex;
+
+        public object Value
+        {
+            get
+            {
+                if (!(_Object is null))
+                {
+                    return _Object;
+                }
+                Type t = string.IsNullOrEmpty(_ValueType) ? null : System.Type.GetType(_ValueType);
+                if (t == null)
+                {
+                    return null;
+                }
+                if (t == typeof(string))
+                {
+                    return _String;
+                }
+                if (t.IsEnum)
+                {
+                    return Enum.Parse(t, _String);
+                }
+                return t.IsPrimitive ? System.Convert.ChangeType(_String, t, System.Globalization.CultureInfo.InvariantCulture) : JsonUtility.FromJson(_String, t);
+            }
+        }
 
         internal object GetValue(IReadOnlyList<object> returnedValues)
         {
@@ -42,7 +78,7 @@ namespace UltEvents
             {
                 return _ReturnedValueIndex >= 0 && _ReturnedValueIndex < returnedValues.Count ? returnedValues[_ReturnedValueIndex] : null;
             }
-            return _Value;
+            return Value;
         }
     }
 
@@ -131,13 +167,15 @@ namespace UltEvents
 
         MethodInfo FindMethod(Type type, bool instance, object[] values)
         {
-            if (_Method != null && (_ParameterTypes != null || Fits(_Method, values)))
+            // a saved call with no parameter types (serialized as an empty array) is resolved from its values
+            bool typesKnown = _ParameterTypes != null && _ParameterTypes.Length > 0;
+            if (_Method != null && (typesKnown || Fits(_Method, values)))
             {
                 return _Method;
             }
             BindingFlags flags = BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.Static | BindingFlags.FlattenHierarchy | (instance ? BindingFlags.Instance : 0);
             IEnumerable<MethodInfo> candidates = type.GetMethods(flags).Where(m => m.Name == _MethodName && !m.IsGenericMethodDefinition && m.GetParameters().Length == values.Length);
-            if (_ParameterTypes != null)
+            if (typesKnown)
             {
                 _Method = candidates.FirstOrDefault(m => m.GetParameters().Select(p => p.ParameterType.AssemblyQualifiedName).SequenceEqual(_ParameterTypes));
                 return _Method;

@@ -130,6 +130,23 @@ namespace Game.Tests
             Assert.Empty(Engine.exceptions);
         }
 
+        /// <summary>A new game's campaign saved and loaded back: its objectives' checks (persistent calls with a town and a number) go on after the load.</summary>
+        [Fact]
+        public void ACampaignLoadedBackKeepsCheckingItsObjectives()
+        {
+            Start(6);
+            Run("click Canvas/Main menu/New game", "click Canvas/New game/Nation/Next", "click Canvas/New game/Launch", "wait", "click Canvas/HUD/Menu");
+            Save("campaign");
+            Run("click Canvas/Windows/Game menu/Files/Load", "click Canvas/Windows/Load save window/Saves/Save(Clone)", "click Canvas/Windows/Load save window/OK");
+            LoadAnswering("Button");
+            Assert.DoesNotContain("Done: Fill the treasury", Run("texts Canvas/Objectives"));
+
+            Run("key KeypadEnter", "wait", "key KeypadEnter", "wait");
+
+            Assert.Contains("Done: Fill the treasury", Run("texts Canvas/Objectives"));
+            Assert.Empty(Engine.exceptions);
+        }
+
         /// <summary>The window lists the saves, newest first; a row's Delete asks, then deletes that row's file.</summary>
         [Fact]
         public void TheLoadWindowListsTheSavesAndDeletesThePickedOne()
