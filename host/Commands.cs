@@ -236,7 +236,7 @@ namespace GameHost
                     return;
                 }
             }
-            m_Out.WriteLine($"  (still busy after {maxSeconds} s: {TestMoveArmy.activeCommand?.GetType().Name} {TestMoveArmy.activeCommand?.state}, {TestMoveArmy.commandQueue.Count} queued)");
+            m_Out.WriteLine($"  (still busy after {maxSeconds} s: {TestMoveArmy.activeCommand?.GetType().Name} {TestMoveArmy.activeCommand?.state}, {TestMoveArmy.commandQueue.Count} queued, {GameManager.main?.activePlayer?.name}'s turn)");
         }
 
         static bool AwaitsAnswer() => Object.FindObjectsOfType<ModalWindow>().Any(w => w.modalBase != null && w.modalBase.activeInHierarchy);

@@ -88,6 +88,7 @@ namespace GameHost
                 new DiscoverableTile.ProbValPair<float, GiftData> { Probability = 1, Value = GiftOf(GiftData.OnDiscoveryEvent.Trait, g => { g.giftableTraits = new[] { relic }; g.traitGiftAmount = 1; }) });
 
             slave = Recruit("Slave", r => { r.isTownPop = true; r.labor = 1; r.meleeStrength = 1; r.starterTraits.Add(baseCitizenTrait); });
+            popGrowth.recruitTypesToPickFrom[slave] = slave; // a town's people (the recruitment cheater's pick) all have children
 
             // the soldier raids
             plunderTown = Asset<PlunderTownActionAbility>("Plunder town", a =>
@@ -149,6 +150,7 @@ namespace GameHost
             buildRoad = Asset<RoadBuildAbility>("Build road", a => { Labelled(a, "Build road", 1); a.AP_Cost = 30; a.minAPforActingRecruit = 10; a.goldCost = 5; a.roadTile = road; });
             demolishRoad = Asset<DemolishRoadAbility>("Demolish road", a => { Labelled(a, "Demolish road", 0); a.AP_Cost = 20; });
             settler = Recruit("Settler", r => { r.isTownPop = true; r.labor = 1; r.starterTraits.Add(baseAgentTrait); });
+            popGrowth.recruitTypesToPickFrom[settler] = laborer;
             hireSettler = Asset<CreateSettlerActionAbility>("Hire settler", a =>
             {
                 Labelled(a, "Hire settler", 1);

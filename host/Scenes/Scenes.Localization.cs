@@ -1,5 +1,5 @@
 // Scene 0: the main menu's language dropdown (LocalizationSetup: the locales by their native names; the choice becomes
-// the active locale and is kept as the player's preference), and the menu's texts as PrivaDex localizes them.
+// the active locale and is kept as the player's preference; its list shows each locale's name in that locale's font), and the menu's texts as PrivaDex localizes them.
 using System.Linq;
 using PrivaDex;
 using TMPro;
@@ -19,9 +19,14 @@ namespace GameHost
             }
 
             GameObject language = Make.Ui(panel, "Language");
+            GameObject item = Make.Ui(language, "Template", active: false);
+            TextMeshProUGUI itemLabel = Make.Text(item, "Item Label");
+            Make.Component<PrivaDexDropdownOptionItem>(item, i => Serialized.Set(i, "textMeshProUGUI", itemLabel));
             TMP_Dropdown dropdown = Make.Component<TMP_Dropdown>(language, d =>
             {
                 d.captionText = Make.Text(language, "Label");
+                d.template = (RectTransform)item.transform;
+                d.itemText = itemLabel;
                 d.AddOptions(Content.localization.GetAvailableLocaleInfos().Select(l => l.nativeName).ToList());
             });
             Make.Component<PrivaDex_LocaleSelectionDropDown>(language);

@@ -1,7 +1,8 @@
 // Scene 1: the canvas with UIManager (the HUD it updates, the marker materials, the windows it opens), the event log
-// (EventReporter and EventReporterText) and the minimap; the world-space texts that float over the map.
+// (EventReporter and EventReporterText) and the minimap; the world-space texts that float over the map (PrivaDex texts, translated as they are set).
 using Aoiti.Animations;
 using Aoiti.UI;
+using PrivaDex;
 using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
@@ -34,9 +35,9 @@ namespace GameHost
                 }
                 ui.VesselResourceType = Content.vessel;
                 ui.VagonResourceType = Content.wagon;
-                ui.FloatingPrefabText = Make.Component<TextMeshPro>(Make.Child(texts, "Floating text", active: false));
+                ui.FloatingPrefabText = Make.Component<PrivaDexTMPro_Text>(Make.Child(texts, "Floating text", active: false), t => Serialized.Set(t, "loc_text", new SmartString("")));
                 ui.FloatingPrefabSprite = Make.Component<SpriteRenderer>(Make.Child(texts, "Floating sprite", active: false), s => s.sprite = Content.blank);
-                ui.PersistentFloatingPrefabText = Make.Component<TextMeshPro>(Make.Child(texts, "Persistent floating text", active: false));
+                ui.PersistentFloatingPrefabText = Make.Component<PrivaDexTMPro_Text>(Make.Child(texts, "Persistent floating text", active: false), t => Serialized.Set(t, "loc_text", new SmartString("")));
             });
 
             GameObject hud = Make.Ui(canvas, "HUD");

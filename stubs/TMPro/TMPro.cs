@@ -8,6 +8,7 @@ using System.Linq;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Events;
+using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace TMPro
@@ -172,7 +173,7 @@ namespace TMPro
         }
     }
 
-    public class TMP_Dropdown : Selectable
+    public class TMP_Dropdown : Selectable, IPointerClickHandler
     {
         [Serializable]
         public class OptionData
@@ -198,7 +199,9 @@ namespace TMPro
         [SerializeField] Image m_ItemImage;
         [SerializeField] int m_Value;
         [SerializeField] List<OptionData> m_Options = new List<OptionData>();
+        [SerializeField] RectTransform m_Template;
         DropdownEvent m_OnValueChanged = new DropdownEvent();
+        GameObject m_List;
 
         public TMP_Text captionText { get => m_CaptionText; set { m_CaptionText = value; RefreshShownValue(); } }
         public Image captionImage { get => m_CaptionImage; set { m_CaptionImage = value; RefreshShownValue(); } }
@@ -206,6 +209,28 @@ namespace TMPro
         public Image itemImage { get => m_ItemImage; set => m_ItemImage = value; }
         public List<OptionData> options { get => m_Options; set { m_Options = value; RefreshShownValue(); } }
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
+        public RectTransform template { get => m_Template; set => m_Template = value; }
+
+        // A click opens the list: a copy of the template for each option ("Item 0: English"), its text the option's;
+        // a click on an item chooses that option and closes the list.
+        public void OnPointerClick(PointerEventData eventData)
+        {
+            if (!IsInteractable() || m_Template == null || m_List != null)
+            {
+                return;
+            }
+            m_List = new GameObject("Dropdown List", typeof(RectTransform));
+            m_List.transform.SetParent(transform, false);
+            for (int i = 0; i < m_Options.Count; i++)
+            {
+                int index = i;
+                GameObject item = Instantiate(m_Template.gameObject, m_List.transform);
+                item.name = $"Item {i}: {m_Options[i].text}";
+                item.GetComponentInChildren<TMP_Text>(true).text = m_Options[i].text;
+                item.AddComponent<Button>().onClick.AddListener(() => { value = index; Destroy(m_List); });
+                item.SetActive(true);
+            }
+        }
 
         public int value
         {
