@@ -367,30 +367,15 @@ namespace GameHost
             var units = new HashSet<Vector3Int>(Object.FindObjectsOfType<Aoiti.Animations.FlagAnimatorController>()
                 .Where(f => f.GetComponent<SpriteRenderer>() is SpriteRenderer r && r.enabled)
                 .Select(f => topology.WorldToCell(f.transform.position)));
-            BoundsInt bounds = topology.cellBounds;
-            var header = new System.Text.StringBuilder("     ");
-            for (int x = bounds.xMin; x < bounds.xMax; x++)
+            PrintCells(topology.cellBounds, cell =>
             {
-                header.Append(x % 10 == 0 ? x.ToString().PadRight(2) : "  ");
-            }
-            m_Out.WriteLine(header.ToString().TrimEnd());
-            for (int y = bounds.yMax - 1; y >= bounds.yMin; y--)
-            {
-                var row = new System.Text.StringBuilder($"  {y,2}{((y & 1) != 0 ? " " : "")}");
-                for (int x = bounds.xMin; x < bounds.xMax; x++)
-                {
-                    var cell = new Vector3Int(x, y, 0);
-                    char c;
-                    if (fog.GetTile(cell) == Content.opaqueFog) c = ' ';
-                    else if (units.Contains(cell)) c = improvements.GetTile(cell) is cityTile ? '&' : '@';
-                    else if (improvements.GetTile(cell) is cityTile) c = '#';
-                    else if (resources.GetTile(cell) is resourceTile && resources.GetSprite(cell) != null) c = '*';
-                    else if (topology.GetTile(cell) is topologyTile t) c = t.isLand ? char.ToLowerInvariant(t.name[0]) : '~';
-                    else c = '?';
-                    row.Append(' ').Append(c);
-                }
-                m_Out.WriteLine(row.ToString().TrimEnd());
-            }
+                if (fog.GetTile(cell) == Content.opaqueFog) return ' ';
+                if (units.Contains(cell)) return improvements.GetTile(cell) is cityTile ? '&' : '@';
+                if (improvements.GetTile(cell) is cityTile) return '#';
+                if (resources.GetTile(cell) is resourceTile && resources.GetSprite(cell) != null) return '*';
+                if (topology.GetTile(cell) is topologyTile t) return t.isLand ? char.ToLowerInvariant(t.name[0]) : '~';
+                return '?';
+            });
             m_Out.WriteLine("  (@ unit, # town, & unit in a town, * resource, ~ sea, g grassland, p plains, t tundra, h hills, m mountains, d desert, a arctic, blank uncharted)");
         }
 
@@ -422,7 +407,18 @@ namespace GameHost
                 m_Out.WriteLine($"  (no tilemap at {path})");
                 return;
             }
-            BoundsInt bounds = layer.cellBounds;
+            PrintCells(layer.cellBounds, cell =>
+            {
+                Sprite sprite = layer.GetSprite(cell);
+                if (layer.GetTile(cell) == null) return ' ';
+                if (sprite == null || layer.GetColor(cell).a == 0) return '.';
+                return char.ToLowerInvariant((sprite == Content.blank ? layer.GetTile(cell).name : sprite.name)[0]);
+            });
+        }
+
+        /// <summary>The cells as the hexagonal map lays them out: a header of column numbers, then a row a line from the top, odd rows shifted.</summary>
+        void PrintCells(BoundsInt bounds, Func<Vector3Int, char> shown)
+        {
             var header = new System.Text.StringBuilder("     ");
             for (int x = bounds.xMin; x < bounds.xMax; x++)
             {
@@ -434,13 +430,7 @@ namespace GameHost
                 var row = new System.Text.StringBuilder($"  {y,2}{((y & 1) != 0 ? " " : "")}");
                 for (int x = bounds.xMin; x < bounds.xMax; x++)
                 {
-                    var cell = new Vector3Int(x, y, 0);
-                    Sprite sprite = layer.GetSprite(cell);
-                    char c;
-                    if (layer.GetTile(cell) == null) c = ' ';
-                    else if (sprite == null || layer.GetColor(cell).a == 0) c = '.';
-                    else c = char.ToLowerInvariant((sprite == Content.blank ? layer.GetTile(cell).name : sprite.name)[0]);
-                    row.Append(' ').Append(c);
+                    row.Append(' ').Append(shown(new Vector3Int(x, y, 0)));
                 }
                 m_Out.WriteLine(row.ToString().TrimEnd());
             }
