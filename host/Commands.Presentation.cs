@@ -147,7 +147,11 @@ namespace GameHost
                 case null: return "None";
                 case Object o: return o ? o.name : "None";
                 case string s: return s;
-                case ICollection c: return $"({c.Count})";
+                case IEnumerable e:
+                    var items = e.Cast<object>().ToList();
+                    return $"({items.Count}) {string.Join(", ", items.Take(8).Select(Shown))}".TrimEnd();
+                case object pair when pair.GetType().IsGenericType && pair.GetType().GetGenericTypeDefinition() == typeof(System.Collections.Generic.KeyValuePair<,>):
+                    return $"{Shown(pair.GetType().GetProperty("Key").GetValue(pair))}={Shown(pair.GetType().GetProperty("Value").GetValue(pair))}";
                 default:
                     string text = Convert.ToString(value, CultureInfo.InvariantCulture);
                     return text == value.GetType().ToString() ? value.GetType().Name : text;
