@@ -8,7 +8,6 @@ using Aoiti.Parties;
 using Aoiti.Techs;
 using GameHost;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Game.Tests
@@ -23,11 +22,7 @@ namespace Game.Tests
 
         static GameManager Tutorial(int seed)
         {
-            Engine.Reset();
-            Host.Boot(seed);
-            NewGameSetup.START_NEW_GAME = false;
-            SceneManager.LoadSceneNow(Scenes.GameIndex);
-            Engine.Frames(2);
+            TestRun.LoadTheScenesWorld(seed);
             return GameManager.main;
         }
 

@@ -7,7 +7,6 @@ using Aoiti.Parties;
 using Aoiti.Traits;
 using GameHost;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Game.Tests
@@ -24,11 +23,7 @@ namespace Game.Tests
 
         static void World(int seed = 8)
         {
-            Engine.Reset();
-            Host.Boot(seed);
-            NewGameSetup.START_NEW_GAME = false;
-            SceneManager.LoadSceneNow(Scenes.GameIndex);
-            Engine.Frames(2);
+            TestRun.LoadTheScenesWorld(seed);
             castile = GameManager.main.localPlayer;
             portugal = GameManager.main.allFactions.First(f => f.naming.noun == "Portugal");
         }

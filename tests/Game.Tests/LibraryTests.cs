@@ -12,6 +12,16 @@ namespace Game.Tests
         [System.Runtime.CompilerServices.ModuleInitializer]
         internal static void UseATemporaryDataFolder() =>
             System.Environment.SetEnvironmentVariable("UNITY_PERSISTENT_DATA_PATH", System.IO.Path.Combine(System.IO.Path.GetTempPath(), "game-tests-" + System.Environment.ProcessId));
+
+        /// <summary>Scene 1 with the world that the scene holds (as the tutorial starts it, without a new map), loaded on a fresh engine.</summary>
+        internal static void LoadTheScenesWorld(int seed)
+        {
+            Engine.Reset();
+            GameHost.Host.Boot(seed);
+            NewGameSetup.START_NEW_GAME = false;
+            UnityEngine.SceneManagement.SceneManager.LoadSceneNow(GameHost.Scenes.GameIndex);
+            Engine.Frames(2);
+        }
     }
 
     /// <summary>The two library pieces of 001_ and 002_: LookupTable's floor lookup and goPool's reuse.</summary>

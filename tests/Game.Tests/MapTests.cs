@@ -6,7 +6,6 @@ using Aoiti.Maps;
 using Aoiti.Parties;
 using GameHost;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using UnityEngine.Tilemaps;
 using Xunit;
 
@@ -18,11 +17,7 @@ namespace Game.Tests
         /// <summary>The scene's own world (as the tutorial starts it), with the host's input.</summary>
         static Commands Tutorial(int seed)
         {
-            Engine.Reset();
-            Host.Boot(seed);
-            NewGameSetup.START_NEW_GAME = false;
-            SceneManager.LoadSceneNow(Scenes.GameIndex);
-            Engine.Frames(2);
+            TestRun.LoadTheScenesWorld(seed);
             return new Commands(new StringWriter());
         }
 

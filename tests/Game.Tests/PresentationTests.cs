@@ -19,11 +19,7 @@ namespace Game.Tests
         /// <summary>The scene's world (the tutorial's, without a new map) with Castile's soldier at (32, 8) beside Toledo (31, 8).</summary>
         static Commands World(int seed)
         {
-            Engine.Reset();
-            Host.Boot(seed);
-            NewGameSetup.START_NEW_GAME = false;
-            SceneManager.LoadSceneNow(Scenes.GameIndex);
-            Engine.Frames(2);
+            TestRun.LoadTheScenesWorld(seed);
             return new Commands(new StringWriter());
         }
 

@@ -18,11 +18,7 @@ namespace Game.Tests
         [Fact]
         public void OneTurnCycleAdvancesTheDateHarvestsProducesRecruitsAndRunsCycleEndPassives()
         {
-            Engine.Reset();
-            Host.Boot(seed: 4);
-            NewGameSetup.START_NEW_GAME = false;
-            SceneManager.LoadSceneNow(Scenes.GameIndex);
-            Engine.Frames(2);
+            TestRun.LoadTheScenesWorld(seed: 4);
             GameManager game = GameManager.main;
             Faction castile = game.localPlayer, england = game.allFactions[1];
             foreach (Faction nation in new[] { castile, england })

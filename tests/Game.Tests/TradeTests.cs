@@ -7,7 +7,6 @@ using Aoiti.Parties;
 using Aoiti.Traits;
 using GameHost;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Game.Tests
@@ -20,11 +19,7 @@ namespace Game.Tests
 
         static GameManager Tutorial(int seed)
         {
-            Engine.Reset();
-            Host.Boot(seed);
-            NewGameSetup.START_NEW_GAME = false;
-            SceneManager.LoadSceneNow(Scenes.GameIndex);
-            Engine.Frames(2);
+            TestRun.LoadTheScenesWorld(seed);
             foreach (Faction faction in GameManager.main.allFactions) // the nations know the lands, as after a new game's exploring
             {
                 foreach (Vector3Int cell in Map.main.allCellPositions)

@@ -7,7 +7,6 @@ using Aoiti.Parties;
 using Aoiti.Traits;
 using GameHost;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 using EventType = Aoiti.Traits.TraitTransitionWithEvent.EventType;
 
@@ -26,11 +25,7 @@ namespace Game.Tests
 
         void Start(int seed = 9)
         {
-            Engine.Reset();
-            Host.Boot(seed);
-            NewGameSetup.START_NEW_GAME = false;
-            SceneManager.LoadSceneNow(Scenes.GameIndex);
-            Engine.Frames(2);
+            TestRun.LoadTheScenesWorld(seed);
             input = new Commands(new StringWriter());
             castile = GameManager.main.localPlayer;
             toledo = castile.CapitalTown;

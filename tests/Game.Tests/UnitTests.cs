@@ -8,7 +8,6 @@ using Aoiti.Traits;
 using Aoiti.UI;
 using GameHost;
 using UnityEngine;
-using UnityEngine.SceneManagement;
 using Xunit;
 
 namespace Game.Tests
@@ -23,11 +22,7 @@ namespace Game.Tests
 
         void Start(int seed)
         {
-            Engine.Reset();
-            Host.Boot(seed);
-            NewGameSetup.START_NEW_GAME = false;
-            SceneManager.LoadSceneNow(Scenes.GameIndex);
-            Engine.Frames(2);
+            TestRun.LoadTheScenesWorld(seed);
             input = new Commands(new StringWriter());
             castile = GameManager.main.localPlayer;
             england = GameManager.main.allFactions[1];
