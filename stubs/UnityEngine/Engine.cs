@@ -17,7 +17,7 @@ namespace UnityEngine
         static readonly List<ScriptableObject> s_Assets = new List<ScriptableObject>();
         static readonly List<(Object obj, float at)> s_PendingDestroy = new List<(Object, float)>();
         static readonly List<MonoBehaviour> s_StartQueue = new List<MonoBehaviour>();
-        static readonly MainThreadContext s_Context = new MainThreadContext();
+        static MainThreadContext s_Context = new MainThreadContext();
         internal static Thread s_MainThread;
 
         /// <summary>Seconds added to Time.time each frame.</summary>
@@ -474,9 +474,12 @@ namespace UnityEngine
             }
         }
 
-        /// <summary>Destroys everything, assets and prefabs included, and resets time, input, scenes and posted work: a fresh start.</summary>
+        /// <summary>Destroys everything, assets and prefabs included, and resets time, input, scenes and posted work: a fresh start.
+        /// The old objects are destroyed on the game thread's context, and the work that they posted (their async
+        /// continuations, also those posted later) stays with that context and never runs, so none of it runs on another thread.</summary>
         public static void Reset()
         {
+            Attach();
             foreach (GameObject g in s_GameObjects.Where(g => g.transform.parent == null).ToArray())
             {
                 DestroyNow(g);
@@ -489,7 +492,7 @@ namespace UnityEngine
             s_Assets.Clear();
             s_PendingDestroy.Clear();
             s_StartQueue.Clear();
-            while (s_Context.queue.TryDequeue(out _)) { }
+            s_Context = new MainThreadContext();
             exceptions.Clear();
             frameCount = 0;
             Time.ResetTime();

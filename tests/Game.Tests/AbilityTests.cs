@@ -48,11 +48,7 @@ namespace Game.Tests
 
         static Command Run(Command command)
         {
-            for (int i = 0; i < 100 && !command.isComplete; i++)
-            {
-                Engine.Frame();
-            }
-            Assert.True(command.isComplete, command.GetType().Name + " still runs");
+            Assert.True(Engine.FramesUntil(() => command.isComplete), command.GetType().Name + " still runs");
             Assert.Empty(Engine.exceptions);
             return command;
         }
