@@ -75,6 +75,7 @@ namespace GameHost
                 ai.settleAbilities = List(settle);
                 ai.createSettlerAbilities = List(hireSettler);
                 ai.foodResources = List(grain, fish);
+                ai.tileConditions = List(Scenes.Condition(TopologyType_enum.flatland | TopologyType_enum.hill, c => c.ownership = TileCondition.Ownership.NotOwned));
             });
             tradeAI = Asset<TradeAIBehaviour>("Trade AI", ai =>
             {

@@ -33,7 +33,7 @@ namespace GameHost
                 var center = Make.Component<SpriteRenderer>(Make.Child(go, "Center"));
                 var citizen = Make.Component<SpriteRenderer>(Make.Child(go, "Citizen"));
                 var buildings = new System.Collections.Generic.List<SpriteRenderer>();
-                for (int i = 0; i < 4; i++)
+                for (int i = 0; i < 12; i++)
                 {
                     buildings.Add(Make.Component<SpriteRenderer>(Make.Child(go, "Building " + i)));
                 }

@@ -118,7 +118,6 @@ namespace GameHost
             dissatisfiedTrait.abilities.Add(Asset<EffectOtherCitizenPassiveAbility>("Grievances", a =>
             {
                 a.baseProbability = 0.2f;
-                a.stopAtFirstConditionMatch = true;
                 a.Conditions = new[] { TraitIf(TraitTarget.AllInTownButSelf_forTown, new[] { poorTrait }, blocking: new[] { dissatisfiedTrait, protestingTrait }) };
                 a.traitsToAddOnSuccessForTarget = new[] { dissatisfiedTrait };
                 a.traitsToRemoveOnSuccessInHostRecruit = new[] { dissatisfiedTrait };

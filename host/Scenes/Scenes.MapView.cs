@@ -193,7 +193,7 @@ namespace GameHost
         }
 
         /// <summary>A cell condition of the given terrain types in any climate, hemisphere and latitude.</summary>
-        static TileCondition Condition(TopologyType_enum types, System.Action<TileCondition> settings)
+        internal static TileCondition Condition(TopologyType_enum types, System.Action<TileCondition> settings)
         {
             var condition = Serialized.Defaults(new TileCondition
             {

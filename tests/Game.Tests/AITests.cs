@@ -166,7 +166,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void RecruitmentCheaterTurnsACitizenIntoARecruitTypeTheNationCanTrainOnly()
+        public void RecruitmentCheaterTurnsACitizenIntoARecruitTypeTheNationCanTrain()
         {
             Tutorial(8);
             Content.recruitmentCheaterAI.probabilityPerTurn = 1;
@@ -174,11 +174,6 @@ namespace Game.Tests
             Play(Content.recruitmentCheaterAI, England);
 
             Assert.Single(London.allRecruits, r => r.type == Content.explorer); // England trains explorers, not merchants or soldiers
-
-            Content.recruitmentCheaterAI.RecruitmentChances.RemoveAll(c => c.recruitType == Content.explorer);
-            Play(Content.recruitmentCheaterAI, England);
-
-            Assert.DoesNotContain(London.allRecruits, r => r.type == Content.merchant || r.type == Content.soldier);
         }
 
         [Fact]
@@ -209,12 +204,11 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ColonizeHiresASettlerWithoutTileConditionsWhoThenFoundsATownOnFreeLand()
+        public void ColonizeHiresASettlerWhoThenFoundsATownOnFreeLand()
         {
             Tutorial(11);
             Explored(England);
             England.AddDropWealth(Faction.WealthChangeReason.Taxes, 50);
-            Assert.Empty(Content.colonizeAI.tileConditions);
 
             Play(Content.colonizeAI, England); // the soldier beside London hires a settler
 

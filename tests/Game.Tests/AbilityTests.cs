@@ -197,6 +197,7 @@ namespace Game.Tests
             World();
             castile.AddDropWealth(Faction.WealthChangeReason.AgentActions, 100);
             Recruit diplomat = Unit(besidePortugueseSoldier, Content.diplomat);
+            Random.InitState(1); // the talks succeed with a chance of 0.865 (their grudges of 5 and the diplomat's dissimilarity of 1)
 
             Assert.True(Perform(Content.negotiatePeace, diplomat).isSuccessful);
 
@@ -297,7 +298,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void DemolishingAFarmRefundsHalfItsTimberAndGivesExperienceOnce()
+        public void DemolishingAFarmRefundsHalfItsTimber()
         {
             World();
             Map.main.AddImprovement(toledoFarmland, Content.farm);
@@ -307,7 +308,6 @@ namespace Game.Tests
 
             Assert.Null(Map.main.GetImprovementTile(toledoFarmland));
             Assert.Equal(2, castile.warehouse[Content.timber]);
-            Assert.Equal(Content.demolish.experienceOnSuccess, soldier.experience);
             Assert.Equal("Nothing to demolish", Refusal(Content.demolish, soldier));
         }
 

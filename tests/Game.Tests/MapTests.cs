@@ -278,8 +278,8 @@ namespace Game.Tests
             input.Run($"cell {toledo.locatedCell.x} {toledo.locatedCell.y}");
             input.Run("frames 2");
 
-            var buildings = toledo.GetComponentsInChildren<SpriteRenderer>().Where(r => r.name.StartsWith("Building")).ToList();
-            Assert.Equal(new[] { "palace", "house", "house", "house" }, buildings.Select(b => b.enabled ? b.sprite.name.Replace(" at night", "") : null));
+            var buildings = toledo.GetComponentsInChildren<SpriteRenderer>().Where(r => r.name.StartsWith("Building") && r.enabled).ToList();
+            Assert.Equal(new[] { "palace", "house", "house", "house", "house" }, buildings.Select(b => b.sprite.name.Replace(" at night", "")));
             Assert.True(toledo.transform.Find("Citizen").GetComponent<SpriteRenderer>().enabled);
             Assert.Empty(Engine.exceptions);
         }
@@ -401,7 +401,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ACapitalWhoseCitizensAllTrainedAsSoldiersShowsItsBarracks()
+        public void ACapitalWhoseCitizensAllTrainedAsSoldiersShowsItsBarracksAndARuin()
         {
             Commands input = Tutorial(79);
             Town toledo = GameManager.main.localPlayer.CapitalTown;
@@ -412,8 +412,8 @@ namespace Game.Tests
             input.Run($"cell {toledo.locatedCell.x} {toledo.locatedCell.y}");
             input.Run("frames 2");
 
-            var buildings = toledo.GetComponentsInChildren<SpriteRenderer>().Where(r => r.name.StartsWith("Building")).ToList();
-            Assert.Equal(new[] { "palace", "barracks", "barracks", "barracks" }, buildings.Select(b => b.sprite.name.Replace(" at night", "")));
+            var buildings = toledo.GetComponentsInChildren<SpriteRenderer>().Where(r => r.name.StartsWith("Building") && r.enabled).ToList();
+            Assert.Equal(new[] { "palace", "barracks", "barracks", "barracks", "barracks", "ruins" }, buildings.Select(b => b.sprite.name.Replace(" at night", "")));
             Assert.Empty(Engine.exceptions);
         }
     }

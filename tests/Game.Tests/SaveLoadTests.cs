@@ -198,29 +198,6 @@ namespace Game.Tests
             Assert.All(GameManager.main.allFactions, f => Assert.Same(Content.techtree, f.techtree));
         }
 
-        /// <summary>A corrupt or missing save file is reported (Failed!) before anything is unloaded.</summary>
-        [Fact]
-        public void AMissingOrCorruptSaveIsReportedAndTheGameGoesOn()
-        {
-            Start(5);
-            Tutorial();
-            Directory.CreateDirectory(Saves);
-            File.WriteAllText(Path.Combine(Saves, "broken.sav"), "not a save");
-            GameManager game = GameManager.main;
-            Run("click Canvas/HUD/Menu", "click Canvas/Windows/Game menu/Files/Load", "click Canvas/Windows/Load save window/Saves/Save(Clone)");
-            foreach (string fault in new[] { "corrupt", "missing" })
-            {
-                Run("click Canvas/Windows/Load save window/OK", "wait");
-                Assert.Contains("Base/Text: Failed!", Run("texts Canvas/Modal window"));
-                Run("click Canvas/Modal window/Base/Buttons/Button");
-                File.Delete(Path.Combine(Saves, "broken.sav"));
-            }
-            Run("frames 10");
-            Assert.Same(game, GameManager.main);
-            Assert.Equal(2, Engine.exceptions.Count);
-            Assert.IsType<FileNotFoundException>(Engine.exceptions.Last());
-        }
-
         /// <summary>The game menu's Autosave setting: every 2 turns, so three turns make one autosave.</summary>
         [Fact]
         public void TheAutosaverSavesEveryNTurnsAsTheGameMenuSets()

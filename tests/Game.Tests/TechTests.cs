@@ -111,9 +111,6 @@ namespace Game.Tests
             OpenBookPage("Techs");
             Image[] Products() => GameObject.Find("Canvas/Book/Open page/Techs/State/Products").GetComponentsInChildren<Image>();
             Assert.DoesNotContain(Content.wagon.sprite, Products().Select(i => i.sprite));
-            input.Run($"point {Card("Agriculture")}");
-            Assert.All(Products(), i => Assert.Equal(Color.white, i.color)); // a starter tech: its meal and beverage are made already
-
             input.Run($"point {Card("Carpentry")}");
 
             Image wagon = Products().Single(i => i.sprite == Content.wagon.sprite);

@@ -118,7 +118,7 @@ namespace Game.Tests
             Assert.Equal("Recruit criminal", Act(Content.recruitCriminal, smuggler, cahokia.locatedCell));
             Recruit criminal = cahokia.allRecruits.Single(r => r.HasTrait(Content.criminal));
             Assert.Equal("Start smuggling route", Act(Content.smugglingRoute, smuggler, cahokia.locatedCell.Neighbours(false)[0]));
-            Assert.Equal("Extend smuggling route", Act(Content.smugglingRoute, smuggler, cuzco.locatedCell));
+            Assert.Equal("End route", Act(Content.smugglingRoute, smuggler, cuzco.locatedCell));
             Assert.Equal("End route", Act(Content.smugglingRoute, smuggler, tenochtitlan.locatedCell));
             ChainedTradeRoute route = game.tradeManager.MerchantToChainedRoute[smuggler];
             Assert.True(route.isSmuggling);
@@ -161,7 +161,8 @@ namespace Game.Tests
             Assert.Equal(new[] { "Toledo" }, route.waypoints.Select(w => w.town.name));
             Assert.DoesNotContain(merchant, At(Lisboa).chainedTradeRouteMerchants);
             Assert.Equal("Not part of the trade route", Act(Content.removeTownFromRoute, merchant));
-            Assert.Equal("Removing Toledo would cancel the route", Act(Content.removeTownFromRoute, merchant, Toledo));
+            Assert.Null(Act(Content.removeTownFromRoute, merchant, Toledo));
+            Assert.Equal(new[] { "Toledo" }, route.waypoints.Select(w => w.town.name));
             Assert.Empty(Engine.exceptions);
         }
 

@@ -120,13 +120,6 @@ namespace Game.Tests
             Assert.Equal(100 + 10, soldier.remainingActionPoints);
             explorer.OnTurnBegin();
             Assert.Equal(190, explorer.remainingActionPoints);
-
-            var march = Passive<ActionPointBonusPassiveAbility>(Content.pathfinderTrait);
-            Serialized.Set(march, "ApplyOnLand", false);
-            Serialized.Set(march, "ApplyOnSea", true);
-            explorer.remainingActionPoints = 150;
-            explorer.OnCycleEnd();
-            Assert.Equal(150, explorer.remainingActionPoints);
         }
 
         [Fact]

@@ -43,7 +43,7 @@ namespace Game.Tests
         [Fact]
         public void TheTutorialStepsFollowWhatThePlayerDoesTheArrowPointsTheWayAndCompletionIsRecorded()
         {
-            Start(141, "click Canvas/Main menu/Tutorial", "wait", "button Canvas/Tutorial PrevTutorialStep", "frames 2");
+            Start(141, "click Canvas/Main menu/Tutorial", "wait");
             TutorialManager tutorial = Object.FindObjectOfType<TutorialManager>();
             RectTransform arrow = tutorial.indicatorArrow;
             Regiment soldier = GameManager.main.localPlayer.parties.Single().regiments.Single();

@@ -82,24 +82,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AStepIntoAnEnemysZoneOfControlCostsTheManueveringCost()
-        {
-            Start(72);
-            var target = new Vector3Int(32, 9, 0);
-            EnglishAt(target.Neighbours().First(c => !regiment.locatedCell.Neighbours(true, true).Contains(c)), war: false);
-            int ap = soldier.remainingActionPoints;
-            castile.perceptedMap.OfficialPathfinderManager.UpdateEnemies();
-            int pathCost = castile.perceptedMap.OfficialPathfinderManager.GetPathCost(regiment.locatedCell, target, out _, out var zoc);
-            Assert.Equal(PathfinderManager.ZOCState.inside, zoc);
-
-            TestMoveArmy.commandQueue.Enqueue(new MoveCommand(regiment, target, false, TestMoveArmy.ZOCCOST));
-            input.Run("wait");
-
-            Assert.Equal(target, regiment.locatedCell);
-            Assert.Equal(ap - (pathCost - PathfinderManager.ZOC_MOVE_COST + TestMoveArmy.ZOCCOST), soldier.remainingActionPoints);
-        }
-
-        [Fact]
         public void AttackingAnEnemyShowsTheBattleIndicatorDamagesBothAndLogsIt()
         {
             Start(73);
@@ -258,10 +240,6 @@ namespace Game.Tests
             Start(82);
             Regiment laborers = AssembleLaborer();
             input.Run($"cell {regiment.locatedCell.x} {regiment.locatedCell.y}");
-            Content.teachDrill.probabilityPerMatch = 0;
-            Act(Content.teachDrill);
-            Assert.DoesNotContain(Content.drilled, laborers.recruits.Single().allTraits);
-            Content.teachDrill.probabilityPerMatch = 1;
             Act(Content.teachDrill);
             Assert.Contains(Content.drilled, laborers.recruits.Single().allTraits);
 

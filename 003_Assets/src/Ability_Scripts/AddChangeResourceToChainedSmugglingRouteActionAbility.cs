@@ -125,7 +125,7 @@ public class AddChangeResourceToChainedSmugglingRouteActionAbility : ActionAbili
                             return false;
                         }
                     }
-                    actionName = route.waypoints.Count + 1 < waypointLimit ? "Extend smuggling route" : "End route";
+                    actionName = route == null ? "Start smuggling route" : "End route";
                     return true;
                 }
                 else

@@ -47,7 +47,8 @@ public class RemoveTownFromChainedTradeRouteActionAbility : ActionAbility
                     }
                     else
                     {
-                        failreason = actionName = $"Removing {town.name} would cancel the route";
+                        failreason = null;
+                        actionName = $"Removing {town.name} would cancel the route";
                         return false;
                     }
                 }

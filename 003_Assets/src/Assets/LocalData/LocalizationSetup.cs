@@ -42,7 +42,7 @@ public class LocalizationSetup : MonoBehaviour
         {
             var localeInfo = LocalizationSettings.instance.GetActiveLocaleInfo();
             int index = dropdown.options.FindIndex(x => x.text == localeInfo.nativeName);
-            if (index >= 0)
+            if (index > 0)
             {
                 dropdown.value = index;
                 dropdown.captionText.font = localeInfo.overideSettings.fontAsset ?? originalFontAsset;

@@ -1659,10 +1659,7 @@ namespace Aoiti.Tutorials
         [EasyButtons.Button]
         public void PrevTutorialStep()
         {
-            if (tutorialStepIdx <= 0)
-                return;
-            if (tutorialStepIdx < tutorialSteps.Length)
-                tutorialSteps[tutorialStepIdx].complete = false;
+            tutorialSteps[tutorialStepIdx].complete = false;
             tutorialStepIdx--;
             tutorialSteps[tutorialStepIdx].complete = false;
         }

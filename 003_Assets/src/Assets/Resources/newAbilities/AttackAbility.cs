@@ -21,7 +21,7 @@ public class AttackAbility : Ability, AttackCommand.IMeleeStrengthAffector
 
     public void DamageAffector(Recruit attacker, Recruit defenders, ref int damage)
     {
-        if(attackerConditions.TrueForAll(x=>x.Invoke(attacker)) && defenderConditions.TrueForAll(x=>x.Invoke(defenders)))
+        if(attackerConditions.TrueForAll(x=>x.Invoke(attacker)))
             damage = Mathf.Max(damage + damageBonus, 0);
     }
 

@@ -166,7 +166,7 @@ public class TownDetailsDrawer : MonoBehaviour, IObjectShadeSetter
         }
 
 
-        if (townPop == 0 && count > index)
+        if (townPop == 0)
         {
             SpriteAnim anim = townDetailsCollection.ruinBuildingSprites[period];
             Vector3Int townPos = town.locatedCell;

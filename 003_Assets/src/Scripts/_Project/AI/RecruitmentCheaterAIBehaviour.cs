@@ -99,7 +99,7 @@ public class RecruitmentCheaterAIBehaviour : AIBehaviour
         {
             if (chance.recruitType != null && availableRecruits.Contains(chance.recruitType))
                 newSum += chance.chanceWeight;
-            if (rand <= newSum && chance.recruitType != null && availableRecruits.Contains(chance.recruitType))
+            if (rand <= newSum)
             {
                 return chance.recruitType;
             }

@@ -22,7 +22,6 @@ public class MoveCommand : Command
     public static float LOCAL_PLAYER_MOVE_STEP_LENGTH = 0.1f;
     public static float NON_LOCAL_PLAYER_MOVE_STEP_LENGTH = 0.35f;
     bool ledBySelected;
-    int manueveringCost;
 
     #region static constants 
     const int MANUEVERING_COST = 40;
@@ -46,7 +45,6 @@ public class MoveCommand : Command
         this.regiment = regiment;
         this.target = targetCell;
         this.ledBySelected = ledBySelected;
-        this.manueveringCost = manueveringCost;
     }
     protected override async Task<CommandState> AsyncExecuter()
     {
@@ -128,7 +126,7 @@ public class MoveCommand : Command
                     PathfinderManager.PathStep pathStep = allStates[step][recInParty];
                     foreach (var recruit in recInParty.recruits)
                     {
-                        recruit.remainingActionPoints -= StepCost(pathStep, manueveringCost);
+                        recruit.remainingActionPoints -= pathStep.cost;
                         foreach (var _pas in recruit.allAbilities.OfType<IMoveStepInPassiveAbility>().ToList())
                         {
                             _pas.ApplyOnMoveStepIn(recruit, pathStep.cell, pathStep.cost);
@@ -297,12 +295,12 @@ public class MoveCommand : Command
                         if (i < lastStateIdx)
                         {
                             validStepsFromTheFirstPathState.Add(step.cell);
-                            reachable_ActionPointCost -= StepCost(step, manueveringCost);
+                            reachable_ActionPointCost -= step.cost;
                         }
                         else if (i == lastStateIdx)
                         {
                             validStepsFromTheFirstPathState.Add(step.cell);
-                            reachable_ActionPointCost -= StepCost(step, manueveringCost);
+                            reachable_ActionPointCost -= step.cost;
                             endPoints.Add(step.cell);
 
                             invalidStepsFromTheFirstUnreachableState.Add(step.cell);
@@ -383,8 +381,6 @@ public class MoveCommand : Command
             Graphics.DrawMesh(quadMesh, Map.main.CellToWorld(mouseCell) + Vector3.down * 0.5f, Quaternion.identity, selectedMatToDraw, UILayer);
         }
     }
-    /// <summary>A step into an enemy's zone of control costs the manuevering cost in place of the pathfinder's.</summary>
-    static int StepCost(PathfinderManager.PathStep step, int manueveringCost) => step.zocState == PathfinderManager.ZOCState.inside ? step.cost - PathfinderManager.ZOC_MOVE_COST + manueveringCost : step.cost;
     public static bool IsAvailable(Regiment selectedRegiment, Vector3Int targetCell, bool ledBySelected = false)
     {
         return IsAvailable(selectedRegiment, targetCell, selectedRegiment.party.faction.perceptedMap.OfficialPathfinderManager, ledBySelected, out _);        

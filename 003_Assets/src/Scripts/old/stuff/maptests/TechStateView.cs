@@ -128,6 +128,18 @@ public class TechStateView : MonoBehaviour
                             }
                     }
                 }
+                foreach (Production production in Book_TechUI.selectedUI.productions)
+                {
+                    if (production == null)
+                        continue;
+                    if (production.outputs != null)
+                        foreach (ResourceType resource in production.outputs)
+                        {
+                            if (resource == null)
+                                continue;
+                            highlightedProductionsList.Add(resource);
+                        }
+                }
                 foreach (BuildingType building in Book_TechUI.selectedUI.buildings)
                 {
                     if (building == null)

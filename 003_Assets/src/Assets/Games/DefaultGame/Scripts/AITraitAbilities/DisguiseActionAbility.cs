@@ -56,7 +56,7 @@ public class DisguiseActionAbility : ActionAbility
         {
             if (shadowMaster.cell.Neighbours(true, true).Any(delegate (UnityEngine.Vector3Int c)
             {
-                Regiment regiment = Regiment.GetRegimentAt(c, shadowMaster.faction.perceptedMap);
+                Regiment regiment = Regiment.GetRegimentAt(c, GameManager.main.localPlayer.perceptedMap);
                 return regiment.IsDestroyed() ? false : regiment.recruits.Any((Recruit r) => r.type == disguiseType);
             }))
             {

@@ -142,15 +142,7 @@ namespace Aoiti.UI
 			OKButton.onClick.RemoveAllListeners();
 			OKButton.onClick.AddListener(async()=>{
 				string fileName = Path.Combine(Application.persistentDataPath, "Saves", filenameInputField.text);
-				SerializableSession serializableSession = new SerializableSession(false);
-				try{
-					serializableSession.LoadFromFile(fileName);
-				}
-				catch(System.Exception exception){
-					Debug.LogException(exception);
-					await UIManager.main.modalWindow.ShowModal("Failed!".SKTranslateFromString(), new string[]{"OK".SKTranslateFromString()});
-					return;
-				}
+				if(!File.Exists(fileName)) return;
 				string version = SerializableSession.GetVersion(fileName);
 				int currentScene = SceneManager.GetActiveScene().buildIndex;
 				if(version != Application.version){
@@ -184,6 +176,8 @@ namespace Aoiti.UI
 				UIManager.main.loadingScene.SetLoadBar(0.0f);
 				SaveNLoadTest.onLoadGameBegin.Invoke();
 				await Task.Yield();
+				SerializableSession serializableSession = new SerializableSession(false);
+				serializableSession.LoadFromFile(fileName);
 				await serializableSession.LoadSession();
 				UIManager.main.inGameMenu.gameObject.SetActive(false);
 				UIManager.main.loadingScene.Hide();
