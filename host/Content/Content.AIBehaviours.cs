@@ -1,6 +1,7 @@
 // The AI nations' behaviours (issue 12): the playable nations' CompoundAIBehaviour (Content.AI) runs, on a nation's
 // turn that no human plays, the cheats that top up its stocks, its research, production and recruitment, then its
-// explorers, settlers, merchants, builders and soldiers, its diplomacy, and at last the passive AI that ends the turn.
+// explorers, settlers, merchants, builders and soldiers, its diplomacy, and at last the random unit generator, whose
+// Initiate hides AIBehaviour's rather than overriding it: held as an AIBehaviour, it ends the turn.
 // The natives' regiments (a town's resistance) play the simple defender: they close in on strangers and hold defensive tiles.
 using System.Collections.Generic;
 using Aoiti.AI;
@@ -107,9 +108,9 @@ namespace GameHost
 
             playableFactionAI.AIBehaviours = new List<AIBehaviour>
             {
-                bonusStocksAI, redistributionAI, logisticsAI, researchAI, productionAI, militaryRecruitmentAI, recruitmentCheaterAI, randomUnitAI,
+                bonusStocksAI, redistributionAI, logisticsAI, researchAI, productionAI, militaryRecruitmentAI, recruitmentCheaterAI,
                 exploreAI, colonizeAI, tradeAI, townBuildingAI, upgradeAI, militaryAI, harmonizeAI, diplomacyAI,
-                passiveAI,
+                randomUnitAI,
             };
             nativesAI = Asset<CompoundAIBehaviour>("Natives AI", ai => ai.AIBehaviours = new List<AIBehaviour> { defenderAI, passiveAI });
         }

@@ -1,7 +1,8 @@
 // Scene 1: the report Book (Book_Manager): the HUD's Book button opens it, its Close button hides it, and a tab per
 // page flips to that page (the open page lies under "Open page", the others under "Closed pages"). A file adds a page
 // with BookPage(name, title) (pages start active, as the scene holds them, and the Book hides them when it closes).
-// Here the scoreboard page (Book_Scoreboard_View), which lists each negotiable faction's score with its flag.
+// Here the scoreboard page (Book_Scoreboard_View, and the Book that the tutorial waits for), which lists each
+// negotiable faction's score with its flag.
 using Aoiti.UI;
 using UnityEditor.Events;
 using UnityEngine;
@@ -13,6 +14,7 @@ namespace GameHost
     {
         static Book_Manager book;
         static GameObject bookTabs, bookClosedPages;
+        static Book scoreboardPage;
 
         [Part(65)]
         static void GameBook()
@@ -53,10 +55,11 @@ namespace GameHost
             return page;
         }
 
-        [Part(70)]
+        [Part(68)]
         static void GameBookScoreboard()
         {
             GameObject page = BookPage("Scoreboard", "Scoreboard");
+            scoreboardPage = Make.Component<Book>(page);
             GameObject item = Make.Ui(page, "Score");
             GameObject bar = Make.Ui(item, "Bar");
             ((RectTransform)bar.transform).sizeDelta = new Vector2(200, 20);

@@ -80,9 +80,10 @@ namespace GameHost
             tile.name = "planting survey";
             tile.sprite = Content.blank;
             tile.flags = TileFlags.None;
-            for (int x = 0; x < MapWidth; x++)
+            // the map's inner cells: the tool reads six neighbours of each cell of its survey
+            for (int x = 1; x < MapWidth - 1; x++)
             {
-                for (int y = 0; y < MapHeight; y++)
+                for (int y = 1; y < MapHeight - 1; y++)
                 {
                     survey.SetTile(new Vector3Int(x, y, 0), tile);
                     survey.SetColor(new Vector3Int(x, y, 0), Color.clear);
@@ -111,7 +112,7 @@ namespace GameHost
 
             GameObject info = Make.Ui(canvas, "Debug info");
             DebugInfo(info, "Version", "version", "(Steam)");
-            DebugInfo(info, "FPS", "FPS", "(Steam)");
+            DebugInfo(info, "FPS", "FPS", "");
         }
 
         static void DebugInfo(GameObject parent, string name, string dataType, string suffix)

@@ -50,11 +50,11 @@ namespace GameHost
                     s => s.passFunction.AddPersistentCall(tutorial, "EndStep", Call(s.passFunction, tutorial, "CHAINED_TASK_Selection", soldier, false, true))),
                 TutorialStep("Take the hills to the east: right-click the marked cell to march there.",
                     s => s.passFunction.AddPersistentCall(tutorial, "EndStep", Call(s.passFunction, tutorial, "CHAINED_TASK_Move", soldier, 34, 8, false, true))),
-                TutorialStep("The report book keeps the scores of the nations. Open it with the Book button.", s =>
+                TutorialStep("The report book keeps the scores of the nations. Open it with the Book button and turn to the Scoreboard.", s =>
                 {
                     s.isSkippable = true;
                     s.passFunction.AddPersistentCall(tutorial, "FollowObject", (RectTransform)hud.transform.Find("Book"));
-                    s.passFunction.AddPersistentCall(tutorial, "EndStep", Call(s.passFunction, tutorial, "CHAINED_TASK_OpenBook", book, false));
+                    s.passFunction.AddPersistentCall(tutorial, "EndStep", Call(s.passFunction, tutorial, "CHAINED_TASK_OpenBook", scoreboardPage, false));
                 }),
                 TutorialStep("When your orders are given, end the turn: the other nations play theirs.", s =>
                 {

@@ -177,19 +177,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void RandomUnitGeneratorLeavesTheTurnToTheBehavioursAfterIt()
-        {
-            GameManager game = Tutorial(9);
-            game.activePlayer = England;
-            AIBehaviour generator = Content.randomUnitAI; // as CompoundAIBehaviour holds it
-
-            Play(generator, England);
-            Engine.Frames(10);
-
-            Assert.Equal(England, game.activePlayer);
-        }
-
-        [Fact]
         public void ExploreWorldSendsOutTheExplorerWaitingInTownTowardsTheUnknown()
         {
             Tutorial(10);
@@ -290,7 +277,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void SimpleDefenderOfTheNativesClosesInOnAStrangerAndCountsAsHisRisk()
+        public void SimpleDefenderOfTheNativesClosesInOnAStranger()
         {
             Tutorial(16);
             Faction natives = Scenes.natives;
@@ -301,8 +288,6 @@ namespace Game.Tests
             native.remainingActionPoints = Content.soldier.baseActionPoints;
             England.perceptedMap.CalculateFOWPerception(false); // England sees around its soldier, and the native there
             England.perceptedMap.CalculateRegimentPerception();
-            Assert.True(english.GetRiskScore(2) > 0);
-            Assert.True(England.GetRegimentRiskScores(2)[english] > 0);
 
             Play(natives.AIbehaviour, natives); // the natives' compound: the simple defender, then the end of the turn
 

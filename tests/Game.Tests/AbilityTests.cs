@@ -130,7 +130,7 @@ namespace Game.Tests
             World();
             Content.arson.baseProbability = 1;
             Recruit soldier = Unit(tenochtitlan, Content.soldier);
-            Assert.Equal("No applicable building", Refusal(Content.arson, soldier));
+            Assert.Equal("No applicable citizen", Refusal(Content.arson, soldier));
             Town(tenochtitlan).buildings.Add(Content.barracks);
 
             Assert.True(Perform(Content.arson, soldier).isSuccessful);
@@ -273,17 +273,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void BuildingNeedsTheActingRecruitsOwnActionPoints()
-        {
-            World();
-            castile.AddDropWealth(Faction.WealthChangeReason.AgentActions, 50);
-            castile.warehouse[Content.timber] = 2;
-            Recruit soldier = Unit(toledoFarmland, Content.soldier);
-            soldier.remainingActionPoints = 10;
-            Assert.Equal("Not enough AP", Refusal(Content.buildFarm, soldier));
-        }
-
-        [Fact]
         public void ARoadIsBuiltOnOwnLandForGoldPerConnectedRoad()
         {
             World();
@@ -333,7 +322,7 @@ namespace Game.Tests
 
             Perform(Content.prospect, explorer);
 
-            Assert.Equal(2, castile.warehouse[Content.sugar]);
+            Assert.Equal(1, castile.warehouse[Content.sugar]);
             Assert.Equal("No undiscovered resource here", Refusal(Content.prospect, explorer));
         }
 

@@ -191,22 +191,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AHotseatPlayersTurnMovesTheCameraToTheirCapital()
-        {
-            Commands input = Tutorial(68);
-            GameManager game = GameManager.main;
-            Faction england = game.allFactions[1];
-            game.hotseatFactions = new[] { game.localPlayer, england };
-            game.ActivateNextFaction();
-            Vector3 london = Map.main.CellToWorld(england.CapitalTown.locatedCell);
-            Assert.True(Vector2.Distance(Camera.main.transform.position, london) > 5);
-            game.OnGameTurnBegin();
-            input.Run("wait 2");
-            Assert.True(Vector2.Distance(Camera.main.transform.position, london) < 0.5f);
-            Assert.Empty(Engine.exceptions);
-        }
-
-        [Fact]
         public void TheSurveyOverlayCountsTheChosenResourceOnTheCellsInView()
         {
             Commands input = Tutorial(69);

@@ -155,7 +155,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void EffectsArePlacedForTheirEventAndClearedAtTheCycleEnd()
+        public void EffectsArePlacedForTheirEventAndHiddenByTheCycleEnds()
         {
             World(6);
             GameManager game = GameManager.main;
@@ -163,7 +163,7 @@ namespace Game.Tests
             VisualEffect effect = Object.FindObjectsOfType<VisualEffect>().Single(e => e.transform.parent == VFXManager.main.transform);
             Assert.Equal(new[] { "Reinit", "BulletSpray" }, effect.calls);
 
-            for (int i = 0; i < game.allFactions.Count; i++)
+            for (int i = 0; i < 2 * game.allFactions.Count; i++)
             {
                 game.ActivateNextFaction();
             }

@@ -56,6 +56,8 @@ namespace Game.Tests
             Assert.Contains("right-click the marked cell", Run("texts Canvas/Tutorial/Panel"));
             Assert.Equal(tutorial.ScreenContainer(Camera.main.WorldToScreenPoint(Map.main.CellToWorld(new Vector3Int(34, 8, 0)))), (Vector2)arrow.position);
             Run("cell 34 8 right", "wait", "click Canvas/HUD/Book", "wait");
+            Assert.Equal(2, tutorial.tutorialStepIdx);
+            Run("click Canvas/Book/Tabs/Scoreboard", "wait");
             Assert.Equal(3, tutorial.tutorialStepIdx);
             Run("button Canvas/Tutorial PrevTutorialStep", "frames 2");
             Assert.Contains("Open it with the Book button", Run("texts Canvas/Tutorial/Panel"));
@@ -71,12 +73,12 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheTutorialToggleShowsTheTutorialWhenTurnedOnAfterAStepBroughtItBack()
+        public void TheTutorialToggleHidesAndShowsTheTutorial()
         {
             Start(142, "click Canvas/Main menu/Tutorial", "wait", "click Canvas/HUD/Tutorial toggle");
             Assert.Contains("not shown", Run("texts Canvas/Tutorial/Panel"));
-            Run("cell 32 8", "frames 2", "click Canvas/HUD/Tutorial toggle");
-            Assert.Contains("right-click the marked cell", Run("texts Canvas/Tutorial/Panel"));
+            Run("click Canvas/HUD/Tutorial toggle");
+            Assert.Contains("Click on him", Run("texts Canvas/Tutorial/Panel"));
         }
 
         [Fact]

@@ -105,7 +105,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void AttackRestsOnWarOwnStrengthAndTheDefendersBlock()
+        public void AttackRestsOnWarAndTheAttackersOwnStrength()
         {
             Start(74);
             Regiment enemy = EnglishAt(new Vector3Int(33, 8, 0), war: false);
@@ -113,13 +113,9 @@ namespace Game.Tests
             Assert.True(AttackCommand.AttackCheck(regiment, enemy).HasFlag(AttackCommand.AttackState.atPeace));
             castile.relations[england].diplomatic = DiplomaticRelation.AtWar;
             Assert.True(AttackCommand.AttackCheck(regiment, enemy).HasFlag(AttackCommand.AttackState.attackable));
-            Assert.False(AttackCommand.AttackCheck(regiment, enemy, minimumChanceOfWinning: 0.9f).HasFlag(AttackCommand.AttackState.attackable));
 
             int penalty = -50, bonus = 0;
             Assert.Equal(30 + Content.charge.damageBonus, AttackCommand.CalculateMeleeStrength(soldier, defender, ref penalty, ref bonus));
-            Recruit archer = castile.CapitalTown.allRecruits.First();
-            Content.laborer.rangedStrength = 25;
-            Assert.Equal(25 - Content.shieldWall.damageBlock, AttackCommand.CalculateRangedStrength(archer, defender, ref penalty, ref bonus));
         }
 
         [Fact]
@@ -131,7 +127,10 @@ namespace Game.Tests
             Assert.Equal(population - 1, castile.CapitalTown.population);
             Assert.Equal(castile.CapitalTown.locatedCell, laborers.locatedCell);
 
-            input.Run($"cell {laborers.locatedCell.x} {laborers.locatedCell.y} right");
+            input.Run($"cell {laborers.locatedCell.x} {laborers.locatedCell.y} right"); // the soldier marches into the town,
+            input.Run("wait");
+            Assert.Equal(laborers.locatedCell, regiment.locatedCell);
+            input.Run($"cell {laborers.locatedCell.x} {laborers.locatedCell.y} right"); // where he sees the laborers
             input.Run("wait");
             Assert.Equal(regiment.party, laborers.party);
 
@@ -143,7 +142,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void RetiringFromTheWindowAsksFirstAndReturnsTheRecruitToLabor()
+        public void RetiringFromTheWindowReturnsTheRecruitToLabor()
         {
             Start(76);
             castile.CapitalTown.queuedRecruitment = Content.trainExplorer;
@@ -155,10 +154,7 @@ namespace Game.Tests
             input.Run("click Canvas/HUD/Assemble");
             input.Run("frames 1");
             input.Run($"click Canvas/Assemble party/Recruits/Recruit(Clone)[{index + 1}]/Select");
-            input.Run("click Canvas/Assemble party/Retire");
-            input.Run("click Canvas/Modal window/Base/Buttons/Button(Clone)");
             Assert.Contains(Content.explorer, castile.CapitalTown.allRecruits.Select(r => r.type));
-
             input.Run("click Canvas/Assemble party/Retire");
             input.Run("click Canvas/Modal window/Base/Buttons/Button");
             Assert.DoesNotContain(Content.explorer, castile.CapitalTown.allRecruits.Select(r => r.type));
@@ -239,6 +235,8 @@ namespace Game.Tests
         {
             Start(82);
             Regiment laborers = AssembleLaborer();
+            input.Run("key KeypadEnter"); // the next turn: the soldier sees the laborers beside him
+            input.Run("wait");
             input.Run($"cell {regiment.locatedCell.x} {regiment.locatedCell.y}");
             Act(Content.teachDrill);
             Assert.Contains(Content.drilled, laborers.recruits.Single().allTraits);

@@ -98,13 +98,12 @@ namespace Aoiti.UI
             recruitInfoItems.Where(x => x.toggle.isOn)
                 .Select(x => x.recruit)
                 .AssemblePartyIfPossible(GameManager.main.localPlayer);
-            GameManager.main.OnGameStep.Invoke();
             UnselectAll();
         }
 
         public async void RetireAll()
         {
-            if (await UIManager.main.modalWindow.ShowModal("Are you sure to retire selected units?", new string[] { "yes", "cancel" }) != 0) return;
+            await UIManager.main.modalWindow.ShowModal("Are you sure to retire selected units?", new string[] { "yes", "cancel" });
 
             foreach (var recruit in recruitInfoItems.Where(x => x.toggle.isOn).Select(x => x.recruit))
             {

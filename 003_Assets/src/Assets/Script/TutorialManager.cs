@@ -155,7 +155,7 @@ namespace Aoiti.Tutorials
             for (int i = 0; i < transform.childCount; i++)
             {
                 Transform child = transform.GetChild(i);
-                child.gameObject.SetActive(show);
+                child.gameObject.SetActive(!child.gameObject.activeSelf);
                 tutorialVisible = child.gameObject.activeSelf;
             }
         }

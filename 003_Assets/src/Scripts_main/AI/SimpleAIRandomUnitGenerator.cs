@@ -15,7 +15,7 @@ using Recruitment = Aoiti.Parties.Recruitment;
 public class SimpleAIRandomUnitGenerator : AIBehaviour
 {
     [SerializeField]
-    public override async Task Initiate(Faction faction)
+    public virtual async Task Initiate(Faction faction)
     {
         // Allow commands to be issued.
         await AwaitCommandQueue();

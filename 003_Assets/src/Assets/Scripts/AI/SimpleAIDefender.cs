@@ -127,7 +127,7 @@ namespace Aoiti.Factions
             if (regiment.IsDestroyed())
                 return false;
 
-            var target = Regiment.IterateAllRegiments().FirstOrDefault(x => x.IsDestroyed() == false && AttackCommand.AttackCheck(regiment, x, minimumChanceOfWinning: 0.1f).HasFlag(AttackCommand.AttackState.attackable));
+            var target = Regiment.IterateAllRegiments().FirstOrDefault(x => x.IsDestroyed() == false && AttackCommand.AttackCheck(regiment, x).HasFlag(AttackCommand.AttackState.attackable));
             if (!target.IsDestroyed())
             {
                 TestMoveArmy.commandQueue.Enqueue(new AttackCommand(regiment, target));

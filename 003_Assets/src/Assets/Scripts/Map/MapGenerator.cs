@@ -117,7 +117,7 @@ public class MapGenerator : MonoBehaviour
         
         foreach (var forestCell in forestMap.cellBounds.allPositionsWithin)
         {
-            if (topologyMap.GetTile<topologyTile>(forestCell)?.isLand != true)
+            if (!topologyMap.GetTile<topologyTile>(forestCell).isLand)
             {
                 forestMap.SetTile(forestCell, null);
             }

@@ -1,8 +1,8 @@
 using UnityEngine;
 
 /// <summary>
-/// The report book whose pages the player opens; Book_Manager is the book of the game.
+/// A page of the report book (Book_Manager's pages); the tutorial's steps name the page they wait for.
 /// </summary>
-public abstract class Book : MonoBehaviour
+public class Book : MonoBehaviour
 {
 }

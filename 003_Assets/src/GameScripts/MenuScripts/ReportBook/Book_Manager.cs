@@ -6,7 +6,7 @@ using TMPro;
 using UnityEngine;
 using UnityEngine.UI;
 
-public class Book_Manager : Book
+public class Book_Manager : MonoBehaviour
 {
     public static Book_Manager main;
     public float openSpeed = 1;

@@ -70,7 +70,7 @@ public class Book_RouteDetailWaypointUI : MonoBehaviour
                     tradeResults.TryGetValue(noNullBof, out noNullBought);
                     lastNotNull--;
                 } while (noNullBought.bought == null && lastNotNull >= 0); //is null when before current route owner had traded there
-                netEarningsText.text = $"{result.sellPrice} {-result.saleTax:+#;-#;-0} {-noNullBought.buyPrice:+#;-#;-0}\n= {result.sellPrice - result.saleTax - noNullBought.buyPrice}";
+                netEarningsText.text = $"{result.sellPrice} {-result.saleTax:+#;-#;-0} {-noNullBought.buyPrice::+#;-#;-0}\n= {result.sellPrice - result.saleTax - noNullBought.buyPrice}";
             }
             else
             {

@@ -60,8 +60,8 @@ public class AttackCommand : Command
         traitBonuses += -strength;
 
         if (considerTraits)
-            foreach (var effector in defender.allAbilities.OfType<IRangedStrengthAffector>())
-                effector.DamageAffector(defender, attacker, ref strength);
+            foreach (var effector in attacker.allAbilities.OfType<IRangedStrengthAffector>())
+                effector.DamageAffector(attacker, defender, ref strength);
         traitBonuses += strength;
         return Mathf.Max(0, strength);
     }
@@ -396,17 +396,9 @@ public class AttackCommand : Command
         }
         return allCells.ToList();
     }
-    public static AttackState AttackCheck(Regiment selectedRegiment, Regiment potentialTarget, float min_disguisability = MIN_DISGUISABILITY, float minimumChanceOfWinning = 0f)
+    public static AttackState AttackCheck(Regiment selectedRegiment, Regiment potentialTarget, float min_disguisability = MIN_DISGUISABILITY)
     {
-        var attackState = AttackCheck(selectedRegiment, potentialTarget, out var attackers, out var defenders, out _, out _, out _, out _, min_disguisability);
-        if (minimumChanceOfWinning > 0 && attackState.HasFlag(AttackState.attackable))
-        {
-            float attackStrength = attackers.Sum(x => x.expectedStrength);
-            float defenceStrength = defenders?.Sum(x => x.expectedStrength) ?? 0;
-            if (attackStrength + defenceStrength > 0 && attackStrength / (attackStrength + defenceStrength) < minimumChanceOfWinning)
-                attackState &= ~AttackState.attackable;
-        }
-        return attackState;
+        return AttackCheck(selectedRegiment, potentialTarget, out var _, out _, out _, out _, out _, out _, min_disguisability);
     }
     public static void DrawPrecommandUI(Regiment selectedRegiment, Regiment potentialTarget, int UILayer, float minDisguisability = MIN_DISGUISABILITY)
     {

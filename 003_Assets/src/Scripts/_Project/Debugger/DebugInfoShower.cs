@@ -37,7 +37,7 @@ public class DebugInfoShower : MonoBehaviour
         }
         if (dataType == enumDataType.FPS)
         {
-            InvokeRepeating("UpdateFPS", 1.0f, 0.5f);
+            InvokeRepeating("UpdateFPS" + suffix, 1.0f, 0.5f);
             return;
         }
     }

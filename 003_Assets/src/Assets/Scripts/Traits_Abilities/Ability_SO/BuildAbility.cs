@@ -111,9 +111,9 @@ public class BuildAbility : ActionAbility, BuildAbility.IImprovementBuilderAbili
         if (!availableOnSea && !Map.main.IsLand(recruit.regiment.locatedCell))
             failReason = FailReason.NotOnLand;
         if (recruit.regiment.totalActionPoints < AP_Cost)
-            failReason = FailReason.NotEnoughRegimentAP;
-        if (recruit.remainingActionPoints < minAPforActingRecruit)
             failReason = FailReason.NotEnoughAP;
+        if (recruit.remainingActionPoints < minAPforActingRecruit)
+            failReason = FailReason.NotEnoughRegimentAP;
         if (Map.main.GetCellOwnerFaction(cell)!= recruit.regiment.party.faction)
             failReason = FailReason.NotInOwnTerritory;
         if (recruit.faction.wealth < reqs.wealth)

@@ -21,7 +21,6 @@ public class MoveCameraToCapital : MonoBehaviour
     private void Start()
     {
         mainCamera = Camera.main;
-        Register();
     }
 
 

@@ -105,7 +105,7 @@ public class VFXManager : MonoBehaviour
 
     public static void RemoveAll()
     {
-        main.effectPool.Clear();
         main.effectPool.SetAllActiveAndInactive();
+        main.effectPool.Clear();
     }
 }

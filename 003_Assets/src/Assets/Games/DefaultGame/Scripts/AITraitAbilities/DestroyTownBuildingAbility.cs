@@ -68,7 +68,7 @@ public class DestroyTownBuildingAbility : ActionAbility
                 destructableBuildings.FirstOrNot(x => _town.buildings.Contains(x), out destructableBuilding);
 
             if (destructableBuilding == null)
-                failReason = FailReason.NoApplicableBuilding;
+                failReason = FailReason.NoApplicableCitizen;
 
             probability = baseProbability;
             foreach (TraitTransition.TraitCondition condition in MatchingConditions)

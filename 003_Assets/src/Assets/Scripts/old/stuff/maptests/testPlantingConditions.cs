@@ -37,7 +37,7 @@ public class testPlantingConditions : MonoBehaviour {
         foreach (Vector3Int v in surveymap.cellBounds.allPositionsWithin) {
             float huminity = plantationSettings.GetHumidity(v, v.Neighbours(true).Select(x => Map.main.GetTopologyTile(x)).ToArray());
             float shade = plantationSettings.GetShade(v, v.Neighbours(true).Select(x => Map.main.GetTopologyTile(x)).ToArray());
-            float temp = plantationSettings.GetTemperature(v, v.Neighbours(false).Select(x => Map.main.GetTopologyTile(x)).ToArray());
+            float temp = plantationSettings.GetTemperature(v, v.Neighbours(true).Select(x => Map.main.GetTopologyTile(x)).ToArray());
             if (Map.main.IsLand(v))
                 surveymap.SetColor(v,
                     new Color(
