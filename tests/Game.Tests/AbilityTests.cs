@@ -48,10 +48,7 @@ namespace Game.Tests
 
         static Command Run(Command command)
         {
-            for (int i = 0; i < 100 && !command.isComplete; i++)
-            {
-                Engine.Frame();
-            }
+            Engine.FramesUntil(() => command.isComplete); // a move's steps are paced in real time
             Assert.True(command.isComplete, command.GetType().Name + " still runs");
             Assert.Empty(Engine.exceptions);
             return command;
