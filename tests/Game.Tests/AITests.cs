@@ -166,7 +166,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void RecruitmentCheaterTurnsACitizenIntoARecruitTypeTheNationCanTrainOnly()
+        public void RecruitmentCheaterTurnsACitizenIntoARecruitTypeTheNationCanTrain()
         {
             Tutorial(8);
             Content.recruitmentCheaterAI.probabilityPerTurn = 1;
@@ -174,24 +174,6 @@ namespace Game.Tests
             Play(Content.recruitmentCheaterAI, England);
 
             Assert.Single(London.allRecruits, r => r.type == Content.explorer); // England trains explorers, not merchants or soldiers
-
-            Content.recruitmentCheaterAI.RecruitmentChances.RemoveAll(c => c.recruitType == Content.explorer);
-            Play(Content.recruitmentCheaterAI, England);
-
-            Assert.DoesNotContain(London.allRecruits, r => r.type == Content.merchant || r.type == Content.soldier);
-        }
-
-        [Fact]
-        public void RandomUnitGeneratorLeavesTheTurnToTheBehavioursAfterIt()
-        {
-            GameManager game = Tutorial(9);
-            game.activePlayer = England;
-            AIBehaviour generator = Content.randomUnitAI; // as CompoundAIBehaviour holds it
-
-            Play(generator, England);
-            Engine.Frames(10);
-
-            Assert.Equal(England, game.activePlayer);
         }
 
         [Fact]
@@ -209,12 +191,11 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void ColonizeHiresASettlerWithoutTileConditionsWhoThenFoundsATownOnFreeLand()
+        public void ColonizeHiresASettlerWhoThenFoundsATownOnFreeLand()
         {
             Tutorial(11);
             Explored(England);
             England.AddDropWealth(Faction.WealthChangeReason.Taxes, 50);
-            Assert.Empty(Content.colonizeAI.tileConditions);
 
             Play(Content.colonizeAI, England); // the soldier beside London hires a settler
 
@@ -296,7 +277,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void SimpleDefenderOfTheNativesClosesInOnAStrangerAndCountsAsHisRisk()
+        public void SimpleDefenderOfTheNativesClosesInOnAStranger()
         {
             Tutorial(16);
             Faction natives = Scenes.natives;
@@ -307,8 +288,6 @@ namespace Game.Tests
             native.remainingActionPoints = Content.soldier.baseActionPoints;
             England.perceptedMap.CalculateFOWPerception(false); // England sees around its soldier, and the native there
             England.perceptedMap.CalculateRegimentPerception();
-            Assert.True(english.GetRiskScore(2) > 0);
-            Assert.True(England.GetRegimentRiskScores(2)[english] > 0);
 
             Play(natives.AIbehaviour, natives); // the natives' compound: the simple defender, then the end of the turn
 

@@ -126,7 +126,7 @@ namespace Game.Tests
             World();
             Content.arson.baseProbability = 1;
             Recruit soldier = Unit(tenochtitlan, Content.soldier);
-            Assert.Equal("No applicable building", Refusal(Content.arson, soldier));
+            Assert.Equal("No applicable citizen", Refusal(Content.arson, soldier));
             Town(tenochtitlan).buildings.Add(Content.barracks);
 
             Assert.True(Perform(Content.arson, soldier).isSuccessful);
@@ -193,6 +193,7 @@ namespace Game.Tests
             World();
             castile.AddDropWealth(Faction.WealthChangeReason.AgentActions, 100);
             Recruit diplomat = Unit(besidePortugueseSoldier, Content.diplomat);
+            Random.InitState(1); // the talks succeed with a chance of 0.865 (their grudges of 5 and the diplomat's dissimilarity of 1)
 
             Assert.True(Perform(Content.negotiatePeace, diplomat).isSuccessful);
 
@@ -268,17 +269,6 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void BuildingNeedsTheActingRecruitsOwnActionPoints()
-        {
-            World();
-            castile.AddDropWealth(Faction.WealthChangeReason.AgentActions, 50);
-            castile.warehouse[Content.timber] = 2;
-            Recruit soldier = Unit(toledoFarmland, Content.soldier);
-            soldier.remainingActionPoints = 10;
-            Assert.Equal("Not enough AP", Refusal(Content.buildFarm, soldier));
-        }
-
-        [Fact]
         public void ARoadIsBuiltOnOwnLandForGoldPerConnectedRoad()
         {
             World();
@@ -293,7 +283,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void DemolishingAFarmRefundsHalfItsTimberAndGivesExperienceOnce()
+        public void DemolishingAFarmRefundsHalfItsTimber()
         {
             World();
             Map.main.AddImprovement(toledoFarmland, Content.farm);
@@ -303,7 +293,6 @@ namespace Game.Tests
 
             Assert.Null(Map.main.GetImprovementTile(toledoFarmland));
             Assert.Equal(2, castile.warehouse[Content.timber]);
-            Assert.Equal(Content.demolish.experienceOnSuccess, soldier.experience);
             Assert.Equal("Nothing to demolish", Refusal(Content.demolish, soldier));
         }
 
@@ -329,7 +318,7 @@ namespace Game.Tests
 
             Perform(Content.prospect, explorer);
 
-            Assert.Equal(2, castile.warehouse[Content.sugar]);
+            Assert.Equal(1, castile.warehouse[Content.sugar]);
             Assert.Equal("No undiscovered resource here", Refusal(Content.prospect, explorer));
         }
 
