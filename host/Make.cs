@@ -66,6 +66,19 @@ namespace GameHost
             return button;
         }
 
+        /// <summary>A dropdown whose list is made of copies of its template: an item (off) with a label for the option's text.</summary>
+        public static TMP_Dropdown Dropdown(GameObject go, Action<TMP_Dropdown> settings)
+        {
+            GameObject item = Ui(go, "Template", active: false);
+            TextMeshProUGUI label = Text(item, "Item Label");
+            return Component<TMP_Dropdown>(go, d =>
+            {
+                d.template = (RectTransform)item.transform;
+                d.itemText = label;
+                settings(d);
+            });
+        }
+
         public static Toggle Toggle(GameObject parent, string name, string label, UnityAction<bool> onValueChanged = null)
         {
             GameObject go = Ui(parent, name);

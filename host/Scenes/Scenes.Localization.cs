@@ -19,16 +19,12 @@ namespace GameHost
             }
 
             GameObject language = Make.Ui(panel, "Language");
-            GameObject item = Make.Ui(language, "Template", active: false);
-            TextMeshProUGUI itemLabel = Make.Text(item, "Item Label");
-            Make.Component<PrivaDexDropdownOptionItem>(item, i => Serialized.Set(i, "textMeshProUGUI", itemLabel));
-            TMP_Dropdown dropdown = Make.Component<TMP_Dropdown>(language, d =>
+            TMP_Dropdown dropdown = Make.Dropdown(language, d =>
             {
                 d.captionText = Make.Text(language, "Label");
-                d.template = (RectTransform)item.transform;
-                d.itemText = itemLabel;
                 d.AddOptions(Content.localization.GetAvailableLocaleInfos().Select(l => l.nativeName).ToList());
             });
+            Make.Component<PrivaDexDropdownOptionItem>(dropdown.template.gameObject, i => Serialized.Set(i, "textMeshProUGUI", dropdown.itemText));
             Make.Component<PrivaDex_LocaleSelectionDropDown>(language);
             Make.Component<LocalizationSetup>(language, s =>
             {

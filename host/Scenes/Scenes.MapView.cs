@@ -112,16 +112,15 @@ namespace GameHost
             GameObject surveyPanel = Make.Ui(canvas, "Survey");
             GameObject dropdown = Make.Ui(surveyPanel, "Resource");
             Make.Component<Image>(dropdown, i => i.sprite = Content.blank);
-            GameObject item = Make.Ui(dropdown, "Template", active: false);
             SurveyMapUIManager survey = Make.Component<SurveyMapUIManager>(surveyPanel, s =>
             {
                 s.surveyTilemap = surveyMap;
                 s.label = Make.Image(surveyPanel, "Label");
-                s.dropdown = Make.Component<TMP_Dropdown>(dropdown, d =>
+                s.dropdown = Make.Dropdown(dropdown, d =>
                 {
                     d.captionImage = s.label;
-                    d.itemImage = Make.Component<Image>(item);
-                    Make.Component<ToolTipUI>(item);
+                    d.itemImage = Make.Component<Image>(d.template.gameObject);
+                    Make.Component<ToolTipUI>(d.template.gameObject);
                 });
                 var options = new List<SurveyMapUIManager.option> { SurveyOption("None", Content.Sprite("no survey")) };
                 foreach (var type in Content.rawResources)

@@ -65,7 +65,7 @@ namespace GameHost
             GameObject graph = Make.Ui(statistics, "Graph");
             ((RectTransform)graph.transform).sizeDelta = new Vector2(300, 150);
             GameObject mode = Make.Ui(statistics, "Stat");
-            TMP_Dropdown dropdown = Make.Component<TMP_Dropdown>(mode, d => d.captionText = Make.Text(mode, "Label"));
+            TMP_Dropdown dropdown = Make.Dropdown(mode, d => d.captionText = Make.Text(mode, "Label"));
             Make.Component<FactionStatsWindow>(statistics, w =>
             {
                 Serialized.Set(w, "graphRenderer", Make.Component<StatGraphRenderer>(graph));

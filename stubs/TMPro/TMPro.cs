@@ -211,8 +211,8 @@ namespace TMPro
         public DropdownEvent onValueChanged { get => m_OnValueChanged; set => m_OnValueChanged = value; }
         public RectTransform template { get => m_Template; set => m_Template = value; }
 
-        // A click opens the list: a copy of the template for each option ("Item 0: English"), its text the option's;
-        // a click on an item chooses that option and closes the list.
+        // A click opens the list: a copy of the template for each option ("Item 0: English", or "Item 0" for an option
+        // without text), its text and image the option's; a click on an item chooses that option and closes the list.
         public void OnPointerClick(PointerEventData eventData)
         {
             if (!IsInteractable() || m_Template == null || m_List != null)
@@ -225,8 +225,12 @@ namespace TMPro
             {
                 int index = i;
                 GameObject item = Instantiate(m_Template.gameObject, m_List.transform);
-                item.name = $"Item {i}: {m_Options[i].text}";
+                item.name = $"Item {i}" + (m_Options[i].text != null ? $": {m_Options[i].text}" : "");
                 item.GetComponentInChildren<TMP_Text>(true).text = m_Options[i].text;
+                if (m_ItemImage != null)
+                {
+                    item.GetComponentInChildren<Image>(true).sprite = m_Options[i].image;
+                }
                 item.AddComponent<Button>().onClick.AddListener(() => { value = index; Destroy(m_List); });
                 item.SetActive(true);
             }

@@ -218,7 +218,8 @@ namespace Game.Tests
             input.Run($"cell {toledo.locatedCell.x} {toledo.locatedCell.y}");
             Assert.Null(survey.GetSprite(grain));
 
-            GameObject.Find("Canvas/Survey/Resource").GetComponent<TMPro.TMP_Dropdown>().value = 1 + System.Array.IndexOf(Content.rawResources, Content.grain);
+            input.Run("click Canvas/Survey/Resource");
+            input.Run($"click Canvas/Survey/Resource/Dropdown List/Item {1 + System.Array.IndexOf(Content.rawResources, Content.grain)}");
             input.Run("frames 2");
 
             Assert.Equal("2", survey.GetSprite(grain).name);

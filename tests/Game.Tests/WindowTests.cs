@@ -257,7 +257,7 @@ namespace Game.Tests
             Assert.Contains($"Max: {Scenes.playableFactions.SelectMany(f => f.statManager.History).Max(s => s.score)}", window);
             Assert.Contains($"Turn: {game.date.turnNo}", window);
             Assert.All(Scenes.playableFactions, f => Assert.Contains($"Legend/Legend item(Clone)/Name: {f.naming.noun}", window));
-            Assert.Contains($"Max: {Scenes.playableFactions.SelectMany(f => f.statManager.History).Max(s => s.popCount)}", Run("set Canvas/Windows/Statistics/Stat = PopCount", "texts Canvas/Windows/Statistics"));
+            Assert.Contains($"Max: {Scenes.playableFactions.SelectMany(f => f.statManager.History).Max(s => s.popCount)}", Run("click Canvas/Windows/Statistics/Stat", "click Canvas/Windows/Statistics/Stat/Dropdown List/Item 6: PopCount", "texts Canvas/Windows/Statistics"));
             NoExceptions();
         }
 
