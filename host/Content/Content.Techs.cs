@@ -23,7 +23,7 @@ namespace GameHost
             {
                 new TechNode { tech = agriculture, productions = List(bakeMeal, brewBeverage), UIposition = new UnityEngine.Vector2(0, 0) },
                 new TechNode { tech = carpentry, productions = List(buildWagon, buildVessel), UIposition = new UnityEngine.Vector2(0, 1) },
-                new TechNode { tech = drill, townRecruitments = List(trainSoldier), buildings = List(barracks), UIposition = new UnityEngine.Vector2(1, 0) },
+                new TechNode { tech = drill, townRecruitments = List(trainSoldier, trainCrossbowman), buildings = List(barracks), UIposition = new UnityEngine.Vector2(1, 0) },
                 new TechNode { tech = trade, capitalRecruitments = List(trainMerchant), buildings = List(marketHall), requirements = List(carpentry), bookCost = 2, UIposition = new UnityEngine.Vector2(1, 1) },
                 new TechNode { tech = exploration, capitalRecruitments = List(trainExplorer), UIposition = new UnityEngine.Vector2(2, 0) },
                 new TechNode { tech = plantations, productions = List(refineSugar, rollCigars), requirements = List(agriculture), bookCost = 3, UIposition = new UnityEngine.Vector2(2, 1) },

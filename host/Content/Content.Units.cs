@@ -12,10 +12,10 @@ namespace GameHost
         public static Trait drilled;
         public static Trait[] traits;
 
-        public static RecruitType laborer, native, soldier, explorer, merchant;
+        public static RecruitType laborer, native, soldier, crossbowman, explorer, merchant;
         public static RecruitType[] recruitTypes;
 
-        public static Recruitment trainSoldier, trainExplorer, trainMerchant;
+        public static Recruitment trainSoldier, trainCrossbowman, trainExplorer, trainMerchant;
         public static Recruitment[] recruitments;
 
         [Part(20)]
@@ -38,17 +38,19 @@ namespace GameHost
             laborer = Recruit("Laborer", r => { r.isTownPop = true; r.labor = 1; r.meleeStrength = 2; r.periodicRequirements.Add(meal); r.starterTraits.Add(baseCitizenTrait); });
             native = Recruit("Native", r => { r.isTownPop = true; r.labor = 1; r.meleeStrength = 5; r.starterTraits.Add(baseCitizenTrait); });
             soldier = Recruit("Soldier", r => { r.isSoldier = true; r.meleeStrength = 30; r.armor = 10; r.periodicWage = 2; r.scoreContribution = 3; r.starterTraits.AddRange(new Trait[] { baseUnitTrait, drilled }); });
+            crossbowman = Recruit("Crossbowman", r => { r.isSoldier = true; r.isMelee = false; r.range = 2; r.rangedStrength = 25; r.periodicWage = 2; r.scoreContribution = 3; r.starterTraits.Add(baseUnitTrait); });
             explorer = Recruit("Explorer", r => { r.visionRange = 3; r.baseActionPoints = 150; r.periodicWage = 1; r.starterTraits.Add(baseAgentTrait); });
             merchant = Recruit("Merchant", r => { r.periodicWage = 1; r.scoreContribution = 2; r.starterTraits.Add(baseAgentTrait); });
             native.onResistanceRecruitType = soldier;
             laborer.onResistanceRecruitType = soldier;
             laborer.onRefugeeRecruitType = laborer;
-            recruitTypes = new[] { laborer, native, soldier, explorer, merchant };
+            recruitTypes = new[] { laborer, native, soldier, explorer, merchant, crossbowman };
 
             trainSoldier = Recruitment("Train soldier", laborer, soldier, 10, timber);
+            trainCrossbowman = Recruitment("Train crossbowman", laborer, crossbowman, 10, timber);
             trainExplorer = Recruitment("Train explorer", laborer, explorer, 5);
             trainMerchant = Recruitment("Train merchant", laborer, merchant, 20, gold);
-            recruitments = new[] { trainSoldier, trainExplorer, trainMerchant };
+            recruitments = new[] { trainSoldier, trainExplorer, trainMerchant, trainCrossbowman };
         }
 
         static RecruitType Recruit(string name, System.Action<RecruitType> settings)

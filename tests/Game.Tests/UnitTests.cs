@@ -141,6 +141,29 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ACrossbowmanShootsTheEnemyNextToHimWithoutBlowBack()
+        {
+            Start(83);
+            Recruit crossbowman = castile.CapitalTown.allRecruits.First().ConvertTo(Content.crossbowman); // as Drill's recruitment trains him
+            input.Run("click Canvas/HUD/Assemble");
+            input.Run("click Canvas/Assemble party/Recruits/Recruit(Clone)[1]/Select");
+            input.Run("click Canvas/Assemble party/Assemble");
+            Vector3Int at = crossbowman.regiment.locatedCell;
+            Recruit defender = EnglishAt(at.Neighbours().First(c => !regiment.locatedCell.Neighbours(true, true).Contains(c) && Map.main.IsLand(c))).recruits.Single();
+            input.Run("key KeypadPlus");
+            input.Run($"hover {defender.regiment.locatedCell.x} {defender.regiment.locatedCell.y}");
+            input.Run("frames 40");
+            Assert.Equal("ranged", ((SpriteRenderer)Serialized.Get(Object.FindObjectOfType<BattleIndicator>(true), "attackTypeIndicatorSpriteRenderer")).sprite.name);
+
+            input.Run($"cell {defender.regiment.locatedCell.x} {defender.regiment.locatedCell.y} right");
+            input.Run("wait");
+            Assert.True(defender.remainingHitpoints < 100);
+            Assert.Equal(100, crossbowman.remainingHitpoints);
+            Assert.Contains("damage to English units", EventReporterText.main.text);
+            Assert.Empty(Engine.exceptions);
+        }
+
+        [Fact]
         public void AssembledLaborersFuseIntoTheSoldiersPartyAndSplitOff()
         {
             Start(75);
