@@ -54,7 +54,9 @@ namespace GameHost
             });
             Serialized.Set(window, "referenceRecruitInfoUIitem", item.GetComponent<RecruitInfoUI>());
             Serialized.Set(window, "selectedCountText", Make.Text(go, "Selected", "0/3"));
-            Serialized.Set(window, "assembleButton", Make.Button(go, "Assemble", "Assemble party", window.Assemble));
+            Button assemble = Make.Button(go, "Assemble", "Assemble party", window.Assemble);
+            assemble.interactable = false; // as the window leaves it with nothing ticked
+            Serialized.Set(window, "assembleButton", assemble);
             Serialized.Set(window, "retireButton", Make.Button(go, "Retire", "Retire", window.RetireAll));
             Make.Button(go, "Close", "Close", window.ShowHideWindow);
             Make.Button(canvas.transform.Find("HUD").gameObject, "Assemble", "Assemble", window.ShowHideWindow);

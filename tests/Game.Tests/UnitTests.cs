@@ -164,6 +164,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheAssembleButtonRefusesWithNothingTickedAndAssemblesTheTicked()
+        {
+            Start(84);
+            input.Run("click Canvas/HUD/Assemble");
+            input.Run("click Canvas/Assemble party/Assemble");
+            Assert.Single(castile.parties);
+
+            input.Run("click Canvas/Assemble party/Recruits/Recruit(Clone)[1]/Select");
+            input.Run("click Canvas/Assemble party/Recruits/Recruit(Clone)[2]/Select");
+            input.Run("click Canvas/Assemble party/Assemble");
+            Assert.Equal(2, castile.parties.Select(p => p.regiments.Single()).Single(r => r != regiment).recruits.Length);
+            Assert.Empty(Engine.exceptions);
+        }
+
+        [Fact]
         public void AssembledLaborersFuseIntoTheSoldiersPartyAndSplitOff()
         {
             Start(75);
