@@ -206,7 +206,8 @@ namespace UnityEngine
                     }
                     foreach (GameObject g in go.SelfAndDescendants(true).Reverse().ToArray())
                     {
-                        foreach (Component c in g.m_Components.ToArray())
+                        // the Transform goes last: an OnDestroy still finds its parents, as in Unity
+                        foreach (Component c in g.m_Components.OrderBy(c => c is Transform).ToArray())
                         {
                             DestroyComponent(c);
                         }

@@ -271,7 +271,7 @@ namespace Game.Tests
         {
             Start(80);
             Act(Content.retire);
-            Assert.Empty(castile.parties.SelectMany(p => p.regiments));
+            Assert.Empty(castile.parties);
             Assert.Contains(soldier, castile.CapitalTown.allRecruits);
             Assert.Contains(Content.drilled, soldier.allTraits);
         }
