@@ -68,6 +68,7 @@ namespace GameHost
 
             GameObject objectives = Make.Ui(canvas, "Objectives");
             Party reinforcements = Party(freeState, Vector3Int.zero, Content.explorer);
+            HoldCulture(demoFaction, reinforcements.GetComponentsInChildren<Recruit>(true)); // Castile's explorers, sent from home
             s_Roots.Remove(reinforcements.gameObject); // a free party asleep in the scene until the campaign enables it
             Make.Component<CampaignObjectivesManager>(go, c =>
             {

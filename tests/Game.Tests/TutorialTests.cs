@@ -96,6 +96,7 @@ namespace Game.Tests
             Assert.True(campaign.IsObjectiveComplete("garrison"));
             Regiment explorers = castile.parties.SelectMany(p => p.regiments).Single(r => r.recruits.Any(x => x.type == Content.explorer));
             Assert.True(explorers.gameObject.activeInHierarchy);
+            Assert.Contains(Content.latinTrait, explorers.recruits.Single().allTraits);
             Assert.Equal(explorers, Regiment.GetRegimentAt(explorers.locatedCell));
             Assert.True(Vector3Int.Distance(explorers.locatedCell, castile.CapitalTown.locatedCell) < 3);
             Assert.True(castile.warehouse[Content.timber] >= 20);
