@@ -119,6 +119,44 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ACrossbowmanShootsTheEnemyNextToHimWithoutBlowBack()
+        {
+            Start(83);
+            Recruit crossbowman = castile.CapitalTown.allRecruits.First().ConvertTo(Content.crossbowman); // as Drill's recruitment trains him
+            input.Run("click Canvas/HUD/Assemble");
+            input.Run("click Canvas/Assemble party/Recruits/Recruit(Clone)[1]/Select");
+            input.Run("click Canvas/Assemble party/Assemble");
+            Vector3Int at = crossbowman.regiment.locatedCell;
+            Recruit defender = EnglishAt(at.Neighbours().First(c => !regiment.locatedCell.Neighbours(true, true).Contains(c) && Map.main.IsLand(c))).recruits.Single();
+            input.Run("key KeypadPlus");
+            input.Run($"hover {defender.regiment.locatedCell.x} {defender.regiment.locatedCell.y}");
+            input.Run("frames 40");
+            Assert.Equal("ranged", ((SpriteRenderer)Serialized.Get(Object.FindObjectOfType<BattleIndicator>(true), "attackTypeIndicatorSpriteRenderer")).sprite.name);
+
+            input.Run($"cell {defender.regiment.locatedCell.x} {defender.regiment.locatedCell.y} right");
+            input.Run("wait");
+            Assert.True(defender.remainingHitpoints < 100);
+            Assert.Equal(100, crossbowman.remainingHitpoints);
+            Assert.Contains("damage to English units", EventReporterText.main.text);
+            Assert.Empty(Engine.exceptions);
+        }
+
+        [Fact]
+        public void TheAssembleButtonRefusesWithNothingTickedAndAssemblesTheTicked()
+        {
+            Start(84);
+            input.Run("click Canvas/HUD/Assemble");
+            input.Run("click Canvas/Assemble party/Assemble");
+            Assert.Single(castile.parties);
+
+            input.Run("click Canvas/Assemble party/Recruits/Recruit(Clone)[1]/Select");
+            input.Run("click Canvas/Assemble party/Recruits/Recruit(Clone)[2]/Select");
+            input.Run("click Canvas/Assemble party/Assemble");
+            Assert.Equal(2, castile.parties.Select(p => p.regiments.Single()).Single(r => r != regiment).recruits.Length);
+            Assert.Empty(Engine.exceptions);
+        }
+
+        [Fact]
         public void AssembledLaborersFuseIntoTheSoldiersPartyAndSplitOff()
         {
             Start(75);
@@ -211,7 +249,7 @@ namespace Game.Tests
         {
             Start(80);
             Act(Content.retire);
-            Assert.Empty(castile.parties.SelectMany(p => p.regiments));
+            Assert.Empty(castile.parties);
             Assert.Contains(soldier, castile.CapitalTown.allRecruits);
             Assert.Contains(Content.drilled, soldier.allTraits);
         }
