@@ -71,6 +71,19 @@ namespace Game.Tests
 
         static string Journal => string.Join("\n", GameManager.main.events.Select(e => e.actingMessage));
 
+        [Fact]
+        public void MarchingIntoAForeignTownAtWarBesideItsOwnersSoldierRaisesItsResistance()
+        {
+            World();
+            castile.relations[portugal].diplomatic = portugal.relations[castile].diplomatic = DiplomaticRelation.AtWar;
+            Recruit soldier = Unit(besideLisboa, Content.soldier);
+
+            Move(soldier, new Vector3Int(27, 14, 0)); // the Portuguese soldier at 28,14 stands beside Lisboa
+
+            Assert.Equal(besideLisboa, soldier.regiment.locatedCell);
+            Assert.Equal(Content.laborer, Regiment.GetRegimentAt(new Vector3Int(27, 14, 0)).recruits.First().type); // its citizens resist
+        }
+
         // ---- on towns ----
 
         [Fact]
