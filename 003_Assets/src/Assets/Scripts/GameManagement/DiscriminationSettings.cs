@@ -33,8 +33,8 @@ public class DiscriminationSettings : ScriptableObject
 
     public float CalculateDiscriminationScore(Recruit thisRecruit, IEnumerable<Recruit> otherRecruits)
     {
-        var monitoredSimilarities = thisRecruit.allTraits.Intersect(discriminationScoreForTraits.Keys);
-        var monitoredDissmilarities = discriminationScoreForTraits.Keys.Except(monitoredSimilarities);
+        var monitoredSimilarities = thisRecruit.allTraits.Intersect(discriminationScoreForTraits.Keys).ToHashSet();
+        var monitoredDissmilarities = discriminationScoreForTraits.Keys.Except(monitoredSimilarities).ToHashSet();
 
         Dictionary<Trait, int> similarTraitsInTown = new();
         Dictionary<Trait, int> dissimilarTraitsInTown = new();
