@@ -334,15 +334,28 @@ namespace UnityEngine
             return true;
         }
 
+        /// <summary>The live behaviours of the objects there were when the pass began (a pass a frame for each message: the
+        /// copy is a pooled array, as a fresh one each time would be a large object for the collector).</summary>
         static IEnumerable<MonoBehaviour> Behaviours()
         {
-            foreach (GameObject g in s_GameObjects.ToArray())
+            int count = s_GameObjects.Count;
+            GameObject[] objects = System.Buffers.ArrayPool<GameObject>.Shared.Rent(count);
+            try
             {
-                if (g.m_Destroyed) continue;
-                foreach (Component c in g.m_Components.ToArray())
+                s_GameObjects.CopyTo(objects);
+                for (int i = 0; i < count; i++)
                 {
-                    if (c is MonoBehaviour mb && !mb.m_Destroyed) yield return mb;
+                    GameObject g = objects[i];
+                    if (g.m_Destroyed) continue;
+                    for (int j = 0, n = g.m_Components.Count; j < n && j < g.m_Components.Count; j++)
+                    {
+                        if (g.m_Components[j] is MonoBehaviour mb && !mb.m_Destroyed) yield return mb;
+                    }
                 }
+            }
+            finally
+            {
+                System.Buffers.ArrayPool<GameObject>.Shared.Return(objects, true);
             }
         }
 
@@ -503,16 +516,22 @@ namespace UnityEngine
     /// <summary>Finds and calls Unity messages (Awake, Update, …) by name, as Unity does.</summary>
     internal static class Messages
     {
-        static readonly Dictionary<(Type, string), MethodInfo> s_Cache = new Dictionary<(Type, string), MethodInfo>();
+        // by type, then by message name: the player loop asks every behaviour for its messages each frame
+        static readonly Dictionary<Type, Dictionary<string, (MethodInfo method, int parameters)>> s_Cache = new Dictionary<Type, Dictionary<string, (MethodInfo, int)>>();
 
-        internal static MethodInfo Find(Type type, string name)
+        static (MethodInfo method, int parameters) Lookup(Type type, string name)
         {
             lock (s_Cache)
             {
-                if (s_Cache.TryGetValue((type, name), out MethodInfo m))
+                if (!s_Cache.TryGetValue(type, out var byName))
                 {
-                    return m;
+                    s_Cache[type] = byName = new Dictionary<string, (MethodInfo, int)>();
                 }
+                if (byName.TryGetValue(name, out var found))
+                {
+                    return found;
+                }
+                MethodInfo m = null;
                 for (Type t = type; t != null && t != typeof(MonoBehaviour) && t != typeof(ScriptableObject) && t != typeof(object); t = t.BaseType)
                 {
                     m = t.GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic | BindingFlags.DeclaredOnly)
@@ -523,14 +542,13 @@ namespace UnityEngine
                         break;
                     }
                 }
-                s_Cache[(type, name)] = m;
-                return m;
+                return byName[name] = (m, m == null ? 0 : m.GetParameters().Length);
             }
         }
 
         internal static object Call(Object target, string name, object arg, bool warnIfMissing = false)
         {
-            MethodInfo m = Find(target.GetType(), name);
+            var (m, parameters) = Lookup(target.GetType(), name);
             if (m == null)
             {
                 if (warnIfMissing)
@@ -541,7 +559,7 @@ namespace UnityEngine
             }
             try
             {
-                object[] args = m.GetParameters().Length == 0 ? null : new[] { arg };
+                object[] args = parameters == 0 ? null : new[] { arg };
                 return m.Invoke(target, args);
             }
             catch (TargetInvocationException e)

@@ -151,7 +151,18 @@ namespace UnityEngine
             component = GetComponent<T>();
             return component != null && !(component is Object o && !o);
         }
-        public T[] GetComponents<T>() => LiveComponents.OfType<T>().ToArray();
+        public T[] GetComponents<T>()
+        {
+            var found = new List<T>();
+            foreach (Component c in m_Components)
+            {
+                if (!c.m_Destroyed && c is T t)
+                {
+                    found.Add(t);
+                }
+            }
+            return found.ToArray();
+        }
         public Component[] GetComponents(Type type) => LiveComponents.Where(type.IsInstanceOfType).ToArray();
         public void GetComponents<T>(List<T> results)
         {
@@ -203,16 +214,59 @@ namespace UnityEngine
         public T GetComponentInChildren<T>() => InChildren<T>(false).FirstOrDefault();
         public T GetComponentInChildren<T>(bool includeInactive) => InChildren<T>(includeInactive).FirstOrDefault();
         public Component GetComponentInChildren(Type type, bool includeInactive = false) => InChildren<Component>(includeInactive).FirstOrDefault(type.IsInstanceOfType);
-        public T[] GetComponentsInChildren<T>() => InChildren<T>(false).ToArray();
-        public T[] GetComponentsInChildren<T>(bool includeInactive) => InChildren<T>(includeInactive).ToArray();
+        public T[] GetComponentsInChildren<T>() => GetComponentsInChildren<T>(false);
+        public T[] GetComponentsInChildren<T>(bool includeInactive)
+        {
+            var found = new List<T>();
+            GetComponentsInChildren(includeInactive, found);
+            return found.ToArray();
+        }
         public void GetComponentsInChildren<T>(bool includeInactive, List<T> result)
         {
             result.Clear();
-            result.AddRange(InChildren<T>(includeInactive));
+            if (includeInactive || activeInHierarchy)
+            {
+                CollectInChildren(includeInactive, result);
+            }
+        }
+        // what InChildren yields, gathered at once (a party asks for its regiments many times a turn)
+        void CollectInChildren<T>(bool includeInactive, List<T> found)
+        {
+            if (!includeInactive && !m_ActiveSelf)
+            {
+                return;
+            }
+            foreach (Component c in m_Components)
+            {
+                if (!c.m_Destroyed && c is T t)
+                {
+                    found.Add(t);
+                }
+            }
+            foreach (Transform child in m_Transform.m_Children)
+            {
+                child.m_GameObject.CollectInChildren(includeInactive, found);
+            }
         }
         public void GetComponentsInChildren<T>(List<T> result) => GetComponentsInChildren(false, result);
-        public T GetComponentInParent<T>() => InParent<T>(false).FirstOrDefault();
-        public T GetComponentInParent<T>(bool includeInactive) => InParent<T>(includeInactive).FirstOrDefault();
+        public T GetComponentInParent<T>() => GetComponentInParent<T>(false);
+        public T GetComponentInParent<T>(bool includeInactive)
+        {
+            for (Transform t = m_Transform; t != null; t = t.m_Parent)
+            {
+                if (includeInactive || t.m_GameObject.activeInHierarchy)
+                {
+                    foreach (Component c in t.m_GameObject.m_Components)
+                    {
+                        if (!c.m_Destroyed && c is T found)
+                        {
+                            return found;
+                        }
+                    }
+                }
+            }
+            return default;
+        }
         public T[] GetComponentsInParent<T>() => InParent<T>(false).ToArray();
         public T[] GetComponentsInParent<T>(bool includeInactive) => InParent<T>(includeInactive).ToArray();
 

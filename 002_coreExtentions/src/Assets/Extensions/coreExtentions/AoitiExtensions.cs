@@ -197,7 +197,9 @@ public static class AoitiExtensions {
 	/// </summary>
 	public static void GetComponentsInImmediateChildren<T>(this Component component, bool includeInactive, List<T> results) {
 		results.Clear();
-		foreach (Transform child in component.transform) {
+		Transform parent = component.transform;
+		for (int i = 0; i < parent.childCount; i++) {
+			Transform child = parent.GetChild(i);
 			if (includeInactive || child.gameObject.activeInHierarchy)
 				results.AddRange(child.GetComponents<T>());
 		}
