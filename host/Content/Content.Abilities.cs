@@ -89,6 +89,7 @@ namespace GameHost
 
             slave = Recruit("Slave", r => { r.isTownPop = true; r.labor = 1; r.meleeStrength = 1; r.starterTraits.Add(baseCitizenTrait); });
             popGrowth.recruitTypesToPickFrom[slave] = slave; // a town's people (the recruitment cheater's pick) all have children
+            childbirth.recruitTypesToPickFrom[slave] = slave; // an enslaved townsman keeps his expected child
 
             // the soldier raids
             plunderTown = Asset<PlunderTownActionAbility>("Plunder town", a =>

@@ -20,6 +20,7 @@ namespace GameHost
     {
         public static Trait latinTrait, germanicTrait, mesoamericanTrait, catholicTrait, animistTrait, newlyConvertTrait;
         public static Trait townsfolkTrait, parentTrait, expectingTrait, recentParentTrait;
+        public static CreateRecruitPassiveAbility childbirth;
         public static Trait poorTrait, middleclassTrait, richTrait, veryRichTrait, hungryTrait, starvingTrait;
         public static Trait discriminatedTrait, dissatisfiedTrait, protestingTrait, resistanceTrait, refugeeTrait, immigrantTrait;
         public static Trait conscriptTrait, pathfinderTrait, onSeaTrait, seaSickTrait;
@@ -68,11 +69,12 @@ namespace GameHost
 
             // family: a parent expects a child, the child is born, the parent is a recent parent for two seasons
             recentParentTrait = TemporaryTrait("Recent Parent", "Has a newborn child.", 2);
-            expectingTrait.abilities.Add(Asset<CreateRecruitPassiveAbility>("Childbirth", a =>
+            expectingTrait.abilities.Add(childbirth = Asset<CreateRecruitPassiveAbility>("Childbirth", a =>
             {
                 a.baseTransition = TraitChange(1, new[] { expectingTrait }, new[] { recentParentTrait });
                 a.recruitTypesToPickFrom[laborer] = laborer;
                 a.recruitTypesToPickFrom[native] = native;
+                a.recruitTypesToPickFrom[soldier] = laborer; // a townsman who took up arms (resistance) keeps his expected child
                 a.traitsToCarryToChild = new[] { catholicTrait, animistTrait };
             }));
             WithTransitions(parentTrait, OnEvent(EventType.OnCycleEnd, TraitChange<TraitTransitionWithEvent>(0.06f, null, new[] { expectingTrait },

@@ -66,6 +66,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AnExpectingSoldierInATownGivesBirthToALaborer()
+        {
+            Start();
+            Recruit parent = Recruit.NewRecruit(Content.soldier, toledo);
+            parent.AddTrait(Content.expectingTrait);
+
+            parent.OnCycleEnd();
+
+            Assert.Equal(Content.laborer, toledo.allRecruits.Except(citizens).Single(c => c != parent).type);
+            Assert.Contains(Content.recentParentTrait, parent.allTraits);
+        }
+
+        [Fact]
         public void ATemporaryTraitIsRemovedAfterItsSeasons()
         {
             Start();
