@@ -69,9 +69,11 @@ namespace GameHost
 
             // family: a parent expects a child, the child is born, the parent is a recent parent for two seasons
             recentParentTrait = TemporaryTrait("Recent Parent", "Has a newborn child.", 2);
+            // a birth is certain in a town of up to 100 neighbours, less likely past that and none from 200 on
             expectingTrait.abilities.Add(childbirth = Asset<CreateRecruitPassiveAbility>("Childbirth", a =>
             {
-                a.baseTransition = TraitChange(1, new[] { expectingTrait }, new[] { recentParentTrait });
+                a.baseTransition = TraitChange(2, new[] { expectingTrait }, new[] { recentParentTrait },
+                    promoters: new[] { TraitIf(TraitTarget.AllInTownButSelf_forTown, new Trait[] { baseCitizenTrait }, contribution: -0.01f) });
                 a.recruitTypesToPickFrom[laborer] = laborer;
                 a.recruitTypesToPickFrom[native] = native;
                 a.recruitTypesToPickFrom[soldier] = laborer; // a townsman who took up arms (resistance) keeps his expected child
