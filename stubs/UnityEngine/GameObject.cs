@@ -154,6 +154,19 @@ namespace UnityEngine
         public T[] GetComponents<T>()
         {
             var found = new List<T>();
+            AddLiveComponents(found);
+            return found.ToArray();
+        }
+        public Component[] GetComponents(Type type) => LiveComponents.Where(type.IsInstanceOfType).ToArray();
+        public void GetComponents<T>(List<T> results)
+        {
+            results.Clear();
+            AddLiveComponents(results);
+        }
+
+        // this object's live components of the type, in order, added to the list (the component queries ask it often)
+        void AddLiveComponents<T>(List<T> found)
+        {
             foreach (Component c in m_Components)
             {
                 if (!c.m_Destroyed && c is T t)
@@ -161,13 +174,6 @@ namespace UnityEngine
                     found.Add(t);
                 }
             }
-            return found.ToArray();
-        }
-        public Component[] GetComponents(Type type) => LiveComponents.Where(type.IsInstanceOfType).ToArray();
-        public void GetComponents<T>(List<T> results)
-        {
-            results.Clear();
-            results.AddRange(LiveComponents.OfType<T>());
         }
 
         internal IEnumerable<GameObject> SelfAndDescendants(bool includeInactive)
@@ -236,13 +242,7 @@ namespace UnityEngine
             {
                 return;
             }
-            foreach (Component c in m_Components)
-            {
-                if (!c.m_Destroyed && c is T t)
-                {
-                    found.Add(t);
-                }
-            }
+            AddLiveComponents(found);
             foreach (Transform child in m_Transform.m_Children)
             {
                 child.m_GameObject.CollectInChildren(includeInactive, found);
