@@ -198,6 +198,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void ATownWithBarracksCanBuildTheNextAvailableBuilding()
+        {
+            NewGame(19);
+            Recruit engineer = castile.parties.SelectMany(p => p.regiments).SelectMany(r => r.recruits).First(r => r.HasTrait(Content.engineer));
+            capital.buildings.Add(Content.barracks);
+            castile.AvailableBuildings.Add(Content.marketHall);
+            castile.AddDropWealth(default, 100);
+
+            Assert.True(Content.buildInTown.CanPerform(engineer, out var process, out _, out var failReason, out _, out _), failReason?.ToString(false));
+            Assert.Equal(Content.marketHall, process.buildingToAdd);
+        }
+
+        [Fact]
         public void ABuildingProcessNeedsItsTechARoomAndForAReplacementTheReplacedBuilding()
         {
             NewGame(17);

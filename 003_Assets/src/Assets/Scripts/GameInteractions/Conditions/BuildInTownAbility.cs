@@ -72,6 +72,7 @@ public class BuildInTownAbility : ActionAbility
             if (process.IsAvailable(recruit, t, out secondFailReason, out var shortness))
             {
                 buildingProcess = process;
+                failReason = null;
                 break;
             }
             else
