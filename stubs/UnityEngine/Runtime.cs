@@ -69,7 +69,7 @@ namespace UnityEngine
         public static SystemLanguage systemLanguage { get; set; } = SystemLanguage.English;
         public static int targetFrameRate { get; set; } = -1;
         public static bool runInBackground { get; set; }
-        public static string dataPath { get; set; } = Path.Combine(AppContext.BaseDirectory, "Data");
+        public static string dataPath { get; set; } = Directory.CreateDirectory(Path.Combine(AppContext.BaseDirectory, "Data")).FullName; // a folder that exists, as Unity's
         public static string streamingAssetsPath => Path.Combine(dataPath, "StreamingAssets");
 
         static string s_PersistentDataPath;

@@ -352,6 +352,19 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void TheEncyclopediaIsWrittenToAFileAndReadBack()
+        {
+            Tutorial(147);
+            File.Delete(Path.Combine(Application.dataPath, "IA_Encyclopedia.json"));
+            Run("button Canvas/Windows/Encyclopedia SaveToFile");
+            var window = Object.FindObjectOfType<EncyclopediaWindow>(true);
+            Serialized.Set(window, "encyclopedia", new EncyclopediaWindow.Encyclopedia());
+
+            Assert.True(window.LoadFromFile());
+            Assert.Contains(((EncyclopediaWindow.Encyclopedia)Serialized.Get(window, "encyclopedia")).content, e => e.title == Content.drilled.name);
+        }
+
+        [Fact]
         public void AProposalShowsInTheEventLogAndItsDialogAcceptsIt()
         {
             Tutorial(146);

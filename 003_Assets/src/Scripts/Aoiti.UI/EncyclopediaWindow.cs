@@ -65,7 +65,7 @@ namespace Aoiti.UI
         [Button]
         public bool SaveToFile()
         {
-            string path = Application.dataPath + "\\IA_Encyclopedia.json";
+            string path = Application.dataPath + "/IA_Encyclopedia.json";
             try
             {
                 System.IO.File.WriteAllText(path, JsonUtility.ToJson(encyclopedia, true));
