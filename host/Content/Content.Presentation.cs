@@ -1,6 +1,7 @@
 // Animations, sounds and effects: each recruit type's sprite collection and the recruits' animator controller (its
 // states, their behaviours and the lunge that the attack clip animates), the recruits' sound effects (an
-// AudioClipCollection loaded from a folder of .wav files, the stand-in's blank clips), the music of each game state,
+// AudioClipCollection loaded from a folder of .wav files, the stand-in's blank clips), the event log's report sounds (one
+// blank clip under each tag that the game's reports pass), the music of each game state,
 // voice lines, town ambience, and the custom post effect's parameters.
 using System.Collections.Generic;
 using System.IO;
@@ -17,7 +18,7 @@ namespace GameHost
         public const string FireEvent = "fire";
 
         public static RuntimeAnimatorController recruitAnimator;
-        public static AudioClipCollection recruitSounds;
+        public static AudioClipCollection recruitSounds, reportSounds;
         public static AudioClip menuTheme, calmSeas, openWaters, warDrums;
         public static AudioClip marketChatter, emptyStreets, dayStreets, nightCrickets;
         public static SpeechPassiveAbility unitSpeech, agentSpeech;
@@ -33,6 +34,13 @@ namespace GameHost
                 File.WriteAllBytes(Path.Combine(folder, file), new byte[0]);
             }
             recruitSounds = Asset<AudioClipCollection>("Recruit sounds", c => c.ReloadCollection(FireEvent, folder));
+            reportSounds = Asset<AudioClipCollection>("Report sounds", c =>
+            {
+                foreach (string tag in new[] { "planting", "diplomacy", "magnifier", "military", "labor" })
+                {
+                    c[tag] = new List<AudioClipCollection.ClipData> { new AudioClipCollection.ClipData { clip = Clip(tag, 1) } };
+                }
+            });
 
             menuTheme = Clip("Menu theme", 90);
             calmSeas = Clip("Calm seas", 120);

@@ -287,6 +287,7 @@ namespace GameHost
                 s.text = Make.Text(reference, "Name");
             });
             factionScrollView = Make.Component<Book_FactionScrollView>(page, v => Serialized.Set(v, "reference", reference));
+            tradeOffersView.factionSelector = factionScrollView;
         }
 
         [Part(78)]

@@ -53,17 +53,16 @@ namespace GameHost
             });
 
             // a tool left disabled in the scene: its Start would draw on its grid when the scene loads. Its mountain lines
-            // run up to 64 cells west and south of their start (and their rings 5 more), and its forests need a tile
-            // under every cell of their bounds: its grid reaches that far beyond the map (a tile in its far corner),
-            // and Generate paints sea over the whole grid.
+            // run up to 64 cells west and south of their start (and their rings 5 more), and its forests need a topology
+            // tile under every cell of their bounds: its grid holds sea that far beyond the map.
             GameObject debugMap = Make.Child(Root("Map generator (debug)"), "Grid", active: false);
             Make.Component<Grid>(debugMap, g => { g.cellLayout = GridLayout.CellLayout.Hexagon; g.cellSize = new Vector3(1, 1.1547f, 0); });
             Tilemap debugTopology = Tilemap(debugMap, "Topology");
-            foreach (Vector3Int cell in topologyMap.cellBounds.allPositionsWithin)
+            var reach = new Vector3Int(70, 70, 0);
+            foreach (Vector3Int cell in new BoundsInt(topologyMap.cellBounds.min - reach, topologyMap.cellBounds.size + reach).allPositionsWithin)
             {
                 debugTopology.SetTile(cell, Content.ocean);
             }
-            debugTopology.SetTile(topologyMap.cellBounds.min - new Vector3Int(70, 70, 0), ScriptableObject.CreateInstance<Tile>());
             Make.Component<MapGenerator>(debugMap, g =>
             {
                 g.topologyMap = debugTopology;

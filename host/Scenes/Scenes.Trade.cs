@@ -85,6 +85,9 @@ namespace GameHost
             });
         }
 
+        /// <summary>The trade offers page; its faction selector is the Nations page's list (Scenes.BookPages).</summary>
+        static Book_TradeSellBuyView tradeOffersView;
+
         [Part(72)]
         static void GameBookTradeOffers()
         {
@@ -104,7 +107,7 @@ namespace GameHost
                 r.availableText = Make.Text(row, "Available");
                 r.priceText = Make.Text(row, "Price");
             });
-            Make.Component<Book_TradeSellBuyView>(page, v => v.reference = ui);
+            tradeOffersView = Make.Component<Book_TradeSellBuyView>(page, v => v.reference = ui);
         }
 
         [Part(73)]

@@ -55,7 +55,12 @@ namespace GameHost
             Minimap(hud, "Minimap", true);
 
             GameObject log = Make.Ui(canvas, "Event log");
-            Make.Component<EventReporter>(log, r => r.DiplomaticProposalImage = Content.texture);
+            Make.Component<EventReporter>(log, r =>
+            {
+                r.DiplomaticProposalImage = Content.texture;
+                Serialized.Set(r, "reportSounds", Content.reportSounds);
+                Serialized.Set(r, "audioSource", Make.Component<AudioSource>(log));
+            });
             Make.Component<VerticalLayoutGroup>(Make.Ui(log, "Reports"));
             Make.Component<EventReporterText>(Make.Ui(log, "Log"), t => t.initialTextMargins = Vector4.zero);
 

@@ -204,7 +204,7 @@ namespace GameHost
             UnityEventTools.AddPersistentListener<bool>(Make.Toggle(settings, "Edge scrolling", "Edge scrolling").onValueChanged, window.ToggleEdgeScrolling);
             UnityEventTools.AddPersistentListener<float>(SliderOf(settings, "Town label offset", -1, 1, 0).onValueChanged, window.setTownLabelOffset);
             GameObject autosave = Make.Ui(settings, "Autosave");
-            TMP_Dropdown autosaveDropdown = Make.Component<TMP_Dropdown>(autosave, d =>
+            TMP_Dropdown autosaveDropdown = Make.Dropdown(autosave, d =>
             {
                 d.captionText = Make.Text(autosave, "Label");
                 d.AddOptions(new List<string> { "Off", "Every turn", "Every 2 turns", "Every 4 turns", "Every 8 turns", "Every 16 turns" });

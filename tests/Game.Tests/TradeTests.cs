@@ -216,7 +216,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheBooksTradeOffersPageSetsTheNationsOffers()
+        public void TheBooksTradeOffersPageSetsTheLocalOffersAndShowsTheNationPickedOnTheNationsPage()
         {
             GameManager game = Tutorial(16);
             Faction castile = game.localPlayer;
@@ -224,7 +224,9 @@ namespace Game.Tests
             var output = new StringWriter();
             var input = new Commands(output);
 
-            OpenBookPage(input, "Trade offers");
+            OpenBookPage(input, "Nations");
+            input.Run("click Canvas/Book/Tabs/Trade offers");
+            input.Run("frames 30");
             input.Run("click Canvas/Book/Open page/Trade offers/Resource(Clone)[11]/Offer");
             input.Run("click Canvas/Book/Open page/Trade offers/Resource(Clone)[11]/Offer");
             input.Run("texts Canvas/Book/Open page/Trade offers/Resource(Clone)[11]");
@@ -232,6 +234,18 @@ namespace Game.Tests
             Assert.Equal(1, castile.tradeOffersDemands[Content.grain]);
             Assert.Contains("Offer/Count: 1", output.ToString());
             Assert.Contains("Available: 5", output.ToString());
+
+            game.allFactions[1].tradeOffersDemands[Content.grain] = -1;
+            input.Run("click Canvas/Book/Tabs/Nations");
+            input.Run("frames 30");
+            input.Run("click Canvas/Book/Open page/Nations/List/Nation(Clone)[2]");
+            input.Run("click Canvas/Book/Tabs/Trade offers");
+            input.Run("frames 30");
+            output.GetStringBuilder().Clear();
+            input.Run("texts Canvas/Book/Open page/Trade offers/Resource(Clone)[11]");
+
+            Assert.Contains("Offer/Count: -1", output.ToString());
+            Assert.DoesNotContain("Available", output.ToString());
             Assert.Empty(Engine.exceptions);
         }
 
