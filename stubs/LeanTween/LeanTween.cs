@@ -1,6 +1,6 @@
-// Stand-in for the LeanTween plug-in: tweens that run over the player loop's frames (after Update, by
-// Time.deltaTime), apply their value to a transform or an alpha, call onUpdate/onComplete, and stop when
-// cancelled or when their GameObject is destroyed.
+// Stand-in for the LeanTween plug-in: tweens that run over the player loop's frames (by Time.deltaTime, in the Update
+// of the plug-in's own behaviour, made on first use and kept across scenes), apply their value to a transform or an
+// alpha, call onUpdate/onComplete, and stop when cancelled or when their GameObject is destroyed.
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -145,16 +145,12 @@ public class LTDescr
     }
 }
 
-public static class LeanTween
+public class LeanTween : MonoBehaviour
 {
     static readonly List<LTDescr> s_Tweens = new List<LTDescr>();
+    static LeanTween s_Behaviour;
 
-    static LeanTween()
-    {
-        Engine.afterUpdate += Update;
-    }
-
-    static void Update()
+    void Update()
     {
         float dt = Time.deltaTime;
         foreach (LTDescr tween in s_Tweens.ToArray())
@@ -178,6 +174,11 @@ public static class LeanTween
 
     static LTDescr Add(LTDescr tween)
     {
+        if (!s_Behaviour)
+        {
+            s_Behaviour = new GameObject("~LeanTween").AddComponent<LeanTween>();
+            DontDestroyOnLoad(s_Behaviour.gameObject);
+        }
         s_Tweens.Add(tween);
         return tween;
     }

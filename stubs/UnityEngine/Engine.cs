@@ -335,8 +335,9 @@ namespace UnityEngine
             return true;
         }
 
-        /// <summary>The live behaviours of the objects there were when the pass began (a pass a frame for each message: the
-        /// copy is a pooled array, as a fresh one each time would be a large object for the collector).</summary>
+        /// <summary>The live behaviours of the objects there were when the pass began, the objects made last first, as Unity
+        /// runs them (a pass a frame for each message: the copy is a pooled array, as a fresh one each time would be a
+        /// large object for the collector).</summary>
         static IEnumerable<MonoBehaviour> Behaviours()
         {
             int count = s_GameObjects.Count;
@@ -344,7 +345,7 @@ namespace UnityEngine
             try
             {
                 s_GameObjects.CopyTo(objects);
-                for (int i = 0; i < count; i++)
+                for (int i = count - 1; i >= 0; i--)
                 {
                     GameObject g = objects[i];
                     if (g.m_Destroyed) continue;

@@ -73,6 +73,8 @@ namespace Game.Tests
             Assert.Equal(regiment, TestMoveArmy.main.selectedRegiment);
             int ap = soldier.remainingActionPoints;
             input.Run("hover 32 9");
+            input.Run("frames 60");
+            Assert.True(UIManager.main.PersistentFloatingPrefabText.gameObject.activeSelf, "the AP cost stays while hovered");
             input.Run("cell 32 9 right");
             input.Run("wait");
 
