@@ -16,22 +16,24 @@ namespace GameHost
         GameObject m_Pointed;
         int m_SeenURLs = Application.openedURLs.Count;
 
-        /// <summary>The mouse leaves the object it was on and rests on this one for a second; prints the labels drawn.</summary>
-        void Point(string path)
+        /// <summary>The mouse leaves the object it was on and moves onto this one (at a point of its rect: "PATH at X Y"), resting
+        /// there for a second; prints the labels drawn.</summary>
+        void Point(string args)
         {
-            GameObject go = Find(path);
+            GameObject go = FindAt(args, out _, out Vector2? point);
             if (go == null)
             {
                 return;
             }
-            var data = new PointerEventData(EventSystem.current) { position = go.transform.position };
+            var data = new PointerEventData(EventSystem.current) { position = point ?? (Vector2)go.transform.position };
             if (m_Pointed != null)
             {
                 ExecuteEvents.ExecuteHierarchy(m_Pointed, data, ExecuteEvents.pointerExitHandler);
             }
             m_Pointed = go;
-            Input.mousePosition = go.transform.position;
+            Input.mousePosition = data.position;
             ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerEnterHandler);
+            ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerMoveHandler);
             Engine.Frames(60);
             foreach (var (_, text) in GUI.labelsThisFrame)
             {

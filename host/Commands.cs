@@ -115,16 +115,9 @@ namespace GameHost
         static int Int(string s, int fallback) => s.Length == 0 ? fallback : int.Parse(s);
 
         // ---- input ----
-        void Click(string path)
+        void Click(string args)
         {
-            Vector2? point = null;
-            Match at = Regex.Match(path, @"^(.*\S)\s+at\s+(\S+)\s+(\S+)$");
-            if (at.Success)
-            {
-                path = at.Groups[1].Value;
-                point = new Vector2(float.Parse(at.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), float.Parse(at.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture));
-            }
-            GameObject go = Find(path);
+            GameObject go = FindAt(args, out string path, out Vector2? point);
             if (go == null)
             {
                 return;
@@ -135,10 +128,9 @@ namespace GameHost
             }
             var data = new PointerEventData(EventSystem.current) { button = PointerEventData.InputButton.Left, clickCount = 1, pointerPress = go };
             GameObject pressed = null;
-            if (point.HasValue && go.transform is RectTransform rt)
+            if (point.HasValue)
             {
-                // an overlay canvas: the screen point is the world point of the rect
-                data.position = rt.TransformPoint(rt.rect.min + Vector2.Scale(point.Value, rt.rect.size));
+                data.position = point.Value;
                 pressed = ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerDownHandler);
                 ExecuteEvents.ExecuteHierarchy(go, data, ExecuteEvents.pointerUpHandler);
             }
@@ -437,6 +429,22 @@ namespace GameHost
         }
 
         // ---- the hierarchy ----
+        /// <summary>The object at "PATH [at X Y]" and, with "at", the screen point at (X, Y) of its rect (`0 0` bottom left, `1 1` top right).</summary>
+        GameObject FindAt(string args, out string path, out Vector2? point)
+        {
+            Match at = Regex.Match(args, @"^(.*\S)\s+at\s+(\S+)\s+(\S+)$");
+            path = at.Success ? at.Groups[1].Value : args;
+            GameObject go = Find(path);
+            point = null;
+            if (at.Success && go != null && go.transform is RectTransform rt)
+            {
+                var xy = new Vector2(float.Parse(at.Groups[2].Value, System.Globalization.CultureInfo.InvariantCulture), float.Parse(at.Groups[3].Value, System.Globalization.CultureInfo.InvariantCulture));
+                // an overlay canvas: the screen point is the world point of the rect
+                point = rt.TransformPoint(rt.rect.min + Vector2.Scale(xy, rt.rect.size));
+            }
+            return go;
+        }
+
         /// <summary>The object at a hierarchy path of the active scene (the first match, active ones first), or null after a report.</summary>
         GameObject Find(string path)
         {
