@@ -159,11 +159,13 @@ namespace GameHost
                 cities.fallbackCityTile = Content.city;
                 cities.dockTile = Content.dock;
                 cities.minCapitalDistance = 6;
+                cities.minTownDistanceFromTown = 4;
                 cities.maxTownDistanceFromCapital = 8;
                 cities.minRoadExpansionIterations = 2;
                 cities.maxRoadExpansionIterations = 4;
                 Serialized.Set(g, "citiesRegimentsPassSettings", cities);
                 Serialized.Set(g, "randomUpgradeImprovements", new List<extractionSiteTile> { Content.farm });
+                Serialized.Set(g, "startingExtractorFraction", 1f);
             });
         }
 

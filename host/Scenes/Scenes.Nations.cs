@@ -37,6 +37,8 @@ namespace GameHost
             england.CapitalTown = Town("London", england, new Vector3Int(34, 21, 0), Content.laborer, 4, Content.grain, Content.timber, Content.fish);
             castile.CapitalTown = Town("Toledo", castile, new Vector3Int(31, 8, 0), Content.laborer, 4, Content.grain, Content.timber);
             portugal.CapitalTown = Town("Lisboa", portugal, new Vector3Int(27, 14, 0), Content.laborer, 4, Content.grain, Content.fish);
+            Town("York", england, new Vector3Int(38, 17, 0), Content.laborer, 3, Content.grain, Content.sugar);
+            Town("Porto", portugal, new Vector3Int(28, 18, 0), Content.laborer, 3, Content.grain, Content.tobacco);
             natives.CapitalTown = Town("Tenochtitlan", natives, new Vector3Int(10, 9, 0), Content.native, 3, Content.grain, Content.sugar);
             Town("Cahokia", natives, new Vector3Int(13, 19, 0), Content.native, 3, Content.furs);
             Town("Cuzco", natives, new Vector3Int(7, 15, 0), Content.native, 3, Content.tobacco);

@@ -173,7 +173,7 @@ namespace Game.Tests
 
             Play(Content.recruitmentCheaterAI, England);
 
-            Assert.Single(London.allRecruits, r => r.type == Content.explorer); // England trains explorers, not merchants or soldiers
+            Assert.Single(England.towns.SelectMany(t => t.allRecruits), r => r.type == Content.explorer); // England trains explorers, not merchants or soldiers
         }
 
         [Fact]
@@ -205,7 +205,7 @@ namespace Game.Tests
 
             Play(Content.colonizeAI, England);
 
-            Assert.Equal(2, England.towns.Count());
+            Assert.Equal(3, England.towns.Count()); // London, York and the new town
             Assert.True(settler.IsDestroyed());
             Assert.Empty(Engine.exceptions);
         }
