@@ -49,7 +49,7 @@ namespace GameHost
             trainSoldier = Recruitment("Train soldier", laborer, soldier, 10, timber);
             trainCrossbowman = Recruitment("Train crossbowman", laborer, crossbowman, 10, timber);
             trainExplorer = Recruitment("Train explorer", laborer, explorer, 5);
-            trainMerchant = Recruitment("Train merchant", laborer, merchant, 20, gold);
+            trainMerchant = Recruitment("Train merchant", laborer, merchant, 20);
             recruitments = new[] { trainSoldier, trainExplorer, trainMerchant, trainCrossbowman };
         }
 
