@@ -207,6 +207,7 @@ namespace Game.Tests
             castile.AddDropWealth(Faction.WealthChangeReason.AgentActions, 100);
             Recruit diplomat = Unit(besidePortugueseSoldier, Content.diplomat);
             Random.InitState(1); // the talks succeed with a chance of 0.865 (their grudges of 5 and the diplomat's dissimilarity of 1)
+            int sounds = AudioSource.played.Count;
 
             Assert.True(Perform(Content.negotiatePeace, diplomat).isSuccessful);
 
@@ -214,6 +215,7 @@ namespace Game.Tests
             Assert.True(castile.wealth < 100);
             Assert.Equal(100, castile.wealth + portugal.wealth);
             Assert.Contains("Peace is signed between Castile and Portugal.", Journal);
+            Assert.Contains(AudioSource.played.Skip(sounds), p => p.clip.name == "diplomacy");
             Assert.Equal("Already AtPeace with Portugal", Refusal(Content.negotiatePeace, diplomat));
         }
 
