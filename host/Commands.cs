@@ -29,6 +29,7 @@ namespace GameHost
   cell X Y [right]    once the view is still, the mouse on map cell (X, Y), then a left (select) or right (move/attack) click
   hover X Y           the mouse on map cell (X, Y), no click
   point PATH          the mouse on the UI object at the path (its tooltip shows after a moment), then print the tooltip
+  point PATH at X Y   the same, with the mouse at the point (X, Y) of its rect (the minimap names the nation there)
   drag PATH DX DY     drag the UI object at the path by (DX, DY) screen pixels
   set PATH = VALUE    set the slider, toggle (on/off), dropdown (option), input field (text, then Enter) or double slider (MIN MAX) at the path
   scroll N            turn the mouse wheel N notches where the mouse is (up, positive, zooms the camera in)

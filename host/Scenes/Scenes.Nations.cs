@@ -1,6 +1,7 @@
 // Scene 1: the "Nations" object holding the factions (three playable nations in the Old World, the natives of the
 // New World, and the free states and civilians that the game hands towns and refugees to), their towns under
-// "Towns" (capitals of recruits), and a party with a regiment for each playable nation.
+// "Towns" (capitals of recruits; England and Portugal also hold a second town, whose farms their merchants' routes start
+// from), and a party with a regiment for each playable nation.
 using System.Collections.Generic;
 using Aoiti.Factions;
 using Aoiti.Maps;
