@@ -76,6 +76,12 @@ namespace Game.Tests
         static void OpenBookPage(Commands input, string page)
         {
             input.Run("click Canvas/HUD/Book");
+            TurnToBookPage(input, page);
+        }
+
+        /// <summary>In the open Book, flips to the page's tab.</summary>
+        static void TurnToBookPage(Commands input, string page)
+        {
             input.Run($"click Canvas/Book/Tabs/{page}");
             input.Run("frames 30");
         }
@@ -225,8 +231,7 @@ namespace Game.Tests
             var input = new Commands(output);
 
             OpenBookPage(input, "Nations");
-            input.Run("click Canvas/Book/Tabs/Trade offers");
-            input.Run("frames 30");
+            TurnToBookPage(input, "Trade offers");
             input.Run("click Canvas/Book/Open page/Trade offers/Resource(Clone)[11]/Offer");
             input.Run("click Canvas/Book/Open page/Trade offers/Resource(Clone)[11]/Offer");
             input.Run("texts Canvas/Book/Open page/Trade offers/Resource(Clone)[11]");
@@ -236,11 +241,9 @@ namespace Game.Tests
             Assert.Contains("Available: 5", output.ToString());
 
             game.allFactions[1].tradeOffersDemands[Content.grain] = -1;
-            input.Run("click Canvas/Book/Tabs/Nations");
-            input.Run("frames 30");
+            TurnToBookPage(input, "Nations");
             input.Run("click Canvas/Book/Open page/Nations/List/Nation(Clone)[2]");
-            input.Run("click Canvas/Book/Tabs/Trade offers");
-            input.Run("frames 30");
+            TurnToBookPage(input, "Trade offers");
             output.GetStringBuilder().Clear();
             input.Run("texts Canvas/Book/Open page/Trade offers/Resource(Clone)[11]");
 
