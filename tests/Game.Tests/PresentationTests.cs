@@ -274,9 +274,11 @@ namespace Game.Tests
             input.Run("cell 32 8");
             input.Run("button Debug tools/Strategy TestRegimentHelpers");
             input.Run("button Debug tools/Strategy Test_RegimentsWithTrait");
+            input.Run("button Debug tools/Strategy TestRiskForSelectedRegiment");
             Debug.writer = console;
             Assert.Contains("GetIdleRegiments -> 1 idle regiments, selected idle = True", log.ToString());
             Assert.Contains("Regiments of local player with trait 'Drilled': 1", log.ToString());
+            Assert.Contains("Risk score for selected regiment", log.ToString());
             Assert.Empty(Engine.exceptions);
         }
 

@@ -472,7 +472,7 @@ namespace Aoiti.AI
                 if (reg.party?.faction != faction) return false;
                 result[reg] = reg.GetRiskScore(rangeTiles);
                 return false;
-            });
+            }).ToList();
 
             return result;
         }
