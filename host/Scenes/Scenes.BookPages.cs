@@ -1,8 +1,8 @@
 // Scene 1: the Book's report pages: towns (Book_TownView, a Book_TownUI row per town with its Book_HarvestUI rows and
 // the logistics toggles), towns and recruits (Book_TownRecruitsView), the army's recruits (Book_RecruitView with the
 // traits row and go-to-unit), productions (Book_ProductionsView: automation, filters, +/-, and the labor view),
-// the warehouse (Book_WarehouseUI with ResourceInfoUI rows), the event log (Book_EventLogs), the nations (a
-// Book_FactionScrollView that other pages may read) and the seediary clues (Book_SeediaryCluesView).
+// the warehouse (Book_WarehouseUI with ResourceInfoUI rows), the event log (Book_EventLogs) and the seediary clues
+// (Book_SeediaryCluesView).
 using Aoiti.Industry;
 using Aoiti.UI;
 using TMPro;
@@ -15,8 +15,6 @@ namespace GameHost
 {
     public static partial class Scenes
     {
-        public static Book_FactionScrollView factionScrollView;
-
         [Part(71)]
         static void GameBookTowns()
         {
@@ -271,23 +269,6 @@ namespace GameHost
         {
             GameObject page = BookPage("Events", "Events");
             Make.Component<Book_EventLogs>(page, e => Serialized.Set(e, "text", Make.Text(page, "Log")));
-        }
-
-        [Part(77)]
-        static void GameBookNations()
-        {
-            GameObject page = BookPage("Nations", "Nations");
-            GameObject list = Make.Ui(page, "List");
-            ToggleGroup group = Make.Component<ToggleGroup>(list);
-            GameObject reference = Make.Ui(list, "Nation");
-            Make.Component<Book_FactionSelectionUI>(reference, s =>
-            {
-                s.toggle = Make.Component<Toggle>(reference, t => t.group = group);
-                s.image = Make.Image(reference, "Flag");
-                s.text = Make.Text(reference, "Name");
-            });
-            factionScrollView = Make.Component<Book_FactionScrollView>(page, v => Serialized.Set(v, "reference", reference));
-            tradeOffersView.factionSelector = factionScrollView;
         }
 
         [Part(78)]

@@ -1,7 +1,8 @@
 // Scene 1: trade and diplomacy (issue 10). The trade settings of GameManager's TradeManager, and every nation's offers
 // and demands listing each resource; the Book's trade pages: routes (Book_RoutesView, a row per route that selects it,
 // and Book_RouteDetailView with a row per waypoint), trade offers (Book_TradeSellBuyView, a CounterToggle per resource:
-// a left click offers, a right click demands) and resource traders (Book_ResourceTraderFactionsView: price and trend,
+// a left click offers, a right click demands, for the nation picked in the page's list of nations, a
+// Book_FactionScrollView) and resource traders (Book_ResourceTraderFactionsView: price and trend,
 // stock, exporters' and importers' flags, offer and demand buttons, automatic exports and imports); the diplomacy window
 // (DiplomacyWindow, a DiplomacyUI row per nation met, opened by the HUD's Diplomacy button). The proposals that the
 // window sends arrive in the event log's report rows, whose dialogs (Scenes.Windows) accept or refuse them.
@@ -85,9 +86,6 @@ namespace GameHost
             });
         }
 
-        /// <summary>The trade offers page; its faction selector is the Nations page's list (Scenes.BookPages).</summary>
-        static Book_TradeSellBuyView tradeOffersView;
-
         [Part(72)]
         static void GameBookTradeOffers()
         {
@@ -107,7 +105,17 @@ namespace GameHost
                 r.availableText = Make.Text(row, "Available");
                 r.priceText = Make.Text(row, "Price");
             });
-            tradeOffersView = Make.Component<Book_TradeSellBuyView>(page, v => v.reference = ui);
+            GameObject list = Make.Ui(page, "Nations");
+            ToggleGroup group = Make.Component<ToggleGroup>(list, g => g.allowSwitchOff = true);
+            GameObject reference = Make.Ui(list, "Nation");
+            Make.Component<Book_FactionSelectionUI>(reference, s =>
+            {
+                s.toggle = Make.Component<Toggle>(reference, t => t.group = group);
+                s.image = Make.Image(reference, "Flag");
+                s.text = Make.Text(reference, "Name");
+            });
+            Book_FactionScrollView nations = Make.Component<Book_FactionScrollView>(list, v => Serialized.Set(v, "reference", reference));
+            Make.Component<Book_TradeSellBuyView>(page, v => { v.reference = ui; v.factionSelector = nations; });
         }
 
         [Part(73)]

@@ -76,12 +76,6 @@ namespace Game.Tests
         static void OpenBookPage(Commands input, string page)
         {
             input.Run("click Canvas/HUD/Book");
-            TurnToBookPage(input, page);
-        }
-
-        /// <summary>In the open Book, flips to the page's tab.</summary>
-        static void TurnToBookPage(Commands input, string page)
-        {
             input.Run($"click Canvas/Book/Tabs/{page}");
             input.Run("frames 30");
         }
@@ -222,33 +216,32 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheBooksTradeOffersPageSetsTheLocalOffersAndShowsTheNationPickedOnTheNationsPage()
+        public void TheBooksTradeOffersPageSetsTheLocalOffersShowsThePickedNationAndOpensOnTheLocalPlayer()
         {
             GameManager game = Tutorial(16);
             Faction castile = game.localPlayer;
             castile.warehouse[Content.grain] = 5;
+            game.allFactions[1].tradeOffersDemands[Content.grain] = -1;
             var output = new StringWriter();
             var input = new Commands(output);
 
-            OpenBookPage(input, "Nations");
-            TurnToBookPage(input, "Trade offers");
+            OpenBookPage(input, "Trade offers");
             input.Run("click Canvas/Book/Open page/Trade offers/Resource(Clone)[11]/Offer");
-            input.Run("click Canvas/Book/Open page/Trade offers/Resource(Clone)[11]/Offer");
-            input.Run("texts Canvas/Book/Open page/Trade offers/Resource(Clone)[11]");
-
             Assert.Equal(1, castile.tradeOffersDemands[Content.grain]);
-            Assert.Contains("Offer/Count: 1", output.ToString());
-            Assert.Contains("Available: 5", output.ToString());
 
-            game.allFactions[1].tradeOffersDemands[Content.grain] = -1;
-            TurnToBookPage(input, "Nations");
-            input.Run("click Canvas/Book/Open page/Nations/List/Nation(Clone)[2]");
-            TurnToBookPage(input, "Trade offers");
-            output.GetStringBuilder().Clear();
+            input.Run("click Canvas/Book/Open page/Trade offers/Nations/Nation(Clone)[2]");
+            input.Run("frames 2");
             input.Run("texts Canvas/Book/Open page/Trade offers/Resource(Clone)[11]");
-
             Assert.Contains("Offer/Count: -1", output.ToString());
             Assert.DoesNotContain("Available", output.ToString());
+
+            input.Run("click Canvas/Book/Close");
+            input.Run("frames 30");
+            OpenBookPage(input, "Trade offers");
+            output.GetStringBuilder().Clear();
+            input.Run("texts Canvas/Book/Open page/Trade offers/Resource(Clone)[11]");
+            Assert.Contains("Offer/Count: 1", output.ToString());
+            Assert.Contains("Available: 5", output.ToString());
             Assert.Empty(Engine.exceptions);
         }
 

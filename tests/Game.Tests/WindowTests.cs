@@ -144,7 +144,7 @@ namespace Game.Tests
         }
 
         [Fact]
-        public void TheEventsPageLogsTheTurnsTheScoreboardRanksTheNationsAndTheNationsPageSelectsOne()
+        public void TheEventsPageLogsTheTurnsAndTheScoreboardRanksTheNations()
         {
             Tutorial(135);
             EndTurn();
@@ -156,9 +156,6 @@ namespace Game.Tests
                 Assert.Contains($"Score(Clone): ({nation.naming.noun})", scores);
                 Assert.Contains($"Score(Clone)/Score: {nation.score}", scores);
             }
-            Page("Nations");
-            Run("click Canvas/Book/Open page/Nations/List/Nation(Clone)[2]");
-            Assert.Equal(game.allFactions[1], Scenes.factionScrollView.selected);
             NoExceptions();
         }
 
