@@ -268,6 +268,9 @@ namespace Game.Tests
         public void TheStrategyButtonsReportTheSelection()
         {
             Commands input = World(12);
+            Faction england = GameManager.main.allFactions[1];
+            Regiment.CreateRegiment(Party.CreateParty(england), new Vector3Int(34, 8, 0), new[] { Recruit.NewRecruit(Content.soldier, england.CapitalTown, true) });
+            Scenes.demoFaction.perceptedMap.CalculateRegimentPerception();
             TextWriter console = Debug.writer;
             var log = new StringWriter();
             Debug.writer = log;
@@ -278,7 +281,7 @@ namespace Game.Tests
             Debug.writer = console;
             Assert.Contains("GetIdleRegiments -> 1 idle regiments, selected idle = True", log.ToString());
             Assert.Contains("Regiments of local player with trait 'Drilled': 1", log.ToString());
-            Assert.Contains("Risk score for selected regiment", log.ToString());
+            Assert.Matches(@"Risk score for selected regiment 'regiment' at \(32, 8, 0\): (?!0\.000)\d", log.ToString());
             Assert.Empty(Engine.exceptions);
         }
 

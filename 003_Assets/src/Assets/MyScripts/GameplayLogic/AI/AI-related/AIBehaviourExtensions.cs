@@ -450,7 +450,7 @@ namespace Aoiti.AI
                 else if (rel.diplomatic > DiplomaticRelation.AtPeace)
                     friendlySupportPower += otherPower * distWeight;
                 return false;
-            });
+            }).ToList();
 
             if (hostilePower <= 0f) return 0f;
             return Mathf.Clamp(hostilePower / (friendlySupportPower + 1f), 0f, 5f);
