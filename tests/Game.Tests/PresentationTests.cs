@@ -25,6 +25,13 @@ namespace Game.Tests
 
         static Recruit Soldier => Scenes.demoFaction.parties.Single().regiments.Single().recruits.Single();
 
+        /// <summary>A soldier of England's capital in a regiment of his own at the cell.</summary>
+        static void EnglishSoldierAt(Vector3Int cell)
+        {
+            Faction england = GameManager.main.allFactions[1];
+            Regiment.CreateRegiment(Party.CreateParty(england), cell, new[] { Recruit.NewRecruit(Content.soldier, england.CapitalTown, true) });
+        }
+
         static string Sprite(Component c) => c.GetComponent<SpriteRenderer>().sprite.name;
 
         [Fact]
@@ -80,10 +87,9 @@ namespace Game.Tests
         public void ARangedAttackOnARegimentKeepsFiringUntilTheAttackersNextTurnBegins()
         {
             Commands input = World(15);
-            Faction england = GameManager.main.allFactions[1];
             Recruit soldier = Soldier;
             Content.soldier.isMelee = false;
-            Regiment.CreateRegiment(Party.CreateParty(england), new Vector3Int(33, 8, 0), new[] { Recruit.NewRecruit(Content.soldier, england.CapitalTown, true) });
+            EnglishSoldierAt(new Vector3Int(33, 8, 0));
             soldier.animationController.Animate(RecruitAction.attack, new Vector3Int(33, 8, 0));
             Engine.Frames(60);
             Assert.True(soldier.animationController.spriteController.loopCount > 1);
@@ -268,8 +274,7 @@ namespace Game.Tests
         public void TheStrategyButtonsReportTheSelection()
         {
             Commands input = World(12);
-            Faction england = GameManager.main.allFactions[1];
-            Regiment.CreateRegiment(Party.CreateParty(england), new Vector3Int(34, 8, 0), new[] { Recruit.NewRecruit(Content.soldier, england.CapitalTown, true) });
+            EnglishSoldierAt(new Vector3Int(34, 8, 0));
             Scenes.demoFaction.perceptedMap.CalculateRegimentPerception();
             TextWriter console = Debug.writer;
             var log = new StringWriter();
