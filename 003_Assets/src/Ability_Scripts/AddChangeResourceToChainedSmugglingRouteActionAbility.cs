@@ -82,7 +82,7 @@ public class AddChangeResourceToChainedSmugglingRouteActionAbility : ActionAbili
         {
             if (route != null)
             {
-                if (waypointLimit <= route.waypoints.Count)
+                if (waypointLimit <= route.waypoints.Count && !route.waypoints.Any(x => x.town == _town))
                 {
                     failReason = "Reached town limit";
                     return false;
