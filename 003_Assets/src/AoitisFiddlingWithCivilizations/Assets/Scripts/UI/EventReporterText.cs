@@ -51,7 +51,7 @@ namespace Aoiti.UI
 
             if (useSmartString)
             {
-                main.text += "\n" + $"<color=#{ColorUtility.ToHtmlStringRGB(color)}>{text}</color>";
+                main.text += "\n" + $"<color=#{ColorUtility.ToHtmlStringRGB(color)}>{(string)new SmartString($"{text}")}</color>";
             }
             else
             {
