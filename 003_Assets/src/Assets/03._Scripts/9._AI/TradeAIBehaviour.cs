@@ -149,7 +149,7 @@ public class TradeAIBehaviour : AIBehaviour
             }
 
             // 3. DETERMINE SEARCH ORIGIN (The "Forward Base")
-            Vector3Int searchCenter = (route != null && currentStops > 0)
+            Vector3Int searchCenter = (route != null && currentStops > 0 && route.waypoints.Last().town != null)
                 ? route.waypoints.Last().town.locatedCell
                 : reg.locatedCell;
 
