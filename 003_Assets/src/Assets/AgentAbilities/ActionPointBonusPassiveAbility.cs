@@ -43,7 +43,7 @@ public class ActionPointBonusPassiveAbility : Ability, ICycleEndAbility
                 return;
             }           
         } else {
-            if (Map.main.IsLand(thisRecruit.cell) && ApplyOnLand || ApplyOnSea) {
+            if (Map.main.IsLand(thisRecruit.cell) ? ApplyOnLand : ApplyOnSea) {
                 thisRecruit.remainingActionPoints = Mathf.Min(MaxActionPoints, thisRecruit.remainingActionPoints + BonusToSelf);
 
                 foreach (var recruit in thisRecruit.regiment?.recruits) {
