@@ -45,8 +45,8 @@ namespace Aoiti.Factions
                 }
                 if (highestValueResourceKey != null && highestValue > minAmountForTrading)
                 {
-                    faction.warehouse.Consume(highestValueResourceKey, 1);
-                    PickAndStockRandomly(faction);
+                    if (PickAndStockRandomly(faction) != null)
+                        faction.warehouse.Consume(highestValueResourceKey, 1);
                 }
                 else if (freeResource > 0)
                 {
