@@ -15,7 +15,7 @@ namespace Aoiti.Maps
 
         public bool IsMet(Vector3Int cell){
             if(Map.main.IsLand(cell) == OnLand){							
-                if((NextTo != null ? cell.Neighbours().Any(x=>Map.main.GetImprovementTile(x) != null) : true)){
+                if((!ContainsNoImprovement || Map.main.GetImprovementTile(cell) == null) && (NextTo != null ? cell.Neighbours().Select(x=>Map.main.GetImprovementTile(x)).Contains(NextTo) : true)){
                     if (OnSites.Count <= 0){								
                         return true;
                     }
