@@ -21,7 +21,7 @@ public class AttackAbility : Ability, AttackCommand.IMeleeStrengthAffector
 
     public void DamageAffector(Recruit attacker, Recruit defenders, ref int damage)
     {
-        if(attackerConditions.TrueForAll(x=>x.Invoke(attacker)))
+        if(attackerConditions.TrueForAll(x=>x.Invoke(attacker)) && defenderConditions.TrueForAll(x=>x.Invoke(defenders)))
             damage = Mathf.Max(damage + damageBonus, 0);
     }
 
