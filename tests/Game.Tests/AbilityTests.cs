@@ -308,6 +308,7 @@ namespace Game.Tests
 
             Assert.Null(Map.main.GetImprovementTile(toledoFarmland));
             Assert.Equal(2, castile.warehouse[Content.timber]);
+            Assert.Equal(Content.demolish.experienceOnSuccess, soldier.experience);
             Assert.Equal("Nothing to demolish", Refusal(Content.demolish, soldier));
         }
 

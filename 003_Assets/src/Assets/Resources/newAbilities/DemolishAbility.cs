@@ -145,7 +145,6 @@ public class DemolishAbility : ActionAbility
 
                 EventReporter.ReportMessage(MoreColors.pastelMagenta, recruit.faction, (string)new SmartString($"{localImprovement.definition} near {Map.main.GetCellOwnerTown(cell)?.name ?? "nowhere"} is removed."), logIt: false, isPublic: true, because: $"", eventSprite: "labor", sendToEnemy: true);
                 recruit.experience += ability.experienceOnSuccess;
-                recruit.experience += ability.experienceOnSuccess;
 
                 int x = 0;
                 foreach (var item in localImprovement.requirements)
