@@ -334,7 +334,7 @@ namespace Game.Tests
 
             Perform(Content.prospect, explorer);
 
-            Assert.Equal(1, castile.warehouse[Content.sugar]);
+            Assert.Equal(2, castile.warehouse[Content.sugar]);
             Assert.Equal("No undiscovered resource here", Refusal(Content.prospect, explorer));
         }
 

@@ -89,7 +89,7 @@ public class ProspectingActionAbility : ActionAbility
 
         public int CalculateTraceDiscovery(float baseDiscovery, int distanceToResource, IEnumerable<Recruit> recruits)
         {
-            return Mathf.CeilToInt(3 / (distanceToResource + 1));
+            return Mathf.CeilToInt(3f / (distanceToResource + 1));
         }
 
         public ProspectCommand(Recruit recruit, ProspectingActionAbility a)
