@@ -118,7 +118,7 @@ public class TownDetailsDrawer : MonoBehaviour, IObjectShadeSetter
                         bool breakLoop = false;
                         foreach (var traitKVP in otherTraitKVP.Value)
                         {
-                            if (recruit.HasTrait(traitKVP.Key))
+                            if (count > index && recruit.HasTrait(traitKVP.Key))
                             {
                                 buildings[index].sprite = traitKVP.Value[period].frames[Mathf.FloorToInt(recruit.seeds[0] * traitKVP.Value[period].frames.Length)].sprite;
                                 buildings[index].enabled = true;
@@ -166,7 +166,7 @@ public class TownDetailsDrawer : MonoBehaviour, IObjectShadeSetter
         }
 
 
-        if (townPop == 0)
+        if (townPop == 0 && count > index)
         {
             SpriteAnim anim = townDetailsCollection.ruinBuildingSprites[period];
             Vector3Int townPos = town.locatedCell;
