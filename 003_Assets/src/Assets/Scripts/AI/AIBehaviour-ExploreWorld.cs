@@ -124,7 +124,7 @@ namespace Aoiti.AI
                     if (areUnitsSelectable) TestMoveArmy.main.selectedRegiment = reg;
                     TestMoveArmy.commandQueue.Enqueue(stopCommand);
                     await TestMoveArmy.AwaitCommandQueue();
-                    return;
+                    continue;
                 }
 
                 // Keep issuing commands while the explorer has enough AP
