@@ -18,8 +18,7 @@ public class SumLimitedDictionary<T> : SerializableDictionary<T, float>
     {
         get
         {
-            if (m_orderedList == null)
-                m_orderedList = this.OrderByDescending(k => k.Value).ToList();
+            m_orderedList = this.OrderByDescending(k => k.Value).ToList();
             return m_orderedList;
         }
     }
