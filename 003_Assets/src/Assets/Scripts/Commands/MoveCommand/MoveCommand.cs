@@ -91,6 +91,7 @@ public class MoveCommand : Command
                     }
                 }
 
+                int vesselsNeededThisStep = 0;
                 foreach (var recInParty in _partyRegiments)
                 {
                     PathfinderManager.EmbarkState _embarkState = allStates[step][recInParty].embarkState;
@@ -98,7 +99,8 @@ public class MoveCommand : Command
                     {
                         case PathfinderManager.EmbarkState.embarkingAtDocks:
                             {
-                                if (heldFaction.vesselCount < recInParty.recruits.Length)
+                                vesselsNeededThisStep += recInParty.recruits.Length;
+                                if (heldFaction.vesselCount < vesselsNeededThisStep)
                                 {
                                     heldParty.DetachIfDisconnected();
 
