@@ -19,7 +19,7 @@ namespace Aoiti.Factions
         public void LimitAtMax()
         {
             foreach (var key in Keys.ToList())
-                this[key] = Mathf.Clamp(this[key], 0, MAX_LIMIT);
+                this[key] = Mathf.Clamp(this[key], 0, max_limit);
         }
 
         public void SetMax(int max)
@@ -41,7 +41,7 @@ namespace Aoiti.Factions
             }
             set {
                 if(limitAtDeposit)
-                    ((System.Collections.Generic.IDictionary<ResourceType, int>)m_dict)[key] = Mathf.Clamp(value, 0, MAX_LIMIT);
+                    ((System.Collections.Generic.IDictionary<ResourceType, int>)m_dict)[key] = Mathf.Clamp(value, 0, max_limit);
                 else
                     ((System.Collections.Generic.IDictionary<ResourceType, int>)m_dict)[key] = Mathf.Max(0, value);
             }
@@ -52,7 +52,7 @@ namespace Aoiti.Factions
         protected override void SetValue(int[] storage, int i, int value)
         {
             if (limitAtDeposit)
-                storage[i] = Mathf.Clamp(value, 0, MAX_LIMIT);
+                storage[i] = Mathf.Clamp(value, 0, max_limit);
             else
                 storage[i] = Mathf.Max(value, 0);
         }
