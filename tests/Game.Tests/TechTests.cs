@@ -227,10 +227,11 @@ namespace Game.Tests
             Assert.Null(Refusal(replace));
             replace.Apply(town);
             Assert.Equal(new[] { Content.marketHall }, town.buildings);
-            town.buildingCap = 2;
+            town.buildingCap = 1;
             town.buildings.Remove(Content.marketHall);
             town.buildings.Add(Content.barracks);
             Assert.Equal("Town has reached its building capacity.", Refusal(market));
+            Assert.Null(Refusal(replace));
         }
 
         [Fact]

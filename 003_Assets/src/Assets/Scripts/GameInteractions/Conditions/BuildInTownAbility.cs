@@ -159,7 +159,7 @@ public class BuildInTownAbility : ActionAbility
                 failReason = $"Town does not have any of the required buildings to replace.";
                 shortness = 10;
             }
-            if (town.buildings.Count >= town.buildingCap - (mustReplaceOne ? 0 : 1))
+            if (town.buildings.Count >= town.buildingCap + (mustReplaceOne ? 1 : 0))
             {
                 failReason = $"Town has reached its building capacity.";
                 shortness = 20;
