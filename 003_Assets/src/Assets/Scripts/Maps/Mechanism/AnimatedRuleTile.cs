@@ -133,7 +133,7 @@ public class AnimatedRuleTile : Tile
         else
         {
             var r = GetRule(position, tilemap);
-            tileData.sprite = r != null ? r.Value.animation ? r.Value.animation.defaultSprite : r.Value.sprite : defaultAnimation != null ? defaultAnimation.defaultSprite : staticSpriteSet[(Mathf.Abs(position.x + position.y)) % staticSpriteSet.Length];
+            tileData.sprite = r != null ? r.Value.animation ? r.Value.animation.defaultSprite : r.Value.sprite : defaultAnimation != null ? defaultAnimation.defaultSprite : staticSpriteSet.Length > 0 ? staticSpriteSet[(Mathf.Abs(position.x + position.y)) % staticSpriteSet.Length] : tileData.sprite;
         }
     }
 
