@@ -25,7 +25,7 @@ namespace Aoiti.Maps
         public LogisticRoute(Town source, int vessels, int wagons) : base(vessels, wagons)
         {
             this.town = source;
-            Recalculate(this.owner.perceptedMap);
+            Recalculate(this.owner != null ? this.owner.perceptedMap : null);
         }
 
         public override bool isPlunderable
