@@ -54,7 +54,7 @@ public class cityTile : improvementTileBase
                     }
             }
         }
-        else
+        else if (climateSprites != null && climateSprites.ContainsKey(Climate_enum.temperate))
         {
             tileData.sprite = climateSprites[Climate_enum.temperate][(Mathf.Abs(position.x + position.y)) % climateSprites[Climate_enum.temperate].Length];
         }
