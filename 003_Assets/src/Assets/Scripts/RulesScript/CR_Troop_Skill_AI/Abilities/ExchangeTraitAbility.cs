@@ -89,10 +89,9 @@ namespace Aoiti.Traits
                     break;
                 }
             }
+            prob = 1 - Mathf.Pow(1 - probabilityPerMatch, matches.Count);
             if (!matches.Any())
             {
-                prob = 1 - Mathf.Pow(1 - probabilityPerMatch, matches.Count);
-
                 failReason = FailReason.NoApplicableUnit;
                 
             }
@@ -133,7 +132,7 @@ namespace Aoiti.Traits
                 }
                 foreach (var m in matches)
                 {
-                    if (UnityEngine.Random.value < prob) continue;
+                    if (UnityEngine.Random.value > ability.probabilityPerMatch) continue;
                     if (m.AddTrait(oldTrait))
                     {
                         successCount += 1;
