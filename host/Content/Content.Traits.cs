@@ -307,7 +307,7 @@ namespace GameHost
         /// <summary>Recruits of the target having each required trait (at least minAge seasons old) and none of the blocking ones.</summary>
         static TraitCondition TraitIf(TraitTarget target, Trait[] required, Trait[] blocking = null, float contribution = 1, int minAge = 0)
         {
-            var condition = Serialized.Defaults(new TraitCondition { target = target, probabilityContribution = contribution });
+            var condition = Serialized.Defaults(new TraitCondition { target = target, probabilityContribution = contribution, multiplyProbabilityByMatch = true });
             foreach (Trait trait in required)
             {
                 condition.requiredTraitAndMinAges[trait] = minAge;

@@ -146,7 +146,7 @@ namespace Aoiti.Traits
             foreach (var promoter in promoters)
             {
                 var matches = promoter.GetMatches(recruit, out _);
-                generalPromoterMultiplier += matches * promoter.probabilityContribution;
+                generalPromoterMultiplier += (promoter.multiplyProbabilityByMatch ? matches : Mathf.Min(matches, 1)) * promoter.probabilityContribution;
             }
 
             float buildingBonus = 0;
