@@ -43,6 +43,7 @@ namespace Aoiti.Traits
         public bool TryConvert(Recruit converterRecruit, Recruit targetRecruit, out float probability, bool apply=true)
         {
             probability = 0;
+            if (converterRecruit.allTraits.Intersect(blockersOfConverter).Any() || targetRecruit.allTraits.Intersect(blockersOfConvertee).Any()) return false;
             if (converterRecruit.allTraits.Intersect(baseConversionProbabilityMatrix.Keys).FirstOrNot(out var converterTrait))
             {
                 float _prob = defaultConversionProbability;
