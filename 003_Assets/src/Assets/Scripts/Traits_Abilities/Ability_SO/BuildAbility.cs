@@ -176,6 +176,10 @@ public class BuildAbility : ActionAbility, BuildAbility.IImprovementBuilderAbili
                 improvementToBeBuilt = item;
                 reqs.resources = improvementToBeBuilt.requirements;
                 reqs.wealth = improvementToBeBuilt.buildingCost;
+                if (recruit.faction.wealth < reqs.wealth)
+                    failReason = FailReason.InsufficientGold;
+                if (!recruit.faction.warehouse.HasAll(improvementToBeBuilt.requirements, out resourceType))
+                    failReason = FailReason.InsufficientResource(resourceType);
                 actionName = $"Build {improvementToBeBuilt.definition}";
                 return failReason == null;
             }
