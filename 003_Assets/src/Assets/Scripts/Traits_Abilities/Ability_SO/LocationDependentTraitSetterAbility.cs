@@ -37,6 +37,7 @@ public class LocationDependentTraitSetterAbility : Ability, MoveCommand.IMoveSte
         {
             if (useOnlyTopologyTiles)   return topologyTiles.Contains(tt);
             return (!useLand || (tt.isLand == OnLand))
+                && (!useTopType || ((tt.topologyType & TopologyType) == tt.topologyType))
                 && (!useClimate || ((tt.climate & Climate) == tt.climate))
                 && (!useSubClimate || ((tt.subClimate & SubClimate) == tt.subClimate));
         }
