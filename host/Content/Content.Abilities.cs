@@ -148,7 +148,7 @@ namespace GameHost
             farm.definition = "Farm";
             grain.tile.nextImprovementTile = sugar.tile.nextImprovementTile = tobacco.tile.nextImprovementTile = farm;
             buildFarm = Asset<BuildAbility>("Build farm", a => { Labelled(a, "Build", 1); a.AP_Cost = 40; a.minAPforActingRecruit = 20; a.buildableTileImprovements = List<improvementTileBase>(farm); });
-            buildRoad = Asset<RoadBuildAbility>("Build road", a => { Labelled(a, "Build road", 1); a.AP_Cost = 30; a.minAPforActingRecruit = 10; a.goldCost = 5; a.roadTile = road; });
+            buildRoad = Asset<RoadBuildAbility>("Build road", a => { Labelled(a, "Build road", 1); a.AP_Cost = 30; a.minAPforActingRecruit = 10; a.goldCost = 5; a.costMultipliedByConnectedRoadCount = true; a.roadTile = road; });
             demolishRoad = Asset<DemolishRoadAbility>("Demolish road", a => { Labelled(a, "Demolish road", 0); a.AP_Cost = 20; });
             settler = Recruit("Settler", r => { r.isTownPop = true; r.labor = 1; r.starterTraits.Add(baseAgentTrait); });
             popGrowth.recruitTypesToPickFrom[settler] = laborer;

@@ -77,7 +77,7 @@ public class RoadBuildAbility : ActionAbility
     }
 
     //gold cost
-    public int CalculateWealthCost(Recruit recruit) => (recruit.cell.Neighbours().Count(n => Map.main.GetRoadTile(n)) + 1) * goldCost;
+    public int CalculateWealthCost(Recruit recruit) => costMultipliedByConnectedRoadCount ? (recruit.cell.Neighbours().Count(n => Map.main.GetRoadTile(n)) + 1) * goldCost : goldCost;
 
     /// <summary>
     /// Returns if the current tile of the parameter recruit can build
@@ -127,7 +127,7 @@ public class RoadBuildAbility : ActionAbility
         else
             failreason = null;
 
-        if (recruit.faction.wealth < (recruit.cell.Neighbours().Count(n => Map.main.GetRoadTile(n)) + 1) * goldCost)
+        if (recruit.faction.wealth < CalculateWealthCost(recruit))
         {
             failreason = FailReason.InsufficientGold;
             return false;
