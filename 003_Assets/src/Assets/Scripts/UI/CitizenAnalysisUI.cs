@@ -146,7 +146,7 @@ public class CitizenAnalysisUI : MonoBehaviour, IPointerEnterHandler, IPointerEx
 
 	public void OnPointerClick(PointerEventData eventData) {
 		if (eventData.button == PointerEventData.InputButton.Left) {
-			if (AssembleToggle.enabled) AssembleToggle.isOn = !AssembleToggle.isOn;
+			if (AssembleToggle.isActiveAndEnabled) AssembleToggle.isOn = !AssembleToggle.isOn;
 		}
 	}
 
