@@ -8,6 +8,7 @@ public class PortraitImage : Image {
 		material = new Material(material);
 	}
 	protected override void OnEnable() {
+		base.OnEnable();
 		material.SetFloat("_hue01", Random.Range(-1f, 1f));
 		material.SetFloat("_hue02", Random.Range(-1f, 1f));
 		material.SetFloat("_hue03", Random.Range(-1f, 1f));
