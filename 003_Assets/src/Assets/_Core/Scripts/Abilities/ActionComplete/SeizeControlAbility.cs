@@ -188,7 +188,7 @@ public class SeizeControlCommand : Command, Aoiti.Traits.IExposesRecruitAbility
             rel.otherNation.relations?[rel.thisNation].AddGrudgeChange(Relation.GrudgeChangeReason.Expansion, townPop);
         }
 
-        defenderFaction.relations?[attackerFaction].AddGrudgeChange(Relation.GrudgeChangeReason.Expansion, townPop * TOWN_LOSS_IMPACT_PER_CITIZEN / divider);
+        defenderFaction?.relations?[attackerFaction].AddGrudgeChange(Relation.GrudgeChangeReason.Expansion, townPop * TOWN_LOSS_IMPACT_PER_CITIZEN / divider);
     }
 }
 
