@@ -83,7 +83,7 @@ public class NegotiateActionAbility : ActionAbility
                 if (!faction_cur.isNegotiable) continue;
                 if (requiresOpponentWithTrait)
                 {
-                    if (!recruits.Any(x => x.HasTrait(requiresOpponentWithTrait))) continue;
+                    if (!recruits.Any(x => x != null && x.HasTrait(requiresOpponentWithTrait))) continue;
                 }
                 others = recruits;
                 otherFaction = faction_cur;
