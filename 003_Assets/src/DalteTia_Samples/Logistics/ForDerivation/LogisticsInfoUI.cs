@@ -99,7 +99,7 @@ namespace Aoiti.UI
             int patience = 100;
             var targetPos = town.locatedCell.CellToCellCenter();
             targetPos.z = cam.transform.position.z;
-            while (patience > 0 || cam.transform.position == targetPos)
+            while (patience > 0 && cam.transform.position != targetPos)
             {
                 patience--;
                 cam.transform.position = Vector3.Lerp(cam.transform.position, targetPos, 0.3f);
