@@ -1165,7 +1165,7 @@ namespace Aoiti.Factions
             {
                 return false;
             }
-            if (production.inputs.TrueForAll(x => warehouse[x] + GetHarvests().Count(y => y == x) + CountInputsInProductionQueue(x) >= CountInputsInProductionQueue(x) + CountInputsInRecruitmentQueue(x) + production.inputs.Count(y => y == x)))
+            if (production.inputs.TrueForAll(x => warehouse[x] + GetHarvests().Count(y => y == x) + CountOutputsInProductionQueue(x) >= CountInputsInProductionQueue(x) + CountInputsInRecruitmentQueue(x) + production.inputs.Count(y => y == x)))
             {
                 productionQueue.Add(production);
                 return true;
