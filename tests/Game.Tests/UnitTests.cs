@@ -266,6 +266,7 @@ namespace Game.Tests
             TestMoveArmy.RunMapCalculations();
             Act(Content.seizeControl);
             Assert.Equal(castile, london.ownerFaction);
+            Assert.NotEqual(london, england.CapitalTown);
             Assert.Equal(0, soldier.remainingActionPoints);
             Assert.Equal(Content.seizeControl.experienceOnSuccess, soldier.experience);
         }

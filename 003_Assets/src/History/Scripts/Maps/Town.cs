@@ -234,7 +234,7 @@ namespace Aoiti.Maps
             set {
                 if (value != _ownerFaction) {
                     if (_ownerFaction?.CapitalTown == this) {
-                        var newCapital = TownsManager.main.allTowns.Values.FirstOrDefault(x => x != null && x.ownerFaction == _ownerFaction);
+                        var newCapital = TownsManager.main.allTowns.Values.FirstOrDefault(x => x != null && x != this && x.ownerFaction == _ownerFaction);
                         _ownerFaction.CapitalTown = newCapital;
                     }
                 }
@@ -562,7 +562,7 @@ namespace Aoiti.Maps
                     if (rega.party.faction != ownerFaction) {
                         var rel = rega.party.faction.relations[ownerFaction];
                         if (rel == null) { //hostile state.
-                            return false;
+                            return true;
                         }
                         else if ((int)rel.diplomatic < (int)DiplomaticRelation.AtPeace) { //... or at least friendly state
                             return true;
