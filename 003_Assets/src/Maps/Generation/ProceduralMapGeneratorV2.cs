@@ -2169,11 +2169,21 @@ namespace Aoiti.Maps
             }
             else if (topology.topologyType == TopologyType_enum.mountain)
             {
+                if (forestSettings.mountainMultiplier == 0f)
+                {
+                    return 0f;
+                }
+
                 chance *= forestSettings.mountainMultiplier;
             }
 
             if (map.GetRiverTile(cell) != null)
             {
+                if (forestSettings.riverTileMultiplier == 0f)
+                {
+                    return 0f;
+                }
+
                 chance *= forestSettings.riverTileMultiplier;
             }
 
