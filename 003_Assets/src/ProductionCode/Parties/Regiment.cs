@@ -202,11 +202,11 @@ namespace Aoiti.Parties
         {
             if (!recruits.Contains(recruit))
             {
+                if (RECRUITSLOTPOSITIONS.Count() <= recruits.Count()) 
+                {
+                    return false;
+                }
                 recruit.transform.parent = transform;
-            }
-            else if (RECRUITSLOTPOSITIONS.Count() == recruits.Count()) 
-            {
-                return false;
             }
 
             recruit.gameObject.SetActive(true);
