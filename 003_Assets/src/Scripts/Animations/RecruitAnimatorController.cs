@@ -172,7 +172,7 @@ namespace Aoiti.Animations
 
 		void SetupSpriteFlip(Vector3Int focusCell)
 		{
-			if(recruit == null || recruit.died) return;
+			if(recruit == null || recruit.died || !recruit.regiment) return;
 
 			if(focusCell == recruit.regiment.locatedCell) return;
 
@@ -225,7 +225,7 @@ namespace Aoiti.Animations
 
 		int SetupCurrentLayer()
 		{
-			bool isLand = Map.main.IsLand(recruit.regiment.locatedCell);
+			bool isLand = Map.main.IsLand(recruit.regiment ? recruit.regiment.locatedCell : recruit.cell);
 			animator.SetLayerWeight(1, isLand ? 1 : 0);
 			animator.SetLayerWeight(2, isLand ? 0 : 1);
 			if(isLand) return 1;
