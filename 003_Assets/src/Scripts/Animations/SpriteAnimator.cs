@@ -38,9 +38,12 @@ namespace Aoiti.Animations
 
 		void Start()
 		{
-			spriteRenderer = GetComponent<SpriteRenderer>();
-			image = GetComponent<Image>();
-			rawImage = GetComponent<RawImage>();
+			if (spriteRenderer == null && image == null && rawImage == null)
+			{
+				spriteRenderer = GetComponent<SpriteRenderer>();
+				image = GetComponent<Image>();
+				rawImage = GetComponent<RawImage>();
+			}
 
 			if (spriteRenderer != null)
 				targetRendererType = TargetRendererType.SpriteRenderer;
