@@ -87,7 +87,7 @@ public class AddTraitToTownResidentAbility : ActionAbility
                 failreason = new SmartString("Trait not present in town");
             }
 
-            prob = town.allRecruits.Max(r => objectTransition.GetProbability(r));
+            prob = town.allRecruits.Any() ? town.allRecruits.Max(r => objectTransition.GetProbability(r)) : 0;
 
             if(prob == 0)
                 failreason = FailReason.NoApplicableCitizen;
