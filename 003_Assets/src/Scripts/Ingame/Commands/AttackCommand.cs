@@ -67,7 +67,7 @@ public class AttackCommand : Command
     }
     private static float CalculateMaxTotalDamage(int attStr, int defStr, int _terrainDefBonus)
     {
-        if (defStr == 0)
+        if (defStr + _terrainDefBonus <= 1)
             return (int)Mathf.Pow(Mathf.Pow(Mathf.Log(attStr), 2) / Mathf.Log((attStr + _terrainDefBonus)), MELEE_POW);
         return (int)Mathf.Pow(Mathf.Pow(Mathf.Log(attStr), 2) / Mathf.Log((defStr + _terrainDefBonus)), MELEE_POW);
     }
