@@ -120,8 +120,8 @@ public class UpgradeWindow : ModalWindow
 			if (but.upgrade.requirements.Length == 1)
 			{
 				var dependent = but.upgrade.requirements[0];
-				upgradeButtonPool.activeObjects.FirstOrNot(x => x.upgrade.upgrade == dependent, out var ot);
-				ot.transform.SetSiblingIndex(but.transform.GetSiblingIndex());
+				if (upgradeButtonPool.activeObjects.FirstOrNot(x => x.upgrade.upgrade == dependent, out var ot))
+					ot.transform.SetSiblingIndex(but.transform.GetSiblingIndex());
 			}
 		}
 
