@@ -56,6 +56,10 @@ public class RecruitmentCheaterAIBehaviour : AIBehaviour
                                    .Select(p => p.outputRecruitType)
                                    .ToHashSet();
         var randomRecruitType = GetRandomRecruitType(availableRecruits);
+        if (randomRecruitType == null)
+        {
+            return Task.CompletedTask;
+        }
         Debug.Log($"[RecruitmentCheaterAI] Selected recruit: {randomRecruitType}");
 
         var randomTown = availableTowns.GetRandomItem();
@@ -99,7 +103,7 @@ public class RecruitmentCheaterAIBehaviour : AIBehaviour
         {
             if (chance.recruitType != null && availableRecruits.Contains(chance.recruitType))
                 newSum += chance.chanceWeight;
-            if (rand <= newSum)
+            if (rand <= newSum && chance.recruitType != null && availableRecruits.Contains(chance.recruitType))
             {
                 return chance.recruitType;
             }
