@@ -14,7 +14,7 @@ public class InTownBuildingToggle : Toggle
 
     public void DemolishTownBuilding()
     {
-        if (TestMoveArmy.commandQueue.Count != 0 || !TestMoveArmy.activeCommand.isComplete)
+        if (TestMoveArmy.commandQueue.Count != 0 || (TestMoveArmy.activeCommand != null && !TestMoveArmy.activeCommand.isComplete))
             return;
 
         (Aoiti.Maps.Town, BuildingType) uiCommandData = (selectedTown, buildingType);
