@@ -26,14 +26,14 @@ namespace Aoiti.Traits
             get
             {
                 if (_baseTrait) return _baseTrait;
-                _baseTrait = this.OfType<BaseTrait>().FirstOrDefault();
+                _baseTrait = this.Select(kvp => kvp.Key).OfType<BaseTrait>().FirstOrDefault();
                 return _baseTrait;
             }
             set { _baseTrait = value; }
         }
         public TraitManager()
         {
-            _baseTrait = this.OfType<BaseTrait>().FirstOrDefault();
+            _baseTrait = this.Select(kvp => kvp.Key).OfType<BaseTrait>().FirstOrDefault();
         }
         public TraitManager(IEnumerable<Trait> starterTraits, Recruit recruit) : base(starterTraits.ToDictionary(x => x, x => 0))
         {
