@@ -194,6 +194,8 @@ namespace Game.Tests
             input.Run("click Canvas/HUD/Assemble");
             input.Run("frames 1");
             input.Run($"click Canvas/Assemble party/Recruits/Recruit(Clone)[{index + 1}]/Select");
+            input.Run("click Canvas/Assemble party/Retire");
+            input.Run("click Canvas/Modal window/Base/Buttons/Button(Clone)");
             Assert.Contains(Content.explorer, castile.CapitalTown.allRecruits.Select(r => r.type));
             input.Run("click Canvas/Assemble party/Retire");
             input.Run("click Canvas/Modal window/Base/Buttons/Button");

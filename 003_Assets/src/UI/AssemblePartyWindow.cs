@@ -103,7 +103,8 @@ namespace Aoiti.UI
 
         public async void RetireAll()
         {
-            await UIManager.main.modalWindow.ShowModal("Are you sure to retire selected units?", new string[] { "yes", "cancel" });
+            var choice = await UIManager.main.modalWindow.ShowModal("Are you sure to retire selected units?", new string[] { "yes", "cancel" });
+            if (choice != 0) return;
 
             foreach (var recruit in recruitInfoItems.Where(x => x.toggle.isOn).Select(x => x.recruit))
             {
