@@ -99,9 +99,10 @@ namespace Aoiti.UI
                 }
             }
             recruitOutputText.text = count.ToString();
-            if (GameManager.main.localPlayer.availableLabor < recruitment.inputRecruitType.labor
+            if (recruitment.inputRecruitType != null
+                && (GameManager.main.localPlayer.availableLabor < recruitment.inputRecruitType.labor
                 || GameManager.main.localPlayer.CapitalTown.allRecruits.Count(x => x.type == recruitment.inputRecruitType)
-                    - GameManager.main.localPlayer.CountInputsInRecruitmentQueue(recruitment.inputRecruitType) < 1)
+                    - GameManager.main.localPlayer.CountInputsInRecruitmentQueue(recruitment.inputRecruitType) < 1))
             {
                 recruitInputText.color = Color.red;
             }
