@@ -228,7 +228,7 @@ namespace Aoiti.Factions
             foreach (var cell in visited)
             {
                 // Must pass any of the tile conditions
-                bool okCond = tileConditions.Any(tc => tc.IsMatch(cell));
+                bool okCond = tileConditions.Count == 0 || tileConditions.Any(tc => tc.IsMatch(cell));
                 if (!okCond) continue;
 
                 // candidate tile must be free, not too close to other settlements, land, etc.
