@@ -27,7 +27,7 @@ namespace Aoiti.Diplomacy
 
                 //will set the inverse
                 if (!otherNation.relations.ContainsKey(thisNation))
-                    otherNation.relations[thisNation] = new Relation(otherNation, thisNation, DiplomaticRelation.Neutral);
+                    otherNation.relations[thisNation] = new Relation(otherNation, thisNation, value);
                 else
                     otherNation.relations[thisNation]._diplomatic = value;
 
