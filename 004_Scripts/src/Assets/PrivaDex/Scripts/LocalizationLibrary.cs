@@ -184,6 +184,7 @@ namespace PrivaDex
             List<LocalizationDictionary> newDictionaries = new List<LocalizationDictionary>();
             ISheet sheet = wb.GetSheetAt(sheetIndex);
             List<string> originalWords = new List<string>();
+            List<int> wordColumns = new List<int>();
 
             IRow headerRow = sheet.GetRow(0);
             int lastCell = headerRow.LastCellNum;
@@ -196,6 +197,7 @@ namespace PrivaDex
                     if (!string.IsNullOrWhiteSpace(word))
                     {
                         originalWords.Add(word);
+                        wordColumns.Add(i);
                     }
                 }
             }
@@ -213,7 +215,7 @@ namespace PrivaDex
                 for (int i = 0; i < originalWords.Count; i++)
                 {
                     string translation = "###";
-                    ICell cell = row.GetCell(i + 1);
+                    ICell cell = row.GetCell(wordColumns[i]);
                     if (cell != null && cell.CellType != CellType.Blank)
                     {
                         translation = cell.StringCellValue;
@@ -272,10 +274,13 @@ namespace PrivaDex
                 row.GetCell(0).SetCellValue(locLib.dictionaries[dictIndex].localeCode);
 
                 List<LocalizationDictionary.WordMatch> entries = locLib.dictionaries[dictIndex].entries;
-                for (int i = 0; i < entries.Count; i++)
+                for (int i = 0; i < originalWords.Count; i++)
                 {
                     string word = originalWords[i];
-                    row.CreateCell(i + 1).SetCellValue(entries.First((x) => x.defaultString == word).localizedString);
+                    if (entries.Any((x) => x.defaultString == word))
+                    {
+                        row.CreateCell(i + 1).SetCellValue(entries.First((x) => x.defaultString == word).localizedString);
+                    }
                 }
             }
         }
