@@ -82,6 +82,7 @@ namespace PrivaDex
 
         public void SetAvailableLocaleInfos(List<LocaleInfo> locales)
         {
+            var renamedDictionaries = new HashSet<object>();
             for (int i = 0; i < locales.Count(); i++)
             {
                 string oldLocaleCode = this.locales[i].localeCode;
@@ -93,7 +94,7 @@ namespace PrivaDex
                     {
                         foreach (var dit in library.dictionaries)
                         {
-                            if (dit.localeCode == oldLocaleCode)
+                            if (dit.localeCode == oldLocaleCode && renamedDictionaries.Add(dit))
                                 dit.localeCode = newLocaleCode;
                         }
                     }
