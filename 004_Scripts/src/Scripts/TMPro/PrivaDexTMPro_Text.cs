@@ -44,6 +44,8 @@ namespace PrivaDex
         {
             allSKLocTMProTexts.Add(this);
             base.OnEnable();         
+            if (loc_text != null)
+                UpdateTextElement();
         }
 
         protected override void Awake()
