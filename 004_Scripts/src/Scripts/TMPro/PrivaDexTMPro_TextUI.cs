@@ -43,6 +43,8 @@ namespace PrivaDex
         {
             allSKLocTMProTextUIs.Add(this);
             base.OnEnable();
+            if (loc_text != null)
+                UpdateTextElement();
         }
 
         protected override void Awake()
