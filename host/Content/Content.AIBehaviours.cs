@@ -1,4 +1,4 @@
-// The AI nations' behaviours (issue 12): the playable nations' CompoundAIBehaviour (Content.AI) runs, on a nation's
+// The AI nations' behaviours: the playable nations' CompoundAIBehaviour (Content.AI) runs, on a nation's
 // turn that no human plays, the cheats that top up its stocks, its research, production and recruitment, then its
 // explorers, settlers, merchants, builders and soldiers, its diplomacy, and at last the random unit generator, whose
 // Initiate hides AIBehaviour's rather than overriding it: held as an AIBehaviour, it ends the turn.

@@ -1,4 +1,4 @@
-// Actions on towns and on land (issue 8): the traits holding them and the recruit types carrying the traits. The
+// Actions on towns and on land: the traits holding them and the recruit types carrying the traits. The
 // soldier raids ("Raider": plunder, slave raid, massacre, arson, raid a route, demolish) and builds ("Pioneer": farm,
 // road, demolish a road, hire a settler); the settler settles a town or founds one; the explorer scouts (prospect, dig
 // for antiques, and on the move: ruins, spotting, highland trait); the missionary preaches and prosecutes; the

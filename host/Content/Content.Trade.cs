@@ -1,4 +1,4 @@
-// Trade (issue 10): the merchant's "Trader" trait (start or extend a chained trade route with the resource at his cell,
+// Trade: the merchant's "Trader" trait (start or extend a chained trade route with the resource at his cell,
 // remove the town he stands in from his route, cancel the route), and the shadow master, trained in a capital that
 // knows Trade, whose "Smuggler" trait wins a town resident over to crime and starts, extends or cancels a smuggling
 // route from a town with a criminal in it.

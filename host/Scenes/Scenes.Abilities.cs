@@ -1,4 +1,4 @@
-// Scene 1: the capitals of the playable nations train the agents of issue 8's actions (missionary, diplomat, botanist;
+// Scene 1: the capitals of the playable nations train the agents of the actions on towns and on land (missionary, diplomat, botanist;
 // the explorer and the soldier are trained already, and the settler is hired by a soldier, Content.Abilities).
 using Aoiti.Factions;
 

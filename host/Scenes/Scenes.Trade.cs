@@ -1,4 +1,4 @@
-// Scene 1: trade and diplomacy (issue 10). The trade settings of GameManager's TradeManager, and every nation's offers
+// Scene 1: trade and diplomacy. The trade settings of GameManager's TradeManager, and every nation's offers
 // and demands listing each resource; the Book's trade pages: routes (Book_RoutesView, a row per route that selects it,
 // and Book_RouteDetailView with a row per waypoint), trade offers (Book_TradeSellBuyView, a CounterToggle per resource:
 // a left click offers, a right click demands, for the nation picked in the page's list of nations, a

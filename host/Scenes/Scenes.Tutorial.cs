@@ -1,4 +1,4 @@
-// Scene 1: the tutorial and the campaign (issue 14), one object "Tutorial" holding both managers (a tutorial that is
+// Scene 1: the tutorial and the campaign, one object "Tutorial" holding both managers (a tutorial that is
 // not launched leaves the object to the campaign beside it). The main menu's Tutorial button runs the TutorialManager
 // of that name (its panel: the step's text and a Next button, the tutorial lady; the HUD's tutorial arrow points at
 // what the step asks for); a new game runs the CampaignObjectivesManager instead (the objectives panel with its Skip

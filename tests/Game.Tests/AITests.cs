@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 12: the AI nations' behaviours (Content.AIBehaviours), each played for England in the scene's world (the
+    /// <summary>The AI nations' behaviours (Content.AIBehaviours), each played for England in the scene's world (the
     /// tutorial's: London of England, Toledo of Castile, Lisboa of Portugal; Tenochtitlan, Cahokia and Cuzco of the natives).</summary>
     public class AITests
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 8: the actions on towns and on land of the host's recruit types, in the scene's own world (Toledo at
+    /// <summary>The actions on towns and on land of the host's recruit types, in the scene's own world (Toledo at
     /// 31,8 with its farmland, Lisboa at 27,14 with a Portuguese soldier at 28,14, the natives' Tenochtitlan at 10,9).
     /// Each is queued as the action bar's button queues it (GetCommand, then CommandAction) and run by TestMoveArmy.</summary>
     public class AbilityTests

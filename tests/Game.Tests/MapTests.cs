@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 6, the map: generation, tiles, perception, the cell info, minimap and camera, the overlays, random events.</summary>
+    /// <summary>The map: generation, tiles, perception, the cell info, minimap and camera, the overlays, random events.</summary>
     public class MapTests
     {
         /// <summary>The scene's own world (as the tutorial starts it), with the host's input.</summary>

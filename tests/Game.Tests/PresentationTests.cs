@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 16: animations, sound, visual effects, the Steam check and the debug tools, as the host joins them.</summary>
+    /// <summary>Animations, sound, visual effects, the Steam check and the debug tools, as the host joins them.</summary>
     public class PresentationTests
     {
         /// <summary>The scene's world (the tutorial's, without a new map) with Castile's soldier at (32, 8) beside Toledo (31, 8).</summary>

@@ -13,7 +13,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 15: saving, loading and autosaving through the load/save window, and PrivaDex's languages.</summary>
+    /// <summary>Saving, loading and autosaving through the load/save window, and PrivaDex's languages.</summary>
     public class SaveLoadTests : System.IDisposable
     {
         static readonly string folder = Path.Combine(Path.GetTempPath(), "save-load-tests-" + System.Environment.ProcessId);

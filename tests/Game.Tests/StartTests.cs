@@ -14,7 +14,7 @@ namespace Game.Tests
     /// <summary>The world that the start (host/) builds, run through the game's own classes.</summary>
     public class StartTests
     {
-        /// <summary>Issue 4: the scene's world (as the tutorial starts it, without a new map) runs a full turn cycle.</summary>
+        /// <summary>The scene's world (as the tutorial starts it, without a new map) runs a full turn cycle.</summary>
         [Fact]
         public void OneTurnCycleAdvancesTheDateHarvestsProducesRecruitsAndRunsCycleEndPassives()
         {
@@ -50,7 +50,7 @@ namespace Game.Tests
             Assert.Empty(Engine.exceptions);
         }
 
-        /// <summary>Issue 5: a new game launched through NewGameSetup; the turn ended through TestMoveArmy's end-turn key.</summary>
+        /// <summary>A new game launched through NewGameSetup; the turn ended through TestMoveArmy's end-turn key.</summary>
         [Fact]
         public void ANewGameHasCapitalsOnAGeneratedMapAndEndingTheTurnRunsTheFactionsAndTheDate()
         {

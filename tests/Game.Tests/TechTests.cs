@@ -16,7 +16,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 11: the tech tree, recruitment and town buildings, played through the host's input on a new game as Castile.</summary>
+    /// <summary>The tech tree, recruitment and town buildings, played through the host's input on a new game as Castile.</summary>
     public class TechTests
     {
         Commands input;

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 10: trade routes, the market and diplomacy, in the scene's world (the tutorial's: Toledo of Castile, Lisboa of
+    /// <summary>Trade routes, the market and diplomacy, in the scene's world (the tutorial's: Toledo of Castile, Lisboa of
     /// Portugal, London of England; Cahokia, a native town, and Tenochtitlan, the natives' capital, in the New World).</summary>
     public class TradeTests
     {

@@ -12,7 +12,7 @@ using EventType = Aoiti.Traits.TraitTransitionWithEvent.EventType;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 9: the traits of the host's content and the passives that Recruit's turn hooks run, on the tutorial
+    /// <summary>The traits of the host's content and the passives that Recruit's turn hooks run, on the tutorial
     /// world (Toledo's four laborers, Castile's soldier next to it).</summary>
     public class TraitTests
     {

@@ -11,7 +11,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 14: the scene's tutorial (from the main menu's Tutorial button) and campaign (in a new game), played
+    /// <summary>The scene's tutorial (from the main menu's Tutorial button) and campaign (in a new game), played
     /// through the host's input as the player does what each step and objective asks.</summary>
     public class TutorialTests
     {

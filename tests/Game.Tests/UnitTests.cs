@@ -12,7 +12,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 7: units and combat, played through the host's input on the tutorial world (Castile's soldier next to Toledo).</summary>
+    /// <summary>Units and combat, played through the host's input on the tutorial world (Castile's soldier next to Toledo).</summary>
     public class UnitTests
     {
         Commands input;

@@ -15,7 +15,7 @@ using Xunit;
 
 namespace Game.Tests
 {
-    /// <summary>Issue 13: the Book and the HUD windows in the scene's world (the tutorial's: Toledo, Castile's capital of
+    /// <summary>The Book and the HUD windows in the scene's world (the tutorial's: Toledo, Castile's capital of
     /// four laborers, and a Castilian soldier beside it), opened and read as the player does through the host's input.</summary>
     public class WindowTests
     {
