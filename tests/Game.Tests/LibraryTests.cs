@@ -24,7 +24,7 @@ namespace Game.Tests
         }
     }
 
-    /// <summary>The two library pieces of 001_ and 002_: LookupTable's floor lookup and goPool's reuse.</summary>
+    /// <summary>The two library pieces: LookupTable's floor lookup and goPool's reuse.</summary>
     public class LibraryTests
     {
         [Fact]
