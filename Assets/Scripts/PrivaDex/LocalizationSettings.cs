@@ -82,7 +82,7 @@ namespace PrivaDex
 
         public void SetAvailableLocaleInfos(List<LocaleInfo> locales)
         {
-            var renamedDictionaries = new HashSet<object>();
+            var renamedDictionaries = new HashSet<LocalizationDictionary>();
             for (int i = 0; i < locales.Count(); i++)
             {
                 string oldLocaleCode = this.locales[i].localeCode;
