@@ -13,13 +13,11 @@ using Random = UnityEngine.Random;
 [Serializable]
 public class SumLimitedDictionary<T> : SerializableDictionary<T, float>
 {
-    List<KeyValuePair<T, float>> m_orderedList;
     public List<KeyValuePair<T, float>> asOrderedList
     {
         get
         {
-            m_orderedList = this.OrderByDescending(k => k.Value).ToList();
-            return m_orderedList;
+            return this.OrderByDescending(k => k.Value).ToList();
         }
     }
 
@@ -29,7 +27,6 @@ public class SumLimitedDictionary<T> : SerializableDictionary<T, float>
     protected override void SetValue(float[] storage, int i, float value)
     {
         base.SetValue(storage, i, value);
-        m_orderedList = this.OrderByDescending(k => k.Value).ToList();
     }
     protected override float GetValue(float[] storage, int i)
     {
