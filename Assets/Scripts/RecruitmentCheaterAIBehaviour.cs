@@ -101,9 +101,10 @@ public class RecruitmentCheaterAIBehaviour : AIBehaviour
         var newSum = 0f;
         foreach (var chance in RecruitmentChances)
         {
-            if (chance.recruitType != null && availableRecruits.Contains(chance.recruitType))
-                newSum += chance.chanceWeight;
-            if (rand <= newSum && chance.recruitType != null && availableRecruits.Contains(chance.recruitType))
+            if (chance.recruitType == null || !availableRecruits.Contains(chance.recruitType))
+                continue;
+            newSum += chance.chanceWeight;
+            if (rand <= newSum)
             {
                 return chance.recruitType;
             }
