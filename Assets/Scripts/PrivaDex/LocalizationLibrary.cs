@@ -277,9 +277,9 @@ namespace PrivaDex
                 for (int i = 0; i < originalWords.Count; i++)
                 {
                     string word = originalWords[i];
-                    if (entries.Any((x) => x.defaultString == word))
+                    if (entries.FirstOrNot((x) => x.defaultString == word, out var entry))
                     {
-                        row.CreateCell(i + 1).SetCellValue(entries.First((x) => x.defaultString == word).localizedString);
+                        row.CreateCell(i + 1).SetCellValue(entry.localizedString);
                     }
                 }
             }
