@@ -151,6 +151,23 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void AGrievanceThatStopsAtItsFirstMatchingConditionSpreadsOnceAndStillMovesTheAgitator()
+        {
+            Start();
+            Recruit agitator = citizens[0];
+            agitator.AddTrait(Content.dissatisfiedTrait);
+            var grievances = Passive<EffectOtherCitizenPassiveAbility>(Content.dissatisfiedTrait);
+            grievances.baseProbability = 1;
+            grievances.stopAtFirstConditionMatch = true;
+            grievances.Conditions = new[] { grievances.Conditions[0], grievances.Conditions[0] };
+
+            agitator.OnCycleEnd();
+
+            Assert.Single(citizens.Skip(1), c => c.HasTrait(Content.dissatisfiedTrait));
+            Assert.True(agitator.HasTrait(Content.protestingTrait));
+        }
+
+        [Fact]
         public void ProtestersRiseAsAFreeStateResistanceUnlessTheTownIsGarrisoned()
         {
             Start();

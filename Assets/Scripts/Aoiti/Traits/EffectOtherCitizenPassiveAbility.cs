@@ -68,10 +68,10 @@ namespace Aoiti.Traits
                     {
                         onSuccessCall.Invoke(oneOfTheMatch);
                     }
-                    if (stopAtFirstConditionMatch)
-                        break;
                     if (effected) victims++;
                 }
+                if (stopAtFirstConditionMatch)
+                    break;
             }
             if (victims > 0)
             {
