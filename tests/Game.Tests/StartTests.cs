@@ -50,6 +50,23 @@ namespace Game.Tests
             Assert.Empty(Engine.exceptions);
         }
 
+        [Fact]
+        public void ARecruitmentWithoutAnInputRecruitTrainsANewRecruitInTheTown()
+        {
+            TestRun.LoadTheScenesWorld(seed: 4);
+            Faction castile = GameManager.main.localPlayer;
+            var muster = ScriptableObject.CreateInstance<Recruitment>();
+            muster.outputRecruitType = Content.soldier;
+            castile.capitalRecruitments.Add(muster);
+            castile.CapitalTown.queuedRecruitment = muster;
+            int soldiers = castile.CapitalTown.allRecruits.Count(r => r.type == Content.soldier);
+
+            castile.PerformRecruitments();
+
+            Assert.Null(castile.CapitalTown.queuedRecruitment);
+            Assert.Equal(soldiers + 1, castile.CapitalTown.allRecruits.Count(r => r.type == Content.soldier));
+        }
+
         /// <summary>A new game launched through NewGameSetup; the turn ended through TestMoveArmy's end-turn key.</summary>
         [Fact]
         public void ANewGameHasCapitalsOnAGeneratedMapAndEndingTheTurnRunsTheFactionsAndTheDate()

@@ -872,6 +872,7 @@ namespace Aoiti.Factions
             
             if (resourceBottleneck && freeSlot && wealthBottleneck)
             {              
+                freeRecruit ??= Recruit.NewRecruit(recruitment.outputRecruitType, town);
                 freeRecruit.ConvertTo(recruitment.outputRecruitType, transferSlaves: false, shouldApplyTransitionEvents:true, Recruit.ConvertMethod.Training);
                 if(recruitType_dependent_starter_traits.TryGetValue(freeRecruit.type, out List<Trait> starterTraits))
                 {
