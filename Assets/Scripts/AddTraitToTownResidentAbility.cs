@@ -97,7 +97,6 @@ public class AddTraitToTownResidentAbility : ActionAbility
         if (failreason == null)
         {
             command = new AddTraitToTownResidentCommand(town, recruit, this);
-            prob = 1;
             return true;
         }
         else

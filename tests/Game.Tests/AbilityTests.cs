@@ -240,6 +240,10 @@ namespace Game.Tests
         {
             World();
             Recruit diplomat = Unit(toledoFarmland, Content.diplomat);
+            Content.recruitInformant.objectTransition.baseProbability = 0.5f;
+            Assert.True(Content.recruitInformant.GetCommand(diplomat, out _, out _, out _, out float chance));
+            Assert.Equal(0.5f, chance);
+            Content.recruitInformant.objectTransition.baseProbability = 1;
 
             Assert.True(Perform(Content.recruitInformant, diplomat).isSuccessful);
 
