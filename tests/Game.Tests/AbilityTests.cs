@@ -375,6 +375,21 @@ namespace Game.Tests
         }
 
         [Fact]
+        public void RuinsThatRaiseSeveralRegimentsGiveTheFinderTheirExperienceOnce()
+        {
+            World();
+            Recruit explorer = Unit(wilds, Content.explorer);
+            var raise = Serialized.Defaults(new GiftData { discoveryEvent = GiftData.OnDiscoveryEvent.SpawnRegiment, factionType = GameManager.FactionType.FreeState,
+                maxRegimentCount = 2, maxUnitCountPerRegiment = 1, rectypes = new() { Content.soldier }, experienceGain = 10 });
+            float experience = explorer.experience;
+
+            Assert.True(raise.Apply(explorer.regiment));
+
+            Assert.Equal(2, GameManager.main.freeState.parties.Count(p => wilds.Neighbours().Contains(p.regiments.Single().locatedCell)));
+            Assert.Equal(experience + 10, explorer.experience);
+        }
+
+        [Fact]
         public void AScoutGainsExperienceStepping()
         {
             World();

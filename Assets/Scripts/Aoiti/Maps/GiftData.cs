@@ -139,6 +139,21 @@ namespace Aoiti.Maps
                 }
             }
 
+            if (newRegiments.Any())
+            {
+                //share experience gain from this
+                foreach (var rec in regiment.recruits)
+                {
+                    rec.experience += experienceGain;
+
+                    if (zeroActionPoints)
+                    {
+                        rec.remainingActionPoints = 0;
+                    }
+                }
+
+                if(showVFXevent) VFXManager.PlaceVFX(vfxevent, Map.main.CellToWorld(cell));
+            }
             return newRegiments.Any() ? true : false;
         }
 
@@ -188,18 +203,6 @@ namespace Aoiti.Maps
                     rec.traitManager.AddAll(traitList);
                 }
 
-                //share experience gain from this
-                foreach (var rec in regiment.recruits)
-                {
-                    rec.experience += experienceGain;
-
-                    if (zeroActionPoints)
-                    {
-                        rec.remainingActionPoints = 0;
-                    }
-                }
-                
-                if(showVFXevent) VFXManager.PlaceVFX(vfxevent, Map.main.CellToWorld(cell));
                 return true;
             }
 
